@@ -1,0 +1,168 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Workbench.Piping.PcfImport;
+using Workbench.Piping.Reading;
+
+namespace Workbench.App;
+
+public partial class MainForm : Form
+{
+    private sealed partial class dg
+    {
+        internal async Task<bool> IsoSlopesAtTopRight()
+        {
+            return await alu.JsBool("document.getElementById('iso-slopes').checked && document.getElementById('iso-3d-corner').value === 'TopRight'");
+        }
+
+        internal async Task<bool> IsoSlopesCustomAtBottomLeft()
+        {
+            // Passes only when slopes are off, the corner is BottomLeft and the label carries the
+            // custom class.
+            return await alu.JsBool("!document.getElementById('iso-slopes').checked && document.getElementById('iso-3d-corner').value === 'BottomLeft' && document.getElementById('iso-slopes-label').classList.contains('custom')");
+        }
+
+        internal async Task<bool> SheetEditHasNoOptions()
+        {
+            var request = await alu.JsObject("window.workbenchIso.sheetEdit.request()");
+            // Passes only when the sheet edit request carries no options at all.
+            return !IsoRequest.From(request).Options.Any();
+        }
+
+        internal Task<bool> OffsetIsSix()
+        {
+            return OffsetIs(6d);
+        }
+
+        internal Task<bool> OffsetIsZero()
+        {
+            return OffsetIs(0d);
+        }
+
+        internal Task<bool> OffsetIsZeroAgain()
+        {
+            return OffsetIs(0d);
+        }
+
+        internal Task<bool> DocumentIsDirty1()
+        {
+            return Task.FromResult(alu._doc.IsDirty);
+        }
+
+        internal Task<bool> DocumentIsDirty2()
+        {
+            return Task.FromResult(alu._doc.IsDirty);
+        }
+
+        internal Task<bool> ViewsWindowOpen()
+        {
+            return alu.WindowOpen("views");
+        }
+
+        internal Task<bool> ViewsWindowClosed()
+        {
+            // The indexer throws if no window item is registered under "views".
+            return Task.FromResult(!alu._windowItems["views"].Checked);
+        }
+
+        internal Task<bool> WeightWindowOpen()
+        {
+            return alu.WindowOpen("weight");
+        }
+
+        internal Task<bool> WeightWindowClosed()
+        {
+            return Task.FromResult(!alu._windowItems["weight"].Checked);
+        }
+
+        internal Task<bool> WeightWindowReopened()
+        {
+            return alu.WindowOpen("weight");
+        }
+
+        internal Task<bool> NoModelsLoaded()
+        {
+            return Task.FromResult(alu._doc.Models.Count == 0);
+        }
+
+        internal Task<bool> AllWindowsAtDefault()
+        {
+            // The predicate delegate is created on first use and cached in alv, so repeated checks
+            // reuse one instance.
+            return Task.FromResult(ids.All(alv ?? (alv = IsAtDefault)));
+        }
+
+        /// <summary>
+        /// A window is at default when its menu item is checked exactly for ids listed in
+        /// DefaultOpen, and unchecked for all others.
+        /// </summary>
+        internal bool IsAtDefault(string id)
+        {
+            return alu._windowItems[id].Checked == DefaultOpen.Contains(id);
+        }
+
+        internal Task<bool> AllWindowsClosed()
+        {
+            return Task.FromResult(ids.All(alw ?? (alw = IsClosed)));
+        }
+
+        internal bool IsClosed(string id)
+        {
+            return !alu._windowItems[id].Checked;
+        }
+
+        /// <summary>
+        /// Both lookups throw if the file name of r.IfcPath was never analysed; an analysed file
+        /// matches only with as many components as r.Parts and exactly one spool.
+        /// </summary>
+        internal bool SpoolBaseMatches(PcfToIfcResult r)
+        {
+            return alu._spoolBase[Path.GetFileName(r.IfcPath)].Item1.Components.Count == r.Parts
+                && alu._spoolBase[Path.GetFileName(r.IfcPath)].Item2.Spools.Count == 1;
+        }
+
+        /// <summary>
+        /// Unlike SpoolBaseMatches, an unknown key does not throw but reports "not analysed".
+        /// </summary>
+        internal string DescribeSpoolBase(string k)
+        {
+            return k + " " + (alu._spoolBase.TryGetValue(k, out var entry)
+                ? entry.Item1.Components.Count + " parts, " + entry.Item2.Spools.Count + " spools"
+                : "not analysed");
+        }
+
+        internal IReadOnlyList<PropertyBag> ReadSelfTestSample()
+        {
+            return IfcPipeReader.Read(alu._selfTestSample);
+        }
+
+        internal Task<bool> ModelsLoaded()
+        {
+            return Task.FromResult(alu._doc.Models.Count > 0);
+        }
+
+        internal Task<bool> DocumentIsDirty3()
+        {
+            return Task.FromResult(alu._doc.IsDirty);
+        }
+
+        internal Task<bool> DocumentIsDirty4()
+        {
+            return Task.FromResult(alu._doc.IsDirty);
+        }
+
+        /// <summary>
+        /// Stands in for a confirmation prompt: it records how often and about what it was asked,
+        /// and always answers Cancel.
+        /// </summary>
+        internal DialogResult CountAsk(string what)
+        {
+            asked++;
+            askedAbout = what;
+            return DialogResult.Cancel;
+        }
+    }
+}

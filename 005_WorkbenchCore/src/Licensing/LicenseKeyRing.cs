@@ -1,0 +1,61 @@
+using System.Security.Cryptography;
+
+namespace Workbench.Core.Licensing;
+
+/// <summary>
+/// The P-256 public keys licenses verify under, by the payload's "kid".
+/// A ring, never a single key, so that keys can be rotated or retired.
+/// </summary>
+public sealed class LicenseKeyRing
+{
+    private readonly Dictionary<string, byte[]> _keys = new(StringComparer.Ordinal);
+
+    /// <summary>Keys as SubjectPublicKeyInfo (DER), base64.</summary>
+    private static readonly (string Kid, string SpkiBase64)[] EmbeddedKeys =
+    {
+        ("k1", "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEiOKhm4UDRO5ABz3uomVMZXBpzeMhlyjgnMKE9jiU+RLr7+GlNJoIwOJ41uuOy3SGx/ELuiVWulkkRMNmmEQGXQ=="),
+    };
+
+    /// <summary>The ring this build trusts.</summary>
+    public static LicenseKeyRing Embedded { get; } = FromBase64(EmbeddedKeys);
+
+    public static LicenseKeyRing FromBase64(IEnumerable<(string Kid, string SpkiBase64)> keys)
+    {
+        var ring = new LicenseKeyRing();
+        foreach (var (kid, b64) in keys)
+            ring.Add(kid, Convert.FromBase64String(b64));
+        return ring;
+    }
+
+    public LicenseKeyRing Add(string kid, byte[] subjectPublicKeyInfo)
+    {
+        // A repeated kid replaces the earlier key.
+        _keys[kid] = subjectPublicKeyInfo;
+        return this;
+    }
+
+    public bool Contains(string kid) => _keys.ContainsKey(kid);
+
+    public LicenseKeyRing Clone()
+    {
+        var copy = new LicenseKeyRing();
+        // The key byte arrays are shared with the copy, not duplicated; only the kid map is
+        // separate.
+        foreach (var (kid, spki) in _keys) copy._keys[kid] = spki;
+        return copy;
+    }
+
+    public bool Verify(string kid, byte[] data, byte[] signature)
+    {
+        // An unknown kid fails verification instead of trying other keys.
+        if (!_keys.TryGetValue(kid, out var spki)) return false;
+        try
+        {
+            using var key = ECDsa.Create();
+            key.ImportSubjectPublicKeyInfo(spki, out _);
+            return key.VerifyData(data, signature,
+                HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
+        }
+        catch (CryptographicException) { return false; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Workbench.Core.Review;
+
+/// <summary>
+/// An element as read from a model for comparison: its label, GlobalId, names and property values.
+/// </summary>
+public sealed record DiffElement(int Label, string GlobalId, string Name, string StockName, IReadOnlyDictionary<string, string> Values);
+
+/// <summary>A property whose value differs between the old and the new model.</summary>
+public sealed record PropertyChange(string Name, string Old, string New);

@@ -1,4 +1,5 @@
-using System.Security.Cryptography;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
 using System.Text;
 using System.Text.Json;
 
@@ -71,14 +72,14 @@ public sealed record LicenseFile(string PayloadText, byte[] Signature)
 
     /// <summary>Signs a payload with a P-256 private key — the issuing half of
     /// the scheme.</summary>
-    public static LicenseFile Sign(LicensePayload payload, ECDsa privateKey)
+    public static LicenseFile Sign(LicensePayload payload, ECPrivateKeyParameters privateKey)
     {
         // The serialized text is kept as the payload, so the signed bytes are the stored bytes.
         var payloadJson = JsonSerializer.Serialize(payload, PayloadOptions);
-        var signature = privateKey.SignData(
-            Encoding.UTF8.GetBytes(payloadJson),
-            HashAlgorithmName.SHA256,
-            DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
-        return new LicenseFile(payloadJson, signature);
+        var signer = SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
+        signer.Init(true, privateKey);
+        var bytes = Encoding.UTF8.GetBytes(payloadJson);
+        signer.BlockUpdate(bytes, 0, bytes.Length);
+        return new LicenseFile(payloadJson, signer.GenerateSignature());
     }
 }

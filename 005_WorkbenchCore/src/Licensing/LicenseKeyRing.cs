@@ -1,4 +1,4 @@
-using System.Security.Cryptography;
+using Org.BouncyCastle.Security;
 
 namespace Workbench.Core.Licensing;
 
@@ -51,11 +51,12 @@ public sealed class LicenseKeyRing
         if (!_keys.TryGetValue(kid, out var spki)) return false;
         try
         {
-            using var key = ECDsa.Create();
-            key.ImportSubjectPublicKeyInfo(spki, out _);
-            return key.VerifyData(data, signature,
-                HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
+            // P-256 through BouncyCastle, as Mono has no ECDsa; PLAIN-ECDSA is the fixed r|s form.
+            var verifier = SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
+            verifier.Init(false, PublicKeyFactory.CreateKey(spki));
+            verifier.BlockUpdate(data, 0, data.Length);
+            return verifier.VerifySignature(signature);
         }
-        catch (CryptographicException) { return false; }
+        catch (Exception e) when (e is ArgumentException or InvalidCastException or IOException or InvalidOperationException) { return false; }
     }
 }

@@ -7,3 +7,6 @@ public sealed record DiffElement(int Label, string GlobalId, string Name, string
 
 /// <summary>A property whose value differs between the old and the new model.</summary>
 public sealed record PropertyChange(string Name, string Old, string New);
+
+/// <summary>How an element differs between the old and the new model; items sort in this order.</summary>
+public enum DiffKind { Added, Removed, Moved, Changed }

@@ -1,5 +1,4 @@
 using System.Linq;
-using Workbench.Core.Persistence;
 
 namespace Workbench.Core.Weights;
 

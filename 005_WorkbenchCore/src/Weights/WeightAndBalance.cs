@@ -19,3 +19,6 @@ public sealed record ConditionResult(
     CgPoint? Cg,
     IReadOnlyList<ConditionRow> Rows,
     IReadOnlyList<TargetCheck> Checks);
+
+/// <summary>A check's status, worst last: <c>Max</c> of several is the worst.</summary>
+public enum Light { None, Green, Amber, Red }

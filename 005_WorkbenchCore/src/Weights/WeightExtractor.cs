@@ -4,7 +4,7 @@ namespace Workbench.Core.Weights;
 
 /// <summary>Unit the weighing report is written in, per basis (spec §10.1, §14). <see cref="Millimetre"/> is the IFC/Tekla
 /// report's unit; <see cref="Inch"/> is the imperial sheets'.</summary>
-public enum LengthUnit { Auto, Millimetre, Inch = 3 }
+public enum LengthUnit { Auto, Millimetre, Metre, Inch = 3, Foot }
 
 /// <summary>
 /// A weighing report's per-element <b>dry</b> weight (IFC) or <b>wet</b> weight (AutoCAD),

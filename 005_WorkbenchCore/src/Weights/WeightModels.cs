@@ -145,3 +145,6 @@ public sealed class WeightsDocument
     public LengthUnit UnitOf(string model)
         => LengthUnits.TryGetValue(model, out var u) ? u : LengthUnit.Auto;
 }
+
+/// <summary>Which weight an element is counted with: dry, or wet with what it carries.</summary>
+public enum WeightBasis { Dry = 0, Wet }

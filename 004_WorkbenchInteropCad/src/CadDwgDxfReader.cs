@@ -180,14 +180,14 @@ public static class CadDwgDxfReader
             {
                 for (int i = 0; i < mesh.Vertices.Count; i++)
                 {
-                    mesh.Vertices[i] = FromXYZ(transform.ApplyTransform(ToXYZ(mesh.Vertices[i]), convertUnits: true));
+                    mesh.Vertices[i] = FromXYZ(transform.ApplyTransform(ToXYZ(mesh.Vertices[i])));
                 }
             }
             foreach (ImportedPolyline polyline in member.Geometry.Polylines)
             {
                 for (int i = 0; i < polyline.Points.Count; i++)
                 {
-                    polyline.Points[i] = FromXYZ(transform.ApplyTransform(ToXYZ(polyline.Points[i]), convertUnits: true));
+                    polyline.Points[i] = FromXYZ(transform.ApplyTransform(ToXYZ(polyline.Points[i])));
                 }
             }
         }

@@ -9,6 +9,13 @@ public enum DxfPictureMode
     FileBeside,
 }
 
+/// <summary>AutoCAD colour index values.</summary>
+public static class AciColor
+{
+    /// <summary>Black on a light background, white on a dark one.</summary>
+    public const int White = 7;
+}
+
 public enum LineStyle { Continuous, Dashed, Center, Dotted }
 
 public enum TextAnchor { Left, Center, Right }

@@ -91,7 +91,7 @@ public static class DxfSheetWriter
             {
                 case IsoLine line:
                     var cadLine = new Line { Layer = layer, StartPoint = P(line.A), EndPoint = P(line.B) };
-                    if (line.Style != LineStyle.Solid) cadLine.LineType = Style(line.Style);
+                    if (line.Style != LineStyle.Continuous) cadLine.LineType = Style(line.Style);
                     doc.Entities.Add(cadLine);
                     break;
                 // This case must stay above the general polyline case, or filled triangles and

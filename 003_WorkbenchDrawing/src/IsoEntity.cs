@@ -6,7 +6,14 @@ namespace Workbench.Drawing;
 /// A single drawing primitive.  Every entity carries the name of the
 /// layer it belongs to.
 /// </summary>
-public abstract record IsoEntity(string Layer);
+public abstract record IsoEntity(string Layer)
+{
+    /// <summary>The feature the entity draws (a part id, "view3d"...), which balloons point at.</summary>
+    public string? Tag { get; init; }
+
+    /// <summary>The entities that move together, such as one balloon or one dimension.</summary>
+    public string? Group { get; init; }
+}
 
 /// <summary>
 /// A straight line between two points.  Dashing is a property of the line
@@ -64,5 +71,27 @@ public sealed record IsoArc(string Layer, Pt Center, double Radius, double Start
             // 370. The test is exact, so nearly equal angles give a tiny sweep instead.
             return s == 0.0 ? 360.0 : s;
         }
+    }
+}
+
+/// <summary>
+/// A raster picture (PNG or JPEG bytes) placed in the frame from Min to Max.
+/// </summary>
+public sealed record IsoImage(string Layer, Pt Min, Pt Max, byte[] Data, string MediaType, int PixelWidth, int PixelHeight)
+    : IsoEntity(Layer)
+{
+    /// <summary>
+    /// The largest box of the picture's own aspect ratio, centred in the frame; the frame itself
+    /// when the pixel size is unknown.
+    /// </summary>
+    public (Pt, Pt) Fitted()
+    {
+        var w = Max.X - Min.X;
+        var h = Max.Y - Min.Y;
+        if (PixelWidth <= 0 || PixelHeight <= 0 || w <= 0 || h <= 0) return (Min, Max);
+        var k = Math.Min(w / PixelWidth, h / PixelHeight);
+        var centre = Pt.Lerp(Min, Max, 0.5);
+        var half = new Pt(PixelWidth * k / 2, PixelHeight * k / 2);
+        return (centre - half, centre + half);
     }
 }

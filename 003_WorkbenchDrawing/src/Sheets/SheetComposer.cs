@@ -2,6 +2,9 @@ using System.Globalization;
 
 namespace Workbench.Drawing.Sheets;
 
+/// <summary>The sheet's own numbers, for the record: the scale, the BOM rows shown and past the
+/// band's capacity, the model point <see cref="DrawingFrom"/> mapped onto <see cref="DrawingTo"/>,
+/// and where the side 3-D's frame landed (null when there is no 3-D).</summary>
 public sealed record ComposedSheet(
     IsoSheet Sheet,
     double FittedScale,
@@ -16,6 +19,9 @@ public sealed record ComposedSheet(
     public IReadOnlyList<DimensionPlacement> Dimensions { get; init; } = [];
     public IReadOnlyList<LabelPlacement> Labels { get; init; } = [];
     public Pt DrawingOffset { get; init; }
+
+    /// <summary>Maps a model point onto the sheet, the same mapping the geometry takes.</summary>
+    public Pt ToSheet(Pt p) => DrawingTo + (p - DrawingFrom) * FittedScale;
 }
 
 /// <summary>Composes template + content into an IsoSheet: layers the template furniture, scales the drawing into the drawing area, fits the value fields, and lays out the BOM.</summary>

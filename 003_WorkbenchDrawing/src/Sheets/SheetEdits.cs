@@ -26,7 +26,7 @@ public sealed class SheetEdits
     {
         // The copy uses a case-insensitive comparer, so an override whose key differs from the
         // automatic field only in case replaces that field rather than adding a second one.
-        var result = new Dictionary<string, string>(automatic, StringComparer.OrdinalIgnoreCase);
+        var result = automatic.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
         // Project-wide overrides go in before the spool's own, so for the same key the spool value
         // wins.
         foreach (var (key, v) in All.Fields) result[key] = v;

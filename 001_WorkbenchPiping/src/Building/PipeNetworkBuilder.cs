@@ -77,7 +77,7 @@ public static class PipeNetworkBuilder
             AngleBDeg = ValueParser.Degrees(bag["Angle B"]),
             Ports = ReadPorts(kind, bag),
             BendNodes = ReadBendNodes(bag),
-            Properties = new Dictionary<string, string>(bag.Values),
+            Properties = bag.Values.ToDictionary(kv => kv.Key, kv => kv.Value),
             IfcLabel = bag.IfcLabel,
             IfcGlobalId = bag.GlobalId
         };

@@ -32,7 +32,7 @@ internal static class IsoDrawer
         public List<IsoReducerInfo> Reducers { get; } = [];
         public List<IsoFlangeInfo> Flanges { get; } = [];
         public List<(Pt P, bool Site, IsoRun Run, double T, IsoNode Node)> Welds { get; } = [];
-        public IsoMode Mode { get; init; } = IsoMode.Proper;
+        public IsoMode Mode { get; init; } = IsoMode.Proportional;
         public IReadOnlyDictionary<string, double> FlangeGaps { get; init; } =
             new Dictionary<string, double>();
     }
@@ -431,7 +431,7 @@ internal static class IsoDrawer
     /// </summary>
     private static List<IsoRunItem> PipesUnder(IsoRun run, IsoRunItem sleeve) =>
         run.Items.Where(x => x != sleeve
-            && x.Component.Kind is PipeKind.Straight or PipeKind.Stick
+            && x.Component.Kind is PipeKind.Pipe
             && x.T1 > sleeve.T0 + 1e-6 && x.T0 < sleeve.T1 - 1e-6).ToList();
 
     /// <summary>
@@ -782,7 +782,7 @@ internal static class IsoDrawer
                 // Anchors are other fittings' facing ends. Pipes and sleeves are skipped, so the
                 // dimension reaches the next real fitting or a run end.
                 foreach (IsoRunItem x in run.Items.Where(x => x != it
-                    && x.Component.Kind is not (PipeKind.Straight or PipeKind.Stick or PipeKind.Sleeve)))
+                    && x.Component.Kind is not (PipeKind.Pipe or PipeKind.Sleeve)))
                 {
                     if (x.T1 <= it.T0 + 1e-9) anchors.Add(x.T1);
                     else if (x.T0 >= it.T1 - 1e-9) anchors.Add(x.T0);

@@ -60,8 +60,8 @@ public static class IsoFlange
                     if (front != null)
                         break;
                 }
-            // Only a pipe or pipe gasket counts; otherwise the next port is tried.
-            if (front == null || front.Kind is not (PipeKind.Pipe or PipeKind.PipeGasket))
+            // Only a pipe counts; otherwise the next port is tried.
+            if (front == null || front.Kind != PipeKind.Pipe)
                 continue;
             // the counter-side is the flange's other port
             var near = flange.Ports.First(p => p.Index != port.Index);

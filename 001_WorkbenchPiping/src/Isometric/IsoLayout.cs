@@ -7,7 +7,7 @@ namespace Workbench.Piping.Isometric;
 /// Schematic: a BFS per connected component, seeded from free ends first, lays successive nodes one
 /// <c>runLength</c> along the world's screen directions; free ends that lie too close together
 /// are then moved along their run so their labels don't collide.
-/// Symbolic: every node is simply projected to screen with its real world coordinate.
+/// Proportional: every node is simply projected to screen with its real world coordinate.
 /// </remarks>
 internal static class IsoLayout
 {
@@ -25,7 +25,7 @@ internal static class IsoLayout
         IReadOnlyDictionary<string, double> factors)
     {
         var children = new Dictionary<IsoRun, IsoNode>();
-        if (mode == IsoMode.Symbolic)
+        if (mode == IsoMode.Proportional)
         {
             foreach (var n in sk.Nodes)
                 n.P = IsoProjection.Project(n.Position, view);

@@ -15,7 +15,7 @@ namespace Workbench.Piping.Isometric
         /// <summary>Identity of the node -- see IsoModel.PortKey / PipeKey.</summary>
         public string Key { get; internal set; }
         /// <summary>
-        /// Rounded and SharpBodied both make the Rounded property true.
+        /// Elbow and Bend nodes both make the Rounded property true.
         /// </summary>
         public IsoNodeKind Kind { get; internal set; }
         /// <summary>World position in mm.</summary>
@@ -46,7 +46,7 @@ namespace Workbench.Piping.Isometric
 
         /// <summary>True when this fitting leg node's centreline is set off the centre-to-centre line by the fitting's
         /// own body height, i.e. the centreline is set off the line.</summary>
-        public bool Rounded => Kind is IsoNodeKind.Rounded or IsoNodeKind.SharpBodied;
+        public bool Rounded => Kind is IsoNodeKind.Elbow or IsoNodeKind.Bend;
 
         /// <summary>Runs touching this node.</summary>
         public List<IsoRun> Runs { get; } = new();

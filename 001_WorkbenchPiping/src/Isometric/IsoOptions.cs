@@ -8,7 +8,7 @@ public sealed class IsoOptions
 
     /// <summary>
     /// Schematic (true iso, runs of equal length, selectable orientation) or
-    /// Symbolic (world coordinates projected to screen).
+    /// Proportional (world coordinates projected to screen).
     /// </summary>
     public IsoMode Mode { get; init; }
 
@@ -31,7 +31,7 @@ public sealed class IsoOverrides
     public Dictionary<string, double> RunFactors { get; set; } = new(StringComparer.Ordinal);
     /// <summary>Overrides the screen orientation.</summary>
     public IsoView? View { get; set; }
-    /// <summary>Overrides the schematic/symbolic mode.</summary>
+    /// <summary>Overrides the schematic/proportional mode.</summary>
     public IsoMode? Mode { get; set; }
     /// <summary>
     /// True when nothing overrides the options, so callers can skip applying overrides.

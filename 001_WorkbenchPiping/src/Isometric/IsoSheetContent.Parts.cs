@@ -48,5 +48,5 @@ public static partial class IsoSheetContent
     /// they have fewer than two. All other kinds get 0, so they group by stock name alone.
     /// </summary>
     internal static double CutLength(PipeComponent c) => IsPipe(c) ? Math.Round(c.LengthMm ?? ValueParser.Millimetres(c.Properties.GetValueOrDefault("Length")) ?? 0) :
-            c.Kind is PipeKind.Support or PipeKind.StructuralBeam or PipeKind.Sleeve ? Math.Round(c.Ports.Count < 2 ? c.LengthMm ?? 0 : c.Ports[0].Point.DistanceTo(c.Ports[1].Point)) : 0;
+            c.Kind is PipeKind.Other or PipeKind.Sleeve ? Math.Round(c.Ports.Count < 2 ? c.LengthMm ?? 0 : c.Ports[0].Point.DistanceTo(c.Ports[1].Point)) : 0;
 }

@@ -62,8 +62,7 @@ public static partial class IsoSheetContent
                     f.GapMm.ToString("0.#", Inv), f.Across, true, "flange:" + f.PartId))).ToList()
                 : Array.Empty<DimensionItem>(),
             Balloons = balloons
-                ? BomItems(spool).SelectMany(x => x.Item2.All(p => p.Kind is PipeKind.Support or PipeKind.StructuralBeam
-                    or PipeKind.Sleeve)
+                ? BomItems(spool).SelectMany(x => x.Item2.All(p => p.Kind is PipeKind.Other or PipeKind.Sleeve)
                     ? (IEnumerable<BalloonItem>)new[] { new BalloonItem(x.Item1.Item,
                         x.Item2.Select(p => p.Id).ToList()) }
                     : x.Item2.Select(p => new BalloonItem(x.Item1.Item, new[] { p.Id }))).ToList()

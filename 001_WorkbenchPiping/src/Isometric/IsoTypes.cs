@@ -49,3 +49,32 @@ public sealed record IsoReducerInfo(
 	Pt? Across = null)
 {
 }
+
+/// <summary>The drawing's overall size, its run crossings and its counts.</summary>
+public sealed record IsoStats(double Width, double Height, int Crossings, int Runs, int Nodes);
+
+/// <summary>A weld on the sheet, with its walking distance from the start node.</summary>
+public sealed record IsoWeldInfo(Pt P, bool Site, double PathMm);
+
+/// <summary>The gap dimension of an end flange: from the pipe end to the flange face.</summary>
+public sealed record IsoFlangeInfo(string PartId, Pt Inner, Pt Outer, double LengthMm, double GapMm, Pt Across);
+
+/// <summary>One spool drawn: the sheet, how it was drawn, and the data its annotations need.</summary>
+public sealed record IsoResult(
+	IsoSheet Sheet,
+	IsoView View,
+	IsoMode Mode,
+	IsoSkeleton Skeleton,
+	IsoStats Stats,
+	double SymbolUnit,
+	IReadOnlyList<IsoRunInfo> Runs,
+	IReadOnlyList<IsoSleeveInfo> Sleeves,
+	IReadOnlyList<IsoReducerInfo> Reducers,
+	IReadOnlyList<IsoFlangeInfo> Flanges,
+	IReadOnlyList<IsoWeldInfo> Welds,
+	Pt? Start)
+{
+	/// <summary>The skeleton's nodes as placed on the sheet.</summary>
+	public IReadOnlyList<IsoNodeInfo> Nodes { get; } =
+		Skeleton.Nodes.Select(n => new IsoNodeInfo(n.Key, n.Kind, n.P, n.Owner?.Id ?? "", n.Position)).ToList();
+}

@@ -69,13 +69,12 @@ public sealed class PipeComponent
     /// <summary>The IFC GlobalId.</summary>
     public string IfcGlobalId { get; init; }
 
-    /// <summary>For an elbow or bend: the segments from the first port through each bend
+    /// <summary>For a pipe, bent pipe or elbow: the segments from the first port through each bend
     /// node to the second port. Empty for other kinds or with fewer than two ports.</summary>
     public IReadOnlyList<(Vec3 Point, Vec3 Next)> AxisSegments()
     {
-        // Only elbows and bends have an axis through bend nodes; every other kind yields no
-        // segments.
-        if (Kind != PipeKind.Elbow && Kind != PipeKind.Bend) return global::System.Array.Empty<(Vec3, Vec3)>();
+        // Only pipes, bent pipes and elbows have an axis; every other kind yields no segments.
+        if (Kind is not (PipeKind.Pipe or PipeKind.BentPipe or PipeKind.Elbow)) return global::System.Array.Empty<(Vec3, Vec3)>();
         // Both end ports are needed to anchor the axis; with fewer there is nothing to join.
         if (Ports.Count < 2) return global::System.Array.Empty<(Vec3, Vec3)>();
 

@@ -61,7 +61,7 @@ public sealed class PcfOptions
     /// PCF is written in windows-1252; it has no UTF-8 convention and
     /// readers assume 8-bit single-byte.
     /// </summary>
-    public Encoding Encoding { get; init; } = CodePagesEncodingProvider.Instance.GetEncoding(1252) ?? Encoding.ASCII;
+    public Encoding Encoding { get; init; } = Encoding.GetEncoding(1252);
 
     /// <summary>The Isogen defaults.</summary>
     public static PcfOptions ForIsogen(PcfHeader? header = null) => new() { Style = PcfStyle.Isogen, Header = header ?? new() };

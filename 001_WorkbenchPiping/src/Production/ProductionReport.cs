@@ -52,7 +52,7 @@ public static class ProductionReport
         // Cutting: each group is one piece cut from stock. A modelled bend counts its recorded length and
         // one bend; a pipe counts its axis length and its bend nodes.
         var cut = new List<CutPipe>();
-        var groups = network.Components.Where(c => CutAndMeasured(c) || FittedComponent(c)).GroupBy(Find);
+        var groups = network.Components.Where(c => CutAndMeasured(c) || FittedComponent(c)).GroupBy(c => Find(c.Id));
         foreach (var group in groups)
         {
             var members = group.OrderBy(m => m.Id, StringComparer.Ordinal).ToList();
@@ -63,7 +63,7 @@ public static class ProductionReport
             // A modelled bend with no recorded length adds 0 mm. A pipe adds the sum of its axis
             // segment lengths, so a pipe with segments of 300 and 450 mm counts 750 mm.
             double length = members.Sum(m => FittedComponent(m) ? m.LengthMm ?? 0
-                : m.AxisSegments().Sum(x => x.From.DistanceTo(x.To)));
+                : m.AxisSegments().Sum(x => x.Point.DistanceTo(x.Next)));
             int bends = members.Sum(m => FittedComponent(m) ? 1 : m.BendNodes.Count);
             // Weight stays null only when no member has one; otherwise a missing member weight
             // counts as 0.

@@ -21,11 +21,11 @@ public sealed record StockPlan(StockOptions Options, IReadOnlyList<StockBar> Bar
                     var s = g.ToList();
                     return new StockTotal(
                         StockName: n,
-                        FreshBars: s.Count(b => !b.FromOffcut),
-                        FreshMm: s.Where(b => !b.FromOffcut).Sum(b => b.StockMm),
-                        CutMm: s.Sum(b => b.Cuts.Sum(c => c.CutLengthMm)),
-                        Leftover: s.Where(b => !b.FromOffcut).Sum(b => b.OffcutMm),
-                        OffcutsUsed: s.Where(b => b.FromOffcut).Sum(b => b.Cuts.Sum(c => c.CutLengthMm)));
+                        Bars: s.Count(b => !b.FromOffcut),
+                        BoughtMm: s.Where(b => !b.FromOffcut).Sum(b => b.StockMm),
+                        PipeMm: s.Sum(b => b.Cuts.Sum(c => c.CutLengthMm)),
+                        OffcutMm: s.Where(b => !b.FromOffcut).Sum(b => b.OffcutMm),
+                        FromOffcutMm: s.Where(b => b.FromOffcut).Sum(b => b.Cuts.Sum(c => c.CutLengthMm)));
                 })
             .OrderBy(t => t.StockName, StringComparer.Ordinal)
             .ToList();

@@ -70,7 +70,7 @@ public static partial class AutoSpooler
                 var tail = region.Count - Math.Max(1, region.Count * 2 / 5);
                 for (var i = region.Count - 1; i >= tail && i >= 1; i--)
                 {
-                    if (region[i].Kind is not (PipeKind.Pipe or PipeKind.Tube or PipeKind.Union)) continue;
+                    if (region[i].Kind is not (PipeKind.Pipe or PipeKind.Union)) continue;
                     // Parts after the chosen seam return to remaining and are regioned again on a
                     // later pass.
                     for (var j = region.Count - 1; j > i; j--) { remaining.Add(region[j].Id); region.RemoveAt(j); }

@@ -35,7 +35,7 @@ public static partial class AutoSpooler
         // Eligible roster: parts with ports (regionable by connectivity). Weldments AND already
         // regioned units are left out — a fabricated unit is not re-cut by a later pass.
         var eligible = unassigned
-            .Where(p => p.Kind is not (PipeKind.Weldment or PipeKind.Unit) && p.HasPorts)
+            .Where(p => p.Kind is not (PipeKind.Other or PipeKind.Equipment) && p.HasPorts)
             .ToList();
 
         // The remainder of the unassigned is the left-over.

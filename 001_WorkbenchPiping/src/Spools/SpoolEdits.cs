@@ -34,7 +34,7 @@ public sealed class SpoolEdits
         // A blank target means none, stored as null, matching how the builder treats a blank spool
         // name.
         var target = string.IsNullOrWhiteSpace(spool) ? null : spool.Trim();
-        var next = new Dictionary<string, string?>(Moves, StringComparer.Ordinal);
+        var next = Moves.ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.Ordinal);
         foreach (var id in partIds)
         {
             next[id] = target;

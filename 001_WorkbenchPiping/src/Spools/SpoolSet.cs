@@ -71,7 +71,7 @@ public sealed class SpoolSummary
 
             // Only pipe and bends count towards the longest piece; fittings still add to the total
             // length above.
-            if (part.Kind is PipeKind.Pipe or PipeKind.Bend)
+            if (part.Kind is PipeKind.Pipe or PipeKind.BentPipe)
             {
                 longest = Math.Max(longest, partLength);
             }

@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Workbench.Core.Licensing;
+using LicenseManager = Workbench.Core.Licensing.LicenseManager;
 
 namespace Workbench.App;
 
@@ -187,8 +188,8 @@ internal sealed class LicenceForm : Form
 
         _headline.ForeColor = s.State switch
         {
-            LicenseState.Valid => green,
-            LicenseState.Unlicensed => MenuColors.Text,
+            LicenseState.Licensed => green,
+            LicenseState.Free => MenuColors.Text,
             LicenseState.Grace => amber,
             _ => red
         };
@@ -222,9 +223,9 @@ internal sealed class LicenceForm : Form
         // TrimEnd removes the trailing newline left by the last AppendLine.
         _features.Text = feats.ToString().TrimEnd();
 
-        // Valid and Unlicensed already state their message in the headline, so the note stays
+        // Licensed and Free already state their message in the headline, so the note stays
         // empty to avoid repeating it.
-        _note.Text = s.State is LicenseState.Valid or LicenseState.Unlicensed ? "" : s.Message;
+        _note.Text = s.State is LicenseState.Licensed or LicenseState.Free ? "" : s.Message;
         _note.ForeColor = s.State == LicenseState.Grace ? amber : red;
         // Enabled only when a licence file exists, so there is always something to remove.
         _remove.Enabled = _licence.HasLicenseFile;
@@ -232,11 +233,11 @@ internal sealed class LicenceForm : Form
 
     private static string Headline(LicenseStatus s) => s.State switch
     {
-        LicenseState.Valid => s.Message,
-        LicenseState.Unlicensed => "Free edition. " + (s.Message.StartsWith("Free edition", StringComparison.Ordinal) ? "" : s.Message),
+        LicenseState.Licensed => s.Message,
+        LicenseState.Free => "Free edition. " + (s.Message.StartsWith("Free edition", StringComparison.Ordinal) ? "" : s.Message),
         LicenseState.Grace => "Licence expired: still working for a few days.",
         LicenseState.Expired => "Licence expired.",
-        LicenseState.NotEntitled => "This version is newer than the updates your licence covers.",
+        LicenseState.UpdatesExpired => "This version is newer than the updates your licence covers.",
         _ => "This licence cannot be used."
     };
 
@@ -269,10 +270,10 @@ internal sealed class LicenceForm : Form
         // Refreshed before Tell, because RefreshView rewrites the note and would otherwise
         // overwrite the message.
         RefreshView();
-        // Revoked returns early and does not raise LicenceChanged.
-        if (s.State == LicenseState.Revoked) { Tell(s.Message, problem: true); return; }
+        // Invalid returns early and does not raise LicenceChanged.
+        if (s.State == LicenseState.Invalid) { Tell(s.Message, problem: true); return; }
         // Grace still counts as installed, while any other state is reported as a problem.
-        Tell(s.State is LicenseState.Valid or LicenseState.Grace ? "Licence installed." : s.Message, problem: s.State is not (LicenseState.Valid or LicenseState.Grace));
+        Tell(s.State is LicenseState.Licensed or LicenseState.Grace ? "Licence installed." : s.Message, problem: s.State is not (LicenseState.Licensed or LicenseState.Grace));
         LicenceChanged?.Invoke(this, EventArgs.Empty);
     }
 

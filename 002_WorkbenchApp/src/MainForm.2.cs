@@ -67,7 +67,7 @@ public partial class MainForm : Form
                     {
                         await Js($"window.workbenchWeights && window.workbenchWeights.notice({JsString("Reading " + m.Key + "...")})"); try
                         {
-                            var els = await ReadElementsAsync(m, WeightExtractor.HasWeightData);
+                            var els = await ReadDiffElementsAsync(m, WeightExtractor.HasWeightData);
                             // The model may have been unloaded while it was being read; storing it
                             // then would leave a cache entry for a model that is gone.
                             if (_doc.Find(m.Key) is not null) _weightElements[m.Key] = els;   // unloaded meanwhile

@@ -6,8 +6,6 @@ using Microsoft.Web.WebView2.Core;
 using ACadSharp;
 using ACadSharp.IO;
 using Workbench.Core;
-using Workbench.Core.TextMap;
-using Workbench.Core.Catalog;
 using Workbench.Core.Weights;
 using Workbench.Drawing;
 using Workbench.Drawing.Sheets;
@@ -15,7 +13,6 @@ using Workbench.Piping.Dxf;
 using Workbench.Piping.Isometric;
 using Workbench.Piping.Model;
 using Workbench.Piping.Pcf;
-using Workbench.Piping.Spec;
 using Sheets = Workbench.Drawing.Sheets;
 using Isometric = Workbench.Piping.Isometric;
 
@@ -227,7 +224,7 @@ namespace Workbench.App
                 // Pictures are embedded as OLE objects unless the payload
                 // asks for a file link.
                 r.PictureMode = Str(e, "picture", "ole") == "file"
-                    ? DxfPictureMode.FileLink : DxfPictureMode.Ole;
+                    ? DxfPictureMode.FileBeside : DxfPictureMode.EmbeddedOle;
                 // One corner applies to every captured picture; an unknown or absent value falls
                 // back to the top right.
                 var c3 = Enum.TryParse(Str(e, "corner3d", ""), true,
@@ -398,8 +395,8 @@ namespace Workbench.App
             /// One entry per model in the weight calculation.
             /// </summary>
             public System.Collections.Generic.List<
-                (string Model, int Items, int Cares,
-                 double Consumed, LengthUnit Unit, LengthUnit Native)> Models
+                (string Key, int Elements, int WithWeight,
+                 double Kg, LengthUnit Unit, LengthUnit Authored)> Models
                 = new System.Collections.Generic.List<(string, int, int,
                     double, LengthUnit, LengthUnit)>();
             public System.Collections.Generic.List<WeightItem> Items

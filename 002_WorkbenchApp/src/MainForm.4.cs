@@ -7,11 +7,6 @@ public partial class MainForm : Form
 {
     private Action HideAllWindowsStep() => async () => await Js("window.workbenchWindows.hideAll()");
 
-    /// <summary>
-    /// Matches on the third column, so each row needs at least three entries.
-    /// </summary>
-    private static Func<string[], bool> InGroup(string group) => w => w[2] == group;
-
     private Func<Task<bool>> HasSpools() =>
         async () => await JsBool("JSON.parse(window.workbenchSpools.state()).spools > 0");
 

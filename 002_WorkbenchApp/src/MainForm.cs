@@ -101,7 +101,7 @@ public partial class MainForm : Form
             await Task.Delay(500);
             string[] templates = string.IsNullOrWhiteSpace(_batchIsoTemplates)
                 ? Workbench.Drawing.Sheets.SheetTemplates.All.Select(t => t.Name).ToArray()
-                : _batchIsoTemplates.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                : _batchIsoTemplates.Split(',').Select(t => t.Trim()).Where(t => t.Length > 0).ToArray();
             foreach (string template in templates)
             {
                 await Js("window.workbenchIso.batch(" + JsString(template) + "," + JsString(_batchIsoCorner ?? "TopRight")

@@ -29,7 +29,7 @@ public sealed class PipingTests : IDisposable
     static IEnumerable<(string, string)> Xyz(string prefix, Vec3 p) =>
         [($"{prefix} X", N(p.X)), ($"{prefix} Y", N(p.Y)), ($"{prefix} Z", N(p.Z))];
 
-    static IfcElementSpec Part(string name, string stock, string? spool, Vec3[] ends, string od = "60.3 mm", double kg = 5,
+    internal static IfcElementSpec Part(string name, string stock, string? spool, Vec3[] ends, string od = "60.3 mm", double kg = 5,
         params (string, string)[] more)
     {
         var props = new List<(string, string)> { ("Part Name", name), ("Stock Name", stock), ("SWBS", "Ship / Ballast"),
@@ -43,9 +43,9 @@ public sealed class PipingTests : IDisposable
         return new IfcElementSpec(name, [], props);
     }
 
-    static Vec3 V(double x, double y, double z = 0) => new(x, y, z);
+    internal static Vec3 V(double x, double y, double z = 0) => new(x, y, z);
 
-    static readonly IfcElementSpec[] Model =
+    internal static readonly IfcElementSpec[] Model =
     [
         Part("P1", "PIPE 60.3x3.9", "S1", [V(0, 0), V(1000, 0)]),
         Part("E1", "ELBOW 90 LR DN50", "S1", [V(1000, 0), V(1100, 100)], kg: 1,

@@ -168,7 +168,7 @@ public partial class MainForm : Form
     /// report), "summary" (group and condition tables as CSV) or "items"
     /// (every element as CSV). <paramref name="path"/> is null when invoked from the UI
     /// button: we ask where first, the way an export should.</summary>
-    private async Task ExportWeightsAsync(string what, string? path)
+    internal async Task ExportWeightsAsync(string what, string? path)
     {
         // Exporting needs a finished calculation; until then only a notice is shown.
         if (_weightsLast is null || _weights is null) { await Js("window.workbenchWeights && window.workbenchWeights.notice('Press Refresh first.')"); return; }

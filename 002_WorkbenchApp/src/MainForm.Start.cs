@@ -35,7 +35,9 @@ public partial class MainForm : Form
             _miUndo!.Enabled = _doc.History.CanUndo;
             _miRedo!.Enabled = _doc.History.CanRedo;
             PushFileList();
+            SpoolModelsChanged();
         };
+        _doc.Changed += (_, _) => WeightsModelsChanged();
     }
 
     protected override void OnHandleCreated(EventArgs e)

@@ -44,7 +44,7 @@ public partial class MainForm : Form
     private bool _quitAfterSave;
     private bool _closing, _forceClose;
     private TaskCompletionSource<bool>? _saveDone;
-    private System.Func<string, DialogResult> _askSaveChanges;
+    internal System.Func<string, DialogResult> _askSaveChanges;
     private const string ProjectProgId = "Workbench.Project";
     private bool _selfTest, _inert;
     private string _selfTestReport = "", _selfTestSample = "", _selfTestShots = "";
@@ -451,6 +451,7 @@ public partial class MainForm : Form
                     PushFileList();
                     PushTemplates(null);   // factory templates, then this PC's own - as soon as its store has been read
                     PushLicence();
+                    PushPageState();
                     // TrySetResult, because the page can send ready more than once and a second
                     // SetResult would throw.
                     _pageReady!.TrySetResult(true);

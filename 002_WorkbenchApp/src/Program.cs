@@ -10,12 +10,15 @@ internal static class Program
     [STAThread]
     private static int Main(string[] args)
     {
-        using var channel = InstanceChannel.Claim();
+        // The batch export runs in a window of its own, whatever window is open.
+        bool batch = args.Contains("--export-iso");
+        using var channel = batch ? null : InstanceChannel.Claim();
         // Paths are made full here, since the running window has another working folder.
-        if (channel is null && InstanceChannel.HandOver(args.Select(Path.GetFullPath).ToArray())) return 0;
+        if (channel is null && !batch && InstanceChannel.HandOver(args.Select(Path.GetFullPath).ToArray())) return 0;
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        var form = new MainForm(args);
+        var form = new MainForm(batch ? [] : args);
+        if (batch) form.ReadBatchIso(args);
         channel?.Listen(form.OpenFromOtherInstance);
         Application.Run(form);
         return Environment.ExitCode;

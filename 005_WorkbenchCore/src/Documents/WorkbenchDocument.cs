@@ -89,6 +89,9 @@ public sealed class DocumentHistory
         _changed();
     }
 
+    /// <summary>Forgets every change: a project just opened has nothing to undo.</summary>
+    public void Clear() { _undo.Clear(); _redo.Clear(); }
+
     public void Undo() => Move(_undo, _redo, c => c.Undo);
     public void Redo() => Move(_redo, _undo, c => c.Redo);
 

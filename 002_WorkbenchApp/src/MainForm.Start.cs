@@ -36,8 +36,8 @@ public partial class MainForm : Form
             _miRedo!.Enabled = _doc.History.CanRedo;
             PushFileList();
             SpoolModelsChanged();
+            WeightsModelsChanged();
         };
-        _doc.Changed += (_, _) => WeightsModelsChanged();
     }
 
     protected override void OnHandleCreated(EventArgs e)

@@ -35,7 +35,7 @@ public class AppCompareTests : AppTestBase
     [Fact]
     public void PiecesExportAsDxfThatImportsAsOneModel() => OnUiThread(() =>
     {
-        string dxf = Path.Combine(_dir, "out.dxf"), dwg = Path.Combine(_dir, "out.dwg");
+        string dxf = Path.Combine(_dir, "out.dxf");
         using var page = JsonDocument.Parse("""
             {"pieces":[{"name":"S1","layer":"Spool 1","meshes":[{"vertices":[0,0,0, 100,0,0, 100,100,50],"triangles":[0,1,2]}],
               "polylines":[{"points":[0,0,0, 500,0,0, 500,300,20],"closed":true}]}]}
@@ -43,9 +43,6 @@ public class AppCompareTests : AppTestBase
         var pieces = MainForm.ReadPieces(page.RootElement);
         using var form = Window(true);
         Until(form.ExportCadAsync(dxf, false, pieces));
-        Until(form.ExportCadAsync(dwg, true, pieces));
-        Assert.Contains("save the drawing as DXF", Page(form).Scripts.Last());
-        Assert.False(File.Exists(dwg));
 
         var back = CadDwgDxfReader.Read(dxf);
         Assert.Equal(new ImportedPoint(500, 300, 20), back.LooseEntities.Single(e => e.Kind == "POLYLINE").Geometry.Polylines.Single().Points[2]);
@@ -72,18 +69,8 @@ public class AppCompareTests : AppTestBase
     [Fact]
     public void TheReviewReportPlacesACommentOnAPipeByFrame() => OnUiThread(() =>
     {
-        string model = Path.Combine(_dir, "model.ifc");
-        PcfIfcWriter.Write(model, "model", Model);
-        using var form = Window(true, model);
-        // Frames 3 to 5 reach 1800, 2400 and 3000: 600 apart.
-        foreach (int n in new[] { 3, 4, 5 })
-        {
-            var (a, b) = (V(600 * n - 100, 0), V(600 * n, 0));
-            PcfIfcWriter.Write(Path.Combine(_dir, "FR" + n + ".ifc"), "FR", [Part("P", "PIPE 60.3x3.9", null, [a, b]) with { Meshes = [PipeMesh.Cylinder(a, b, 30)] }]);
-            form.AddFile(Path.Combine(_dir, "FR" + n + ".ifc"));
-        }
-        Post(form, "{\"type\":\"window\",\"id\":\"spools\",\"open\":true}");
-        Until(() => form.CurrentGrid().HasFrames);
+        using var form = Spooled();
+        AddFrames(form);
         // P4 runs from (1100, 1340) to (1100, 2340): its centre is 100 mm short of frame 2.
         string report = form.BuildReviewReport("""{"comments":[{"text":"Leak","piece":"P4","model":"model.ifc","position":[9,9,9]}]}""", null, ShipReferences.Empty);
         Assert.Contains("FR2 -100", report);
@@ -102,7 +89,6 @@ public class AppCompareTests : AppTestBase
         };
         timer.Start();
         Post(form, """{"type":"bcf","action":"export","comments":"{\"comments\":[{\"text\":\"x\"}]}"}""");
-        Application.DoEvents();
         Assert.StartsWith("MessageBoxForm: BCF exchange needs", Assert.Single(shown));
         Assert.DoesNotContain(Page(form).Scripts, s => s.Contains("workbenchComments"));
     });

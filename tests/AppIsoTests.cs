@@ -1,36 +1,22 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.Windows.Forms;
 using ACadSharp.IO;
 using Workbench.App;
-using Workbench.Piping.PcfImport;
 using Xunit;
 
 namespace Workbench.Tests;
 
 public class AppIsoTests : AppTestBase
 {
-    /// <summary>The window with the piping model open and its spools read.</summary>
-    MainForm Opened()
-    {
-        var ifc = Path.Combine(_dir, "model.ifc");
-        PcfIfcWriter.Write(ifc, "model", PipingTests.Model);
-        var form = Window(true, ifc);
-        Post(form, "{\"type\":\"window\",\"id\":\"spools\",\"open\":true}");
-        Until(() => Page(form).Scripts.Any(s => s.StartsWith("window.workbenchSpools && window.workbenchSpools.set(") && s.Contains("\"S1\"")));
-        return form;
-    }
-
     const string S1 = "\"model\":\"model.ifc\",\"spool\":\"S1\",\"scope\":\"spool\",\"view\":\"North\"";
 
     /// <summary>The SVG of the sheet the page was shown last, after handing it the request.</summary>
-    string Generate(MainForm form, string more = "")
+    static string Generate(MainForm form, string more = "")
     {
-        int before = Page(form).Scripts.Count;
-        Post(form, "{\"type\":\"iso\",\"action\":\"generate\"," + S1 + more + "}");
         const string show = "window.workbenchIso && window.workbenchIso.show(";
-        Until(() => Page(form).Scripts.Skip(before).Any(s => s.StartsWith(show)));
-        return Pushed(form, show).GetProperty("svg").GetString()!;
+        int shown = Page(form).Scripts.Count(s => s.StartsWith(show));
+        Post(form, "{\"type\":\"iso\",\"action\":\"generate\"," + S1 + more + "}");
+        return Pushed(form, show, shown + 1).GetProperty("svg").GetString()!;
     }
 
     static string Layer(string svg, string name) => Regex.Match(svg, "<g id=\"layer-" + name + "\".*?</g>", RegexOptions.Singleline).Value;
@@ -38,7 +24,7 @@ public class AppIsoTests : AppTestBase
     [Fact]
     public void ASpoolIsDrawnForThePageAndExportedAsHtmlAndDxf() => OnUiThread(() =>
     {
-        using var form = Opened();
+        using var form = Spooled();
         string svg = Generate(form);
         Assert.Contains("<line", Layer(svg, "PIPING-PIPE"));
         Assert.Matches(">F?W1<", Layer(svg, "WELDNUMBERS"));
@@ -47,10 +33,10 @@ public class AppIsoTests : AppTestBase
         using var req = JsonDocument.Parse("{" + S1 + "}");
         var request = MainForm.IsoRequest.From(req.RootElement);
         string html = Path.Combine(_dir, "iso.html");
-        Assert.StartsWith("1 sheet(s) written", form.ExportIsoHtmlAsync(html, request).Result.Message);
+        Assert.StartsWith("1 sheet(s) written", Until(form.ExportIsoHtmlAsync(html, request)).Message);
         Assert.Contains(Regex.Replace(svg, " data-(tag|group)=\"[^\"]*\"", ""), File.ReadAllText(html));
 
-        var dxf = form.ExportIsoDxfAsync(Path.Combine(_dir, "dxf"), request).Result;
+        var dxf = Until(form.ExportIsoDxfAsync(Path.Combine(_dir, "dxf"), request));
         Assert.Equal(new[] { Path.Combine(_dir, "dxf", "S1.dxf") }, dxf.Written);
         using var reader = CadReaderFactory.CreateReader(dxf.Written[0]);
         Assert.Subset(reader.Read().Layers.Select(l => l.Name).ToHashSet(), new HashSet<string> { "PIPING-PIPE", "WELDNUMBERS", "DIMENSIONS", "TITLEBLOCK" });
@@ -59,20 +45,11 @@ public class AppIsoTests : AppTestBase
     [Fact]
     public void FrameFilesAndReferenceCsvsNameTheEnds() => OnUiThread(() =>
     {
-        using var form = Opened();
+        using var form = Spooled();
         string Ends(string more = "") => Layer(Generate(form, ",\"endPositions\":true" + more), "ENDLABELS");
         Assert.Contains(">X 0<", Ends());
 
-        // Frames 3 to 5 reach 1800, 2400 and 3000: 600 apart.
-        foreach (int n in new[] { 3, 4, 5 })
-        {
-            string fr = Path.Combine(_dir, "FR" + n + ".ifc");
-            var (a, b) = (PipingTests.V(600 * n - 100, 0), PipingTests.V(600 * n, 0));
-            PcfIfcWriter.Write(fr, "FR", [PipingTests.Part("P", "PIPE 60.3x3.9", null, [a, b]) with { Meshes = [PipeMesh.Cylinder(a, b, 30)] }]);
-            form.AddFile(fr);
-        }
-        Until(() => form.CurrentGrid().HasFrames);
-        Assert.Equal(600, form.CurrentGrid().FrameSpacingMm, 6);
+        AddFrames(form);
         Assert.Contains(">FR0 +0<", Ends());
 
         string csv = "Name,Position\nF10,0\nF11,600\n", file = Path.Combine(_dir, "frames.csv");

@@ -60,7 +60,7 @@ public class AppProjectTests : AppTestBase
     public void ClosingWithUnsavedChangesAsks(DialogResult answer, bool closes, int saved) => OnUiThread(() =>
     {
         string pkg = Path.Combine(_dir, "p.workbench");
-        var form = Window(true, Ifc("a"));
+        using var form = Window(true, Ifc("a"));
         Until(form.SaveProject(false, pkg));
         form.AddFile(Ifc("b"));
         string? asked = null;
@@ -70,7 +70,7 @@ public class AppProjectTests : AppTestBase
         if (answer == DialogResult.Yes) Until(() => form.IsDisposed);
         Assert.Equal("p.workbench", asked);
         Assert.Equal(closes, form.IsDisposed);
-        using (var r = ProjectPackageReader.Open(pkg)) Assert.Equal(saved, r.IfcEntries.Count);
-        form.Dispose();
+        using var r = ProjectPackageReader.Open(pkg);
+        Assert.Equal(saved, r.IfcEntries.Count);
     });
 }

@@ -9,6 +9,7 @@ using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
 using Workbench.App;
 using Workbench.Core.Licensing;
+using Workbench.Piping.PcfImport;
 using Xunit;
 
 // Mono's Windows Forms keeps one X11 connection for the process: windows of tests on parallel threads trip over
@@ -100,12 +101,38 @@ public abstract class AppTestBase : IDisposable
 
     protected static void Post(MainForm form, string json) => Page(form).CoreWebView2!.PostFromPage(json);
 
-    /// <summary>The file list last pushed to the page, as key → visible.</summary>
-    protected static Dictionary<string, bool> Files(MainForm form) =>
-        Pushed(form, "window.workbenchFiles && window.workbenchFiles.set(").EnumerateArray().ToDictionary(f => f.GetProperty("key").GetString()!, f => f.GetProperty("visible").GetBoolean());
+    /// <summary>The file list last pushed to the page (or the <paramref name="count"/>th), as key → visible.</summary>
+    protected static Dictionary<string, bool> Files(MainForm form, int count = 0) =>
+        Pushed(form, "window.workbenchFiles && window.workbenchFiles.set(", count).EnumerateArray().ToDictionary(f => f.GetProperty("key").GetString()!, f => f.GetProperty("visible").GetBoolean());
 
     protected static ToolStripMenuItem Item(MainForm form, string menu, string text) =>
         form.MainMenuStrip!.Items.OfType<ToolStripMenuItem>().Single(m => m.Text == menu).DropDownItems.OfType<ToolStripMenuItem>().Single(i => i.Text == text);
+
+    protected const string SpoolsPush = "window.workbenchSpools && window.workbenchSpools.set(";
+
+    /// <summary>The window with <see cref="PipingTests.Model"/> open as model.ifc, its spools read by opening the Spools window.</summary>
+    protected MainForm Spooled()
+    {
+        string ifc = Path.Combine(_dir, "model.ifc");
+        PcfIfcWriter.Write(ifc, "model", PipingTests.Model);
+        var form = Window(true, ifc);
+        Post(form, "{\"type\":\"window\",\"id\":\"spools\",\"open\":true}");
+        Pushed(form, SpoolsPush, 1);
+        return form;
+    }
+
+    /// <summary>Adds the frame files FR3 to FR5, a pipe each reaching 1800, 2400 and 3000 (600 apart), and waits for their grid.</summary>
+    protected void AddFrames(MainForm form)
+    {
+        foreach (int n in new[] { 3, 4, 5 })
+        {
+            string fr = Path.Combine(_dir, "FR" + n + ".ifc");
+            var (a, b) = (PipingTests.V(600 * n - 100, 0), PipingTests.V(600 * n, 0));
+            PcfIfcWriter.Write(fr, "FR", [PipingTests.Part("P", "PIPE 60.3x3.9", null, [a, b]) with { Meshes = [PipeMesh.Cylinder(a, b, 30)] }]);
+            form.AddFile(fr);
+        }
+        Until(() => form.CurrentGrid().HasFrames);
+    }
 }
 
 public class AppTests : AppTestBase
@@ -165,15 +192,14 @@ public class AppTests : AppTestBase
     });
 
     [Fact]
-    public async Task ASecondLaunchHandsItsFilesOver()
+    public void ASecondLaunchHandsItsFilesToTheWindow() => OnUiThread(() =>
     {
+        using var form = Window(false);
         using var first = InstanceChannel.Claim();
         Assert.NotNull(first);
         Assert.Null(InstanceChannel.Claim());
-        var got = new TaskCompletionSource<string[]>();
-        first!.Listen(files => got.TrySetResult(files));
-        Assert.True(InstanceChannel.HandOver(new[] { "/a/deck.ifc", "/b/hull.ifc" }));
-        Assert.Same(got.Task, await Task.WhenAny(got.Task, Task.Delay(5000)));
-        Assert.Equal(new[] { "/a/deck.ifc", "/b/hull.ifc" }, await got.Task);
-    }
+        first!.Listen(form.OpenFromOtherInstance);
+        Assert.True(InstanceChannel.HandOver([Path.Combine(_dir, "deck.ifc")]));
+        Assert.Equal(["deck.ifc"], Files(form, 1).Keys);
+    });
 }

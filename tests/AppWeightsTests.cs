@@ -1,5 +1,3 @@
-using System.Text.Json;
-using System.Windows.Forms;
 using Workbench.App;
 using Workbench.Core.Weights;
 using Workbench.Piping.PcfImport;
@@ -43,7 +41,7 @@ public class AppWeightsTests : AppTestBase
 
         foreach (var (what, file, text) in new[] { ("report", "w.html", "<html"), ("summary", "s.csv", "Piping"), ("items", "i.csv", "H1") })
         {
-            form.ExportWeightsAsync(what, Path.Combine(_dir, file)).GetAwaiter().GetResult();
+            Until(form.ExportWeightsAsync(what, Path.Combine(_dir, file)));
             Assert.Contains(text, File.ReadAllText(Path.Combine(_dir, file)));
         }
     });

@@ -59,7 +59,6 @@ public sealed class DrawingTests : IDisposable
         var composed = Sheet();
         Assert.Equal("1", Assert.Single(composed.Balloons).Item);
         Assert.Single(composed.Dimensions);
-        Assert.Equal(composed.DrawingTo, composed.ToSheet(composed.DrawingFrom));
 
         var svg = SvgWriter.Write(composed.Sheet, new SvgOptions { Paper = (297, 210), DataAttributes = true });
         Assert.StartsWith("<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 297 210\" width=\"297mm\"", svg);
@@ -134,7 +133,7 @@ public sealed class DrawingTests : IDisposable
         var path = Path.Combine(_dir, "sheet.dxf");
         DxfSheetWriter.Write(sheet, path, 210);
 
-        var (t, notes) = SheetTemplateImporter.Import(path);
+        var (t, notes) = SheetTemplateImporter.Import(path, "sheet");
         Assert.Equal(("sheet", 297.0, 210.0), (t.Name, t.Width, t.Height));
         Assert.NotEmpty(notes);
         var fields = t.Fields.ToDictionary(f => f.Name);

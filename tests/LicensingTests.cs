@@ -77,6 +77,15 @@ public class LicensingTests
         static string Altered(LicenseFile f) => (f with { PayloadText = f.PayloadText.Replace("\"C\"", "\"D\"") }).ToJson();
     }
 
+    [Fact]
+    public void UnreadableKeyOrSignatureFailsTheCheck()
+    {
+        var spki = SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(Pair.Public).GetDerEncoded();
+        spki[12] ^= 1;   // an algorithm no reader knows
+        Assert.False(new LicenseKeyRing().Add("t1", spki).Verify("t1", [1], new byte[64]));
+        Assert.False(Ring.Verify("t1", [1], [1, 2]));
+    }
+
     [Theory]
     [InlineData(LicenseState.Licensed, "packs", LicenseFeatures.Piping, true)]   // iso brings piping
     [InlineData(LicenseState.Licensed, "packs", LicenseFeatures.Bcf, false)]

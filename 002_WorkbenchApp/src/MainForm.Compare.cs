@@ -1,6 +1,5 @@
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using Workbench.Core.Review;
 using Workbench.Interop.Cad;
 
@@ -10,8 +9,6 @@ namespace Workbench.App;
 public partial class MainForm : Form
 {
     private (string Old, string New) _lastDiffNames;
-
-    private static readonly JsonSerializerOptions DiffJson = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase, Converters = { new JsonStringEnumConverter() } };
 
     /// <summary>The compare window: two models compared by key, the HTML report and the BCSV of the last comparison.</summary>
     private void HandleDiffMessage(JsonElement msg)
@@ -34,15 +31,13 @@ public partial class MainForm : Form
         }
     }
 
-    private Task DiffNotice(string text) => Js("window.workbenchDiff && window.workbenchDiff.notice(" + JsLiteral(text) + ")");
-
     /// <summary>Compares the old model with the new one and pushes the counts and the first <see cref="MaxDiffItems"/> items to the page.</summary>
     internal async Task CompareAsync(string? oldKey, string? newKey)
     {
         if (_diffRunning) return;
         if (_doc.Find(oldKey) is not { } oldModel || _doc.Find(newKey) is not { } newModel)
         {
-            await DiffNotice("Choose two open models to compare.");
+            await Notice("Diff", "Choose two open models to compare.");
             return;
         }
         _diffRunning = true;
@@ -59,11 +54,11 @@ public partial class MainForm : Form
                 added = d.Count(DiffKind.Added), removed = d.Count(DiffKind.Removed), moved = d.Count(DiffKind.Moved), changed = d.Count(DiffKind.Changed),
                 unchanged = d.Unchanged, baseCount = d.BaseCount, newCount = d.NewCount,
                 items = d.Items.Take(MaxDiffItems), truncated = d.Items.Count > MaxDiffItems,
-            }, DiffJson) + ")");
+            }, PageJson) + ")");
         }
         catch (Exception ex)
         {
-            await DiffNotice("Could not compare the models: " + ex.Message);
+            await Notice("Diff", "Could not compare the models: " + ex.Message);
         }
         finally { _diffRunning = false; }
     }
@@ -71,30 +66,26 @@ public partial class MainForm : Form
     /// <summary>Writes the last comparison as the HTML report, or as a BCSV (one coloured view per kind of change).</summary>
     internal async Task ExportDiffAsync(string? path, bool bcsv)
     {
-        if (_lastDiff is null) { await DiffNotice("Compare two models first."); return; }
+        if (_lastDiff is null) { await Notice("Diff", "Compare two models first."); return; }
         try
         {
             int skipped = 0;
             var (oldName, newName) = _lastDiffNames;
             string text = bcsv ? BcsvWriter.Build(_lastDiff, oldName, newName, null, out skipped) : DiffReport.Build(_lastDiff, oldName, newName);
-            if (path is null)
+            path ??= Ask(new SaveFileDialog
             {
-                using var dlg = new SaveFileDialog
-                {
-                    Title = bcsv ? "Save the comparison as BCSV" : "Save the comparison report",
-                    Filter = bcsv ? "BCSV (*.bcsv)|*.bcsv" : "HTML (*.html)|*.html",
-                    FileName = bcsv ? "comparison.bcsv" : "comparison.html",
-                };
-                if (dlg.ShowDialog(this) != DialogResult.OK) return;
-                path = dlg.FileName;
-            }
+                Title = bcsv ? "Save the comparison as BCSV" : "Save the comparison report",
+                Filter = bcsv ? "BCSV (*.bcsv)|*.bcsv" : "HTML (*.html)|*.html",
+                FileName = bcsv ? "comparison.bcsv" : "comparison.html",
+            });
+            if (path is null) return;
             File.WriteAllText(path, text, new UTF8Encoding(false));
-            await DiffNotice("Comparison written to " + Path.GetFileName(path)
+            await Notice("Diff", "Comparison written to " + Path.GetFileName(path)
                 + (skipped > 0 ? " (" + skipped + " element(s) without a Global ID are in no view)." : "."));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            await DiffNotice("Could not write the comparison: " + ex.Message);
+            await Notice("Diff", "Could not write the comparison: " + ex.Message);
         }
     }
 
@@ -116,8 +107,6 @@ public partial class MainForm : Form
             }
         }
     }
-
-    private Task CadNotice(string text) => Js("window.workbenchCadio && window.workbenchCadio.notice(" + JsLiteral(text) + ")");
 
     /// <summary>The pieces as the page sends them: name, layer, meshes (flat vertex coordinates and triangle indices) and polylines (flat point coordinates, closed).</summary>
     internal static List<ExportPiece> ReadPieces(JsonElement msg)
@@ -153,18 +142,14 @@ public partial class MainForm : Form
     /// <summary>Converts a DXF to an IFC beside it and adds that as a model; the counts and the issues go to the page.</summary>
     internal async Task ImportCadAsync(string? path)
     {
-        if (path is null)
+        path ??= Ask(new OpenFileDialog
         {
-            using var dlg = new OpenFileDialog
-            {
-                Title = "Import a CAD drawing",
-                Filter = "CAD drawings (*.dxf;*.dwg)|*.dxf;*.dwg|All files (*.*)|*.*",
-                InitialDirectory = _lastCadImportFolder ?? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)
-            };
-            if (dlg.ShowDialog(this) != DialogResult.OK) return;
-            path = dlg.FileName;
-            _lastCadImportFolder = Path.GetDirectoryName(path);
-        }
+            Title = "Import a CAD drawing",
+            Filter = "CAD drawings (*.dxf;*.dwg)|*.dxf;*.dwg|All files (*.*)|*.*",
+            InitialDirectory = _lastCadImportFolder ?? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)
+        });
+        if (path is null) return;
+        _lastCadImportFolder = Path.GetDirectoryName(path);
         try
         {
             var r = await Task.Run(() => CadToIfc.Convert(path));
@@ -177,33 +162,29 @@ public partial class MainForm : Form
         }
         catch (Exception ex)
         {
-            await CadNotice("Could not import " + Path.GetFileName(path) + ": " + ex.Message);
+            await Notice("Cadio", "Could not import " + Path.GetFileName(path) + ": " + ex.Message);
         }
     }
 
     /// <summary>Writes the pieces as a DXF (a DWG is refused by the writer with its reason).</summary>
     internal async Task ExportCadAsync(string? path, bool dwg, List<ExportPiece> pieces)
     {
-        if (pieces.Count == 0) { await CadNotice("There is nothing to export."); return; }
-        if (path is null)
+        if (pieces.Count == 0) { await Notice("Cadio", "There is nothing to export."); return; }
+        path ??= Ask(new SaveFileDialog
         {
-            using var dlg = new SaveFileDialog
-            {
-                Title = "Export as " + (dwg ? "DWG" : "DXF"),
-                Filter = dwg ? "DWG (*.dwg)|*.dwg" : "DXF (*.dxf)|*.dxf",
-                FileName = dwg ? "export.dwg" : "export.dxf",
-            };
-            if (dlg.ShowDialog(this) != DialogResult.OK) return;
-            path = dlg.FileName;
-        }
+            Title = "Export as " + (dwg ? "DWG" : "DXF"),
+            Filter = dwg ? "DWG (*.dwg)|*.dwg" : "DXF (*.dxf)|*.dxf",
+            FileName = dwg ? "export.dwg" : "export.dxf",
+        });
+        if (path is null) return;
         try
         {
             await Task.Run(() => CadDwgDxfWriter.Write(path, dwg, pieces));
-            await CadNotice(pieces.Count + " piece(s) exported to " + Path.GetFileName(path) + ".");
+            await Notice("Cadio", pieces.Count + " piece(s) exported to " + Path.GetFileName(path) + ".");
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException)
         {
-            await CadNotice("Could not export: " + ex.Message);
+            await Notice("Cadio", "Could not export: " + ex.Message);
         }
     }
 }

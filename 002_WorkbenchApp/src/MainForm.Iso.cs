@@ -34,8 +34,6 @@ public partial class MainForm : Form
         }
     }
 
-    private Task IsoNotice(string text) => Js("window.workbenchIso && window.workbenchIso.notice(" + JsLiteral(text) + ")");
-
     /// <summary>One spool's sheet to the page, with the view it was drawn in, its runs and the fit a lock keeps.</summary>
     internal async Task GenerateIsoAsync(IsoRequest req)
     {
@@ -51,7 +49,7 @@ public partial class MainForm : Form
                 fit = new { scale = sheet.FittedScale, fromX = sheet.DrawingFrom.X, fromY = sheet.DrawingFrom.Y, toX = sheet.DrawingTo.X, toY = sheet.DrawingTo.Y },
             };
         }
-        catch (Exception e) { await IsoNotice("Could not draw " + req.Spool + ": " + e.Message); return; }
+        catch (Exception e) { await Notice("Iso", "Could not draw " + req.Spool + ": " + e.Message); return; }
         await Js("window.workbenchIso && window.workbenchIso.show(" + JsonSerializer.Serialize(shown) + ")");
     }
 
@@ -116,16 +114,12 @@ public partial class MainForm : Form
     internal async Task<PcfExportResult> ExportIsoHtmlAsync(string? file, IsoRequest req)
     {
         var result = new PcfExportResult();
-        if (file is null)
+        file ??= Ask(new SaveFileDialog
         {
-            using var dlg = new SaveFileDialog
-            {
-                Title = "Export the isometrics as HTML", Filter = "HTML (*.html)|*.html", DefaultExt = "html", FileName = "isometrics.html",
-                InitialDirectory = _lastIsoFolder ?? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
-            };
-            if (dlg.ShowDialog(this) != DialogResult.OK) return result;
-            file = dlg.FileName;
-        }
+            Title = "Export the isometrics as HTML", Filter = "HTML (*.html)|*.html", DefaultExt = "html", FileName = "isometrics.html",
+            InitialDirectory = _lastIsoFolder ?? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+        });
+        if (file is null) return result;
         result.Folder = _lastIsoFolder = Path.GetDirectoryName(Path.GetFullPath(file));
         var html = new StringBuilder("<!DOCTYPE html>\n<html><head><meta charset=\"utf-8\"><title>Isometrics</title>\n"
             + "<style>@page{margin:0}svg{display:block;width:100%;height:auto;page-break-after:always}</style></head><body>\n");
@@ -137,7 +131,7 @@ public partial class MainForm : Form
             result.Message = Said(result, Path.GetFileName(file));
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { result.Message = "Could not write the file: " + e.Message; }
-        await IsoNotice(result.Message);
+        await Notice("Iso", result.Message);
         return result;
     }
 
@@ -168,7 +162,7 @@ public partial class MainForm : Form
             result.Message = Said(result, folder);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or NotSupportedException) { result.Message = "Could not write the DXF: " + e.Message; }
-        await IsoNotice(result.Message);
+        await Notice("Iso", result.Message);
         return result;
     }
 
@@ -203,12 +197,8 @@ public partial class MainForm : Form
     /// <summary>A title block drawn in CAD becomes one of this PC's templates, named after its file.</summary>
     internal async Task ImportTemplateAsync(string? path)
     {
-        if (path is null)
-        {
-            using var dlg = new OpenFileDialog { Title = "Import a title block", Filter = "DXF (*.dxf)|*.dxf" };
-            if (dlg.ShowDialog(this) != DialogResult.OK) return;
-            path = dlg.FileName;
-        }
+        path ??= Ask(new OpenFileDialog { Title = "Import a title block", Filter = "DXF (*.dxf)|*.dxf" });
+        if (path is null) return;
         string name = Path.GetFileNameWithoutExtension(path);
         try
         {
@@ -218,11 +208,11 @@ public partial class MainForm : Form
             File.Copy(path, Path.Combine(dir, TitleBlockFile), true);
             UserTemplates()[name] = imported.Template;
             PushTemplates(name);
-            await IsoNotice("Sheet " + name + " added." + (imported.Notes.Count > 0 ? " " + string.Join(" ", imported.Notes) : ""));
+            await Notice("Iso", "Sheet " + name + " added." + (imported.Notes.Count > 0 ? " " + string.Join(" ", imported.Notes) : ""));
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException or NotSupportedException)
         {
-            await IsoNotice("Could not read the title block: " + e.Message);
+            await Notice("Iso", "Could not read the title block: " + e.Message);
         }
     }
 
@@ -250,7 +240,7 @@ public partial class MainForm : Form
         var grid = CurrentGrid();
         Js("window.workbenchRefs && window.workbenchRefs.set(" + JsonSerializer.Serialize(new { refs, frameSpacing = grid.FrameSpacingMm, frameZero = grid.FrameZeroX }) + ")");
         if (other.Count > 0)
-            IsoNotice("Not read: " + string.Join(", ", other) + ". The files are " + string.Join(", ", ReferenceFiles.Select(r => r.File)) + ".");
+            Notice("Iso", "Not read: " + string.Join(", ", other) + ". The files are " + string.Join(", ", ReferenceFiles.Select(r => r.File)) + ".");
     }
 
     /// <summary>The batch export's options off the command line (see <see cref="RunBatchIsoAsync"/>), run once the window is up.</summary>

@@ -11,17 +11,14 @@ namespace Workbench.App;
 // question about unsaved changes when the window closes.
 public partial class MainForm : Form
 {
-    /// <summary>Piping.json: names as the other package entries write them.</summary>
-    private static readonly JsonSerializerOptions PipingJson = new(JsonSerializerDefaults.Web) { WriteIndented = true };
-
     private void OpenProjectDialog()
     {
-        using var dlg = new OpenFileDialog
+        string? path = Ask(new OpenFileDialog
         {
             Title = "Open a project",
             Filter = "Projects (*.workbench;*.ifcpack)|*.workbench;*.ifcpack|All files (*.*)|*.*",
-        };
-        if (dlg.ShowDialog(this) == DialogResult.OK) _ = OpenProjectAsync(dlg.FileName);
+        });
+        if (path is not null) _ = OpenProjectAsync(path);
     }
 
     /// <summary>
@@ -46,7 +43,7 @@ public partial class MainForm : Form
                 if (package.PipingJson is { } p)
                 {
                     using var piping = JsonDocument.Parse(p);
-                    if (piping.RootElement.TryGetProperty("rules", out var r)) rules = r.Deserialize<AutoSpoolRules>(PipingJson) ?? rules;
+                    if (piping.RootElement.TryGetProperty("rules", out var r)) rules = r.Deserialize<AutoSpoolRules>(PageJson) ?? rules;
                     if (piping.RootElement.TryGetProperty("edits", out var e) && e.ValueKind == JsonValueKind.Object)
                         foreach (var model in e.EnumerateObject()) edits[model.Name] = SpoolEdits.FromJson(model.Value.GetRawText());
                 }
@@ -99,19 +96,15 @@ public partial class MainForm : Form
         // A save under way answers for this one too.
         if (_saveDone is not null) return await _saveDone.Task;
         path ??= saveAs ? null : _doc.FilePath;
-        if (path is null)
+        path ??= Ask(new SaveFileDialog
         {
-            using var dlg = new SaveFileDialog
-            {
-                Title = "Save the project",
-                Filter = "Workbench project (*" + PackageFormat.ProjectExtension + ")|*" + PackageFormat.ProjectExtension,
-                DefaultExt = PackageFormat.ProjectExtension.TrimStart('.'),
-                FileName = (_importedName ?? (_doc.FilePath is { } f ? Path.GetFileNameWithoutExtension(f) : "Project")) + PackageFormat.ProjectExtension,
-                InitialDirectory = Path.GetDirectoryName(_doc.FilePath ?? _importedPath) ?? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
-            };
-            if (dlg.ShowDialog(this) != DialogResult.OK) { _quitAfterSave = false; return false; }
-            path = dlg.FileName;
-        }
+            Title = "Save the project",
+            Filter = "Workbench project (*" + PackageFormat.ProjectExtension + ")|*" + PackageFormat.ProjectExtension,
+            DefaultExt = PackageFormat.ProjectExtension.TrimStart('.'),
+            FileName = (_importedName ?? (_doc.FilePath is { } f ? Path.GetFileNameWithoutExtension(f) : "Project")) + PackageFormat.ProjectExtension,
+            InitialDirectory = Path.GetDirectoryName(_doc.FilePath ?? _importedPath) ?? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+        });
+        if (path is null) { _quitAfterSave = false; return false; }
 
         var done = _saveDone = new TaskCompletionSource<bool>();
         bool saved = false;
@@ -123,7 +116,6 @@ public partial class MainForm : Form
             var views = await JsObject("window.workbenchViews && window.workbenchViews.save()");
             var pack = _pack = new ProjectPackageWriter(path, typeof(MainForm).Assembly.GetName().Version!.ToString(3),
                 new ProjectInfo(Path.GetFileNameWithoutExtension(path), _projectCreated ?? now, now));
-            _packPath = path;
             // A model on disk is copied in; an embedded one from the open package, which is read
             // here on the window's thread, one entry at a time.
             foreach (var m in _doc.Models.ToList())
@@ -133,7 +125,7 @@ public partial class MainForm : Form
             }
             var text = new Dictionary<string, string?>
             {
-                [PackageFormat.PipingEntry] = JsonSerializer.Serialize(new { rules = _autoRules, edits = _spoolEdits.Where(e => !e.Value.IsEmpty).ToDictionary(e => e.Key, e => new { moves = e.Value.Moves }) }, PipingJson),
+                [PackageFormat.PipingEntry] = JsonSerializer.Serialize(new { rules = _autoRules, edits = _spoolEdits.Where(e => !e.Value.IsEmpty).ToDictionary(e => e.Key, e => new { moves = e.Value.Moves }) }, PageJson),
                 [PackageFormat.WeightsEntry] = _weights?.ToJson(),
                 [PackageFormat.CommentsEntry] = comments.ValueKind is JsonValueKind.Object or JsonValueKind.Array ? comments.GetRawText() : null,
                 [PackageFormat.ViewsEntry] = views.ValueKind is JsonValueKind.Object or JsonValueKind.Array ? views.GetRawText() : null,
@@ -156,7 +148,6 @@ public partial class MainForm : Form
             // A package not completed leaves nothing behind.
             _pack?.Dispose();
             _pack = null;
-            _packPath = null;
             _saveDone = null;
         }
         if (saved)

@@ -23,7 +23,7 @@ public partial class MainForm : Form
     private readonly Dictionary<string, SpoolEdits> _spoolEdits = new();
     private readonly Dictionary<string, FrameExtent> _frameExtents = new();
 
-    /// <summary>Names as the page writes them, both ways; enums by name.</summary>
+    /// <summary>Names as the page and Piping.json write them, both ways; enums by name.</summary>
     private static readonly JsonSerializerOptions PageJson = new()
     {
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
@@ -93,8 +93,6 @@ public partial class MainForm : Form
         ReadSpoolsSoon();
     }
 
-    private Task<string> SpoolsNotice(string text) => Js("window.workbenchSpools && window.workbenchSpools.notice(" + JsLiteral(text) + ")");
-
     private static T? PageValue<T>(JsonElement msg, string name) where T : class =>
         msg.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Object ? JsonSerializer.Deserialize<T>(v.GetRawText(), PageJson) : null;
 
@@ -126,10 +124,6 @@ public partial class MainForm : Form
                 foreach (var key in _spoolBase.Keys.ToList()) RebuildSpools(key);
                 PushSpools();
                 break;
-            // A free name for a new spool, on the line of the part it starts from.
-            case "newName" when _spoolSources.TryGetValue(model, out var source):
-                Js("window.workbenchSpools && window.workbenchSpools.newName(" + JsLiteral(AutoSpooler.NewName(source.Spools.Spools.Select(s => s.Name!), source.Network.Find(Str(msg, "like") ?? ""))) + ")");
-                break;
             case "pcf":
             {
                 var names = msg.TryGetProperty("spools", out var n) && n.ValueKind == JsonValueKind.Array ? n.EnumerateArray().Select(x => x.GetString()!).ToList() : new List<string>();
@@ -158,7 +152,7 @@ public partial class MainForm : Form
     {
         var result = new PcfExportResult();
         var chosen = _spoolSources.TryGetValue(model, out var source) ? source.Spools.Spools.Where(s => names.Contains(s.Name!)).ToList() : new List<SpoolSummary>();
-        if (chosen.Count == 0) { await SpoolsNotice(result.Message = "There are no spools to export."); return result; }
+        if (chosen.Count == 0) { await Notice("Spools", result.Message = "There are no spools to export."); return result; }
         try
         {
             if (folder is null)
@@ -188,7 +182,7 @@ public partial class MainForm : Form
         {
             result.Message = "Could not write the PCF files: " + ex.Message;
         }
-        await SpoolsNotice(result.Message);
+        await Notice("Spools", result.Message);
         return result;
     }
 
@@ -197,28 +191,24 @@ public partial class MainForm : Form
     {
         try
         {
-            if (path is null)
+            path ??= Ask(new OpenFileDialog
             {
-                using var dlg = new OpenFileDialog
-                {
-                    Title = "Import a PCF file",
-                    Filter = "PCF (*.pcf)|*.pcf|All files (*.*)|*.*",
-                    InitialDirectory = _lastPcfImportFolder ?? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
-                };
-                if (dlg.ShowDialog(this) != DialogResult.OK) return null;
-                path = dlg.FileName;
-                _lastPcfImportFolder = Path.GetDirectoryName(path);
-            }
+                Title = "Import a PCF file",
+                Filter = "PCF (*.pcf)|*.pcf|All files (*.*)|*.*",
+                InitialDirectory = _lastPcfImportFolder ?? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+            });
+            if (path is null) return null;
+            _lastPcfImportFolder = Path.GetDirectoryName(path);
             var result = PcfToIfc.Convert(path);
             // With no part to show, nothing was written, and the last issue says so.
-            if (result.IfcPath.Length == 0) { await SpoolsNotice(result.Issues.Last()); return result; }
+            if (result.IfcPath.Length == 0) { await Notice("Spools", result.Issues.Last()); return result; }
             AddFile(result.IfcPath);
-            await SpoolsNotice(Path.GetFileName(path) + " imported as " + Path.GetFileName(result.IfcPath) + ": " + result.Summary + ".");
+            await Notice("Spools", Path.GetFileName(path) + " imported as " + Path.GetFileName(result.IfcPath) + ": " + result.Summary + ".");
             return result;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            await SpoolsNotice("Could not import the PCF file: " + ex.Message);
+            await Notice("Spools", "Could not import the PCF file: " + ex.Message);
             return null;
         }
     }
@@ -226,7 +216,7 @@ public partial class MainForm : Form
     /// <summary>The production report of the model's spools: <paramref name="what"/> is "summary", "cutlist" or "joints" (CSV), else the HTML report. <paramref name="path"/> is asked for when null.</summary>
     internal async Task ExportProductionAsync(string what, string? path, string model, ProductivityRates? rates, PaintSettings? paint, StockOptions? stock)
     {
-        if (!_spoolSources.TryGetValue(model, out var source)) { await SpoolsNotice("There are no spools to report."); return; }
+        if (!_spoolSources.TryGetValue(model, out var source)) { await Notice("Spools", "There are no spools to report."); return; }
         try
         {
             var data = ProductionReport.Build(source.Network, source.Spools.Spools);
@@ -239,26 +229,22 @@ public partial class MainForm : Form
                 _ => (ProductionReport.Html(stem, data, null, rates, stock, paint), stem + "-production.html"),
             };
             bool csv = name.EndsWith(".csv", StringComparison.Ordinal);
-            if (path is null)
+            path ??= Ask(new SaveFileDialog
             {
-                using var dlg = new SaveFileDialog
-                {
-                    Title = "Save the production report",
-                    Filter = csv ? "CSV (*.csv)|*.csv" : "HTML (*.html)|*.html",
-                    DefaultExt = csv ? "csv" : "html",
-                    FileName = name,
-                    InitialDirectory = _lastPcfFolder ?? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
-                };
-                if (dlg.ShowDialog(this) != DialogResult.OK) return;
-                path = dlg.FileName;
-            }
+                Title = "Save the production report",
+                Filter = csv ? "CSV (*.csv)|*.csv" : "HTML (*.html)|*.html",
+                DefaultExt = csv ? "csv" : "html",
+                FileName = name,
+                InitialDirectory = _lastPcfFolder ?? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+            });
+            if (path is null) return;
             // The byte-order mark for CSV only, so a spreadsheet reads it as UTF-8.
             File.WriteAllText(path, text, new UTF8Encoding(csv));
-            await SpoolsNotice("Written to " + Path.GetFileName(path) + (csv ? "." : " (open it in a browser to print it to PDF)."));
+            await Notice("Spools", "Written to " + Path.GetFileName(path) + (csv ? "." : " (open it in a browser to print it to PDF)."));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            await SpoolsNotice("Could not write the report: " + ex.Message);
+            await Notice("Spools", "Could not write the report: " + ex.Message);
         }
     }
 }

@@ -180,6 +180,9 @@ public partial class MainForm : Form
             SetWindowChecked(id, false);
             Js("window.workbenchWindows && window.workbenchWindows.set(" + JsLiteral(id) + ", false)");
         }
+        // The reading behind them stops here, not only once the page says its windows closed.
+        if (!WindowAllowed("spools")) SpoolsWindowChanged(false);
+        if (!WindowAllowed("weights")) WeightsWindowChanged(false);
     }
 
     private void ShowLicence()
@@ -248,6 +251,15 @@ public partial class MainForm : Form
     private static string JsLiteral(string? text) => JsonSerializer.Serialize(text);
 
     private static string JsString(string? text) => JsLiteral(text);
+
+    /// <summary>A line in the notice bar of a page window: <c>window.workbench{window}.notice(text)</c>.</summary>
+    private Task<string> Notice(string window, string text) => Js("window.workbench" + window + " && window.workbench" + window + ".notice(" + JsLiteral(text) + ")");
+
+    /// <summary>The file chosen in the dialog, or null when it is cancelled.</summary>
+    private string? Ask(FileDialog dlg)
+    {
+        using (dlg) return dlg.ShowDialog(this) == DialogResult.OK ? dlg.FileName : null;
+    }
 
     /// <summary>Asks again every quarter second until the condition holds (true) or the time is up (false).</summary>
     private static async Task<bool> WaitFor(Func<Task<bool>> condition, int timeoutMs)

@@ -26,7 +26,7 @@ public partial class MainForm : Form
         if (_weightsOpen) _ = RefreshWeightsAsync();
     }
 
-    /// <summary>The Weights window: refresh, its settings, item edits and exclusions, the list it shows, and the exports.</summary>
+    /// <summary>The Weights window: refresh, its settings, bulk edits and exclusions, the list it shows, and the exports.</summary>
     private void HandleWeightsMessage(JsonElement msg)
     {
         if (!Require("weights")) return;
@@ -36,22 +36,10 @@ public partial class MainForm : Form
             case "refresh":
                 break;
             case "settings":
-                // The whole document as the page edits it: basis, units per model, rules, conditions, targets.
+                // The whole document as the page edits it: basis, units per model, rules, conditions, targets, item edits.
                 try { _weights = WeightsDocument.Parse(msg.TryGetProperty("settings", out var s) ? s.GetRawText() : "null"); _doc.IsDirty = true; }
                 catch (InvalidDataException e) { _weightsNotice = e.Message; }
                 break;
-            case "edit" when Str(msg, "key") is { } key:
-            {
-                // The weight, group and centre of gravity of one item; a value left out clears its edit.
-                double? D(string name) => msg.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : null;
-                int at = _weights.Overrides.FindIndex(o => o.Key == key);
-                var edit = new ItemOverride(key, _weightsLast?.Items.FirstOrDefault(i => i.Key == key)?.Name ?? "", D("kg"), Str(msg, "group"),
-                    at >= 0 && _weights.Overrides[at].Excluded, D("lcg"), D("tcg"), D("vcg"));
-                if (at >= 0) _weights.Overrides.RemoveAt(at);
-                if (!edit.IsEmpty) _weights.Overrides.Insert(at >= 0 ? at : _weights.Overrides.Count, edit);
-                _doc.IsDirty = true;
-                break;
-            }
             case "bulk" when Enum.TryParse(Str(msg, "op"), true, out BulkOp op) && msg.TryGetProperty("keys", out var keys) && keys.ValueKind == JsonValueKind.Array:
             {
                 var named = keys.EnumerateArray().Select(k => k.GetString()).ToHashSet();

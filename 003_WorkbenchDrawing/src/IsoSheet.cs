@@ -26,12 +26,9 @@ public sealed class IsoSheet
     }
 
     /// <summary>Adds a layer; a name already present keeps its first colour and weight.</summary>
-    public Layer AddLayer(string name, int aci, double weightMm)
+    public void AddLayer(string name, int aci, double weightMm)
     {
-        if (FindLayer(name) is { } known) return known;
-        var layer = new Layer(name, aci, weightMm);
-        _layers.Add(layer);
-        return layer;
+        if (FindLayer(name) is null) _layers.Add(new Layer(name, aci, weightMm));
     }
 
     public Layer? FindLayer(string name) => _layers.FirstOrDefault(l => l.Name == name);

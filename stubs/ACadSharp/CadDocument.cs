@@ -6,10 +6,10 @@ using ACadSharp.XData;
 namespace ACadSharp;
 
 /// <summary>The DXF release a document is written as ($ACADVER).</summary>
-public enum ACadVersion { AC1009, AC1012, AC1014, AC1015, AC1018, AC1021, AC1024, AC1027, AC1032 }
+public enum ACadVersion { AC1009, AC1015, AC1018, AC1021, AC1024, AC1027, AC1032 }
 
-/// <summary>Line weight in hundredths of a millimetre; the negative values are the special ones.</summary>
-public enum LineWeightType : short { Default = -3, ByBlock = -2, ByLayer = -1 }
+/// <summary>Line weight in hundredths of a millimetre.</summary>
+public enum LineWeightType : short { Default = -3 }
 
 /// <summary>An AutoCAD colour index (ACI).</summary>
 public readonly struct Color

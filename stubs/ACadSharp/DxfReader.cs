@@ -85,10 +85,10 @@ public sealed class DxfReader : IDisposable
         public XYZ P(int code, XYZ fallback = default) => S(code) is null ? fallback : new(D(code), D(code + 10), D(code + 20));
 
         /// <summary>Every point under <paramref name="code"/> in order, its Y and Z read from the pairs that follow.</summary>
-        public List<XYZ> Points(int code, int from = 0)
+        public List<XYZ> Points(int code)
         {
             var points = new List<XYZ>();
-            for (var i = from; i < Pairs.Count; i++)
+            for (var i = 0; i < Pairs.Count; i++)
                 if (Pairs[i].Code == code) points.Add(PointAt(i));
             return points;
         }

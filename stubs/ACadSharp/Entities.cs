@@ -223,7 +223,7 @@ public sealed class Mesh() : Entity("MESH")
 }
 
 [Flags]
-public enum MLineFlags { Has = 1, Closed = 2, NoStartCaps = 4, NoEndCaps = 8 }
+public enum MLineFlags { Closed = 2 }
 
 public sealed class MLine() : Entity("MLINE")
 {
@@ -325,7 +325,7 @@ public sealed class Insert() : Entity("INSERT")
     }
 }
 
-public enum OleObjectType { Link = 1, Embedded = 2, Static = 3 }
+public enum OleObjectType { Embedded = 2 }
 
 public sealed class Ole2Frame() : Entity("OLE2FRAME")
 {

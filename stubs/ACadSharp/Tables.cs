@@ -41,7 +41,7 @@ public sealed class TextStyle : TableEntry
 /// <summary>A block: its name, its entities and (from the BLOCK entity) its base point.</summary>
 public sealed class BlockRecord : TableEntry
 {
-    public BlockRecord(string name) : base(name) { }
+    internal BlockRecord(string name) : base(name) { }
     public List<Entity> Entities { get; } = new();
     internal XYZ BasePoint { get; set; }
 }

@@ -25,7 +25,8 @@ public sealed class ExtendedData
 /// One XDATA value: a string (1000, 1003, the braces of 1002, the hexadecimal handle of 1005),
 /// a byte[] (1004), an XYZ (1010-1013), a double (1040-1042), a short (1070) or an int (1071).
 /// </summary>
-public sealed class ExtendedDataRecord(object rawValue)
+public sealed class ExtendedDataRecord
 {
-    public object RawValue { get; } = rawValue;
+    internal ExtendedDataRecord(object rawValue) => RawValue = rawValue;
+    public object RawValue { get; }
 }

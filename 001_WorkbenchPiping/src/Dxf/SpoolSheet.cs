@@ -15,14 +15,10 @@ public static class SpoolSheet
     /// is the best one: the view whose runs cross least (the first of them on a tie). The picture
     /// is asked for the view drawn; edits are the spool's by its name.</summary>
     public static (IsoResult Drawing, ComposedSheet Sheet) Compose(
-        PipeNetwork network, SpoolSummary spool, SheetTemplate template,
-        IsoView? view = null, IsoMode mode = IsoMode.Schematic,
-        IReadOnlyDictionary<string, double>? runFactors = null,
-        bool balloons = true, bool weldNumbers = true, bool dimensions = true,
-        bool endPositions = false, bool slopes = true,
-        SheetProject? project = null, ShipGrid? grid = null, ShipReferences? references = null,
-        Func<IsoView, View3D?>? picture = null, SheetEdits? edits = null,
-        FitLock? fitLock = null, Pt drawingOffset = default)
+        PipeNetwork network, SpoolSummary spool, SheetTemplate template, IsoView? view, IsoMode mode,
+        IReadOnlyDictionary<string, double>? runFactors, bool balloons, bool weldNumbers, bool dimensions,
+        bool endPositions, bool slopes, SheetProject? project, ShipGrid? grid, ShipReferences? references,
+        Func<IsoView, View3D?>? picture, SheetEdits? edits, FitLock? fitLock, Pt drawingOffset)
     {
         var factors = runFactors ?? new Dictionary<string, double>();
         var gaps = spool.Parts.Select(p => (p.Id, Gap: IsoFlange.Gap(network, p)))
@@ -31,7 +27,7 @@ public static class SpoolSheet
         {
             // The layout places the skeleton's nodes, so each view gets a skeleton of its own.
             var sk = IsoSkeleton.Build(network, spool);
-            var options = new IsoOptions { View = v, Mode = mode };
+            var options = new IsoOptions();
             var children = IsoLayout.Place(sk, v, mode, options.SchematicRunLength, factors);
             return IsoDrawer.Draw(spool, sk, v, mode, options, children, factors, gaps);
         }

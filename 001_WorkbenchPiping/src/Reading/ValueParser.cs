@@ -40,7 +40,7 @@ public static class ValueParser
     /// </summary>
     private static double? Parse(string s) =>
         double.TryParse(s.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var v)
-        && double.IsFinite(v)
+        && !double.IsInfinity(v)
             ? v
             : null;
 

@@ -19,9 +19,6 @@ public sealed record ComposedSheet(
     public IReadOnlyList<DimensionPlacement> Dimensions { get; init; } = [];
     public IReadOnlyList<LabelPlacement> Labels { get; init; } = [];
     public Pt DrawingOffset { get; init; }
-
-    /// <summary>Maps a model point onto the sheet, the same mapping the geometry takes.</summary>
-    public Pt ToSheet(Pt p) => DrawingTo + (p - DrawingFrom) * FittedScale;
 }
 
 /// <summary>Composes template + content into an IsoSheet: layers the template furniture, scales the drawing into the drawing area, fits the value fields, and lays out the BOM.</summary>

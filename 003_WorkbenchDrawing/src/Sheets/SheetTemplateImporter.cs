@@ -40,7 +40,7 @@ public static class SheetTemplateImporter
     }
 
     /// <summary>Reads the DXF at <paramref name="path"/>; the notes tell what was mapped and what was not.</summary>
-    public static ImportedTemplate Import(string path, string? name = null)
+    public static ImportedTemplate Import(string path, string name)
     {
         CadDocument doc;
         using (var reader = CadReaderFactory.CreateReader(path)) doc = reader.Read();
@@ -187,7 +187,6 @@ public static class SheetTemplateImporter
         var drawing = area is { } found ? new Box(found.X0 + 2, found.Y0 + 2, found.X1 - 2, found.Y1 - 2) : new Box(0, 0, width, height);
         notes.Add(area is null ? "No free cell for the drawing: it takes the whole sheet." : $"Drawing area {drawing.X0:0.#},{drawing.Y0:0.#} to {drawing.X1:0.#},{drawing.Y1:0.#}, the orientation mark in its top left corner.");
 
-        name ??= Path.GetFileNameWithoutExtension(path);
         var template = new SheetTemplate(name, "Imported from " + Path.GetFileName(path), width, height, graphics, drawing, fields, bom!,
             new GizmoSpot(new Pt(drawing.X0 + 22, drawing.Y0 + 28), 16), ["E", "N", "UP"]);
         return new ImportedTemplate(template, notes);

@@ -9,32 +9,23 @@ namespace System;
 /// written in JSON as "yyyy-MM-dd".
 /// </summary>
 [JsonConverter(typeof(DateOnlyJsonConverter))]
-public readonly struct DateOnly : IComparable<DateOnly>, IEquatable<DateOnly>
+public readonly struct DateOnly
 {
     /// <summary>Days since 0001-01-01, which is also the default date.</summary>
     public int DayNumber { get; }
 
     public DateOnly(int year, int month, int day) => DayNumber = (int)(new DateTime(year, month, day).Ticks / TimeSpan.TicksPerDay);
 
-    private DateTime Date => new(DayNumber * TimeSpan.TicksPerDay);
-
     public static DateOnly FromDateTime(DateTime d) => new(d.Year, d.Month, d.Day);
 
-    public static DateOnly ParseExact(string text, string format, IFormatProvider? provider)
-        => FromDateTime(DateTime.ParseExact(text, format, provider));
-
-    public int CompareTo(DateOnly other) => DayNumber.CompareTo(other.DayNumber);
-    public bool Equals(DateOnly other) => DayNumber == other.DayNumber;
-    public override bool Equals(object? obj) => obj is DateOnly d && Equals(d);
+    public override bool Equals(object? obj) => obj is DateOnly d && d.DayNumber == DayNumber;
     public override int GetHashCode() => DayNumber;
-    public static bool operator ==(DateOnly a, DateOnly b) => a.Equals(b);
-    public static bool operator !=(DateOnly a, DateOnly b) => !a.Equals(b);
-    public static bool operator <(DateOnly a, DateOnly b) => a.CompareTo(b) < 0;
-    public static bool operator >(DateOnly a, DateOnly b) => a.CompareTo(b) > 0;
-    public static bool operator <=(DateOnly a, DateOnly b) => a.CompareTo(b) <= 0;
-    public static bool operator >=(DateOnly a, DateOnly b) => a.CompareTo(b) >= 0;
+    public static bool operator ==(DateOnly a, DateOnly b) => a.DayNumber == b.DayNumber;
+    public static bool operator !=(DateOnly a, DateOnly b) => a.DayNumber != b.DayNumber;
+    public static bool operator <(DateOnly a, DateOnly b) => a.DayNumber < b.DayNumber;
+    public static bool operator >(DateOnly a, DateOnly b) => a.DayNumber > b.DayNumber;
 
-    public string ToString(string format, IFormatProvider? provider) => Date.ToString(format, provider);
+    public string ToString(string format, IFormatProvider? provider) => new DateTime(DayNumber * TimeSpan.TicksPerDay).ToString(format, provider);
     public override string ToString() => ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 }
 
@@ -42,7 +33,7 @@ internal sealed class DateOnlyJsonConverter : JsonConverter<DateOnly>
 {
     public override DateOnly Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {
-        try { return DateOnly.ParseExact(reader.GetString()!, "yyyy-MM-dd", CultureInfo.InvariantCulture); }
+        try { return DateOnly.FromDateTime(DateTime.ParseExact(reader.GetString() ?? "", "yyyy-MM-dd", CultureInfo.InvariantCulture)); }
         catch (FormatException e) { throw new JsonException("A date must read yyyy-MM-dd.", e); }
     }
 

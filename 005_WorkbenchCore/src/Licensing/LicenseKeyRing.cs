@@ -57,6 +57,7 @@ public sealed class LicenseKeyRing
             verifier.BlockUpdate(data, 0, data.Length);
             return verifier.VerifySignature(signature);
         }
-        catch (Exception e) when (e is ArgumentException or InvalidCastException or IOException or InvalidOperationException) { return false; }
+        // BouncyCastle throws many kinds for a key or signature it cannot read: each is a failed check.
+        catch (Exception) { return false; }
     }
 }

@@ -43,7 +43,7 @@ namespace Xbim.Ifc2x3.Kernel
 
     public class IfcProject : IfcObject
     {
-        public List<IfcGeometricRepresentationContext> RepresentationContexts { get; } = [];
+        internal readonly List<IfcGeometricRepresentationContext> RepresentationContexts = [];
         public IfcUnitAssignment? UnitsInContext { get; set; }
 
         /// <summary>The three-dimensional "Model" context, or null when the project has none.</summary>
@@ -210,9 +210,7 @@ namespace Xbim.Ifc2x3.MeasureResource
 
     public readonly struct IfcLabel(string value) : IfcValue
     {
-        public string Value { get; } = value;
-        object IfcValue.Value => Value;
-        public override string ToString() => Value;
+        public object Value { get; } = value;
     }
 
     public enum IfcUnitEnum

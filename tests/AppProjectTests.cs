@@ -2,6 +2,8 @@ using System.IO.Compression;
 using System.Windows.Forms;
 using Workbench.App;
 using Workbench.Core.Project;
+using Workbench.Drawing;
+using Workbench.Drawing.Sheets;
 using Xunit;
 
 namespace Workbench.Tests;
@@ -51,6 +53,28 @@ public class AppProjectTests : AppTestBase
         // Not run to the end: the refusal is a message box queued on the window.
         _ = again.OpenProjectAsync(pkg);
         Assert.Equal(new[] { "a.ifc", "b.ifc", "c.ifc", "d.ifc" }, Files(again).Keys);
+    });
+
+    [Fact]
+    public void AProjectsOwnSheetTemplateComesBackWhereItIsMissing() => OnUiThread(() =>
+    {
+        string name = "tb" + Guid.NewGuid().ToString("N"), dxf = Path.Combine(_dir, name + ".dxf"), pkg = Path.Combine(_dir, "t.workbench");
+        string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Workbench", "templates", name);
+        DxfSheetWriter.Write(SheetComposer.Compose(SheetTemplates.Standard(), new SheetContent()).Sheet, dxf, 210);
+        var licence = Licence(true);
+        try
+        {
+            using (var form = Shown(new MainForm([Ifc("a")], licence)))
+            {
+                Until(form.ImportTemplateAsync(dxf));
+                Assert.True(Until(form.SaveProject(false, pkg)));
+            }
+            Directory.Delete(folder, true);
+            using var again = Shown(new MainForm([pkg], licence));
+            Until(() => File.Exists(Path.Combine(folder, "titleblock.dxf")));
+            Assert.Contains("\"name\":\"" + name + "\"", Page(again).Scripts.Last(s => s.StartsWith("window.workbenchIso && window.workbenchIso.templates(")));
+        }
+        finally { if (Directory.Exists(folder)) Directory.Delete(folder, true); }
     });
 
     [Theory]

@@ -76,6 +76,18 @@ public partial class MainForm : Form
         _importedName = legacy ? package.Info?.Name ?? Path.GetFileNameWithoutExtension(path) : null;
         _importedPath = legacy ? path : null;
         _projectCreated = package.Info?.Created;
+        // The package's own sheet templates become this PC's, where it has none of that name.
+        foreach (var sheet in package.SheetFiles.Select(s => (path: s.Key.Split('/'), bytes: s.Value))
+                     .Where(s => s.path.Length == 3 && s.path[2] is SheetFile or TitleBlockFile).GroupBy(s => s.path[1]))
+        {
+            string dir = Path.Combine(TemplatesFolder, sheet.Key);
+            if (Directory.Exists(dir)) continue;
+            Directory.CreateDirectory(dir);
+            foreach (var file in sheet) File.WriteAllBytes(Path.Combine(dir, file.path[2]), file.bytes);
+        }
+        _userTemplates.Clear();
+        _userTemplatesLoaded = false;
+        PushTemplates(null);
         await PushPageState();
     }
 

@@ -107,6 +107,8 @@ public sealed class PipingTests : IDisposable
 
         // A move onto a proposed name joins that region; a move onto an existing spool is refused.
         var edits = SpoolEdits.FromJson(SpoolEdits.Empty.With(["P3"], "Ballast.001").With(["P4"], "S1").ToJson());
+        // Saved state of another shape loses the moves, not the load.
+        Assert.True(SpoolEdits.FromJson("[1]").IsEmpty);
         var moved = AutoSpooler.Propose(net, set, edits: edits);
         var s = Assert.Single(moved.Proposed);
         Assert.Equal(("Ballast.001", true), (s.Name, s.Edited));
@@ -129,6 +131,8 @@ public sealed class PipingTests : IDisposable
         var gaps = spool.Parts.Where(p => IsoFlange.Gap(net, p) is not null).ToDictionary(p => p.Id, p => IsoFlange.Gap(net, p)!.Value);
         var iso = IsoDrawer.Draw(spool, sk, IsoView.North, IsoMode.Schematic, new IsoOptions(), children, factors, gaps);
         var content = IsoSheetContent.Build(spool, iso, new SheetProject());
+        // Each run's path goes from its A node to its B node, the branch run cut at the tap included.
+        Assert.All(sk.Runs, r => Assert.Equal((r.A.Position, r.B.Position), (r.Path[0], r.Path[^1])));
 
         // The elbow's corner, the tap on P1 and the free ends; P1's run is cut at the tap.
         Assert.Contains(iso.Nodes, n => n.Kind == IsoNodeKind.Elbow && n.Position.DistanceTo(V(1100, 0)) < 1e-9);
@@ -146,6 +150,22 @@ public sealed class PipingTests : IDisposable
         Assert.Equal("S1", content.Fields["spool"]);
         Assert.Equal("DN50 / DN25", content.Fields["size"]);
         Assert.Contains(content.Bom, r => r.ToString().Contains("PIPE 60.3x3.9"));
+    }
+
+    [Fact]
+    public void SkeletonCutsAPipeAtEachTapAndEndsRunsAtADroppedTee()
+    {
+        var path = Path.Combine(_dir, "taps.ifc");
+        PcfIfcWriter.Write(path, "taps", [.. Model, Part("B2", "PIPE 33.7x3.2", "S1", [V(250, 0, 30), V(250, 0, 300)], "33.7 mm", 1)]);
+        var net = PipeNetworkBuilder.Build(IfcPipeReader.Read(path)).Network;
+        var sk = IsoSkeleton.Build(net, SpoolBuilder.Group(net).Find("S1")!);
+        Assert.Equal(new[] { V(250, 0), V(500, 0) }, sk.Nodes.Where(n => n.Kind == IsoNodeKind.Tap).Select(n => n.Position).OrderBy(p => p.X));
+
+        // A tee with no branch port is left out; the pipes joined to it end there.
+        PipeComponent Part2(string id, PipeKind kind, Vec3 a, Vec3 b) => new(id, kind, "X") { Ports = [new(1, a, "", null, "", null!), new(2, b, "", null, "", null!)] };
+        PipeComponent[] parts = [Part2("P1", PipeKind.Pipe, V(0, 0), V(1000, 0)), Part2("T", PipeKind.Tee, V(1000, 0), V(1100, 0)), Part2("P2", PipeKind.Pipe, V(1100, 0), V(2000, 0))];
+        var joined = new PipeNetwork(parts, [new("P1", 2, "T", 1, ConnectionSource.Geometric, 0), new("T", 2, "P2", 1, ConnectionSource.Geometric, 0)], [], []);
+        Assert.Equal(2, IsoSkeleton.Build(joined, new SpoolSummary("S", parts)).Runs.Count);
     }
 
     string SpoolPcf(PipeNetwork net, out PcfDocument doc)
@@ -170,6 +190,20 @@ public sealed class PipingTests : IDisposable
         var elbow = doc.Components.Single(r => r.Keyword == "ELBOW");
         Assert.Equal(("9000", "ELBW", V(1100, 0)), (elbow.Get("ANGLE"), elbow.Get("SKEY"), elbow.CentrePoint!.Value.Point));
         Assert.Single(doc.Components, r => r.Keyword == "PIPE" && r.Lines.Any(l => l.Keyword == "TAP-CONNECTION"));
+    }
+
+    [Fact]
+    public void ElbowOutsideIsogenKeepsItsOwnPathAngle()
+    {
+        var elbow = new PipeComponent("E", PipeKind.Elbow, "ELBOW 90 LR DN50")
+        {
+            Ports = [new(1, V(0, 0), "", 50, "", null!), new(2, V(100, 100), "", 50, "", null!)], AngleDeg = 90,
+            Properties = new Dictionary<string, string> { ["End 1 Cutback"] = "5", ["End 2 Cutback"] = "5" },
+        };
+        var doc = PcfBuilder.Build(new PipeNetwork([elbow], [], [], []), new SpoolSummary("S", [elbow]), PcfOptions.ForSpoolify());
+        var record = doc.Components.Single(r => r.Keyword == "ELBOW");
+        // The net turn is 80 after the cutbacks; the difference is written as the angle.
+        Assert.Equal(("90", "1000"), (record.Get("PATHANGLE"), record.Get("ANGLE")));
     }
 
     [Fact]
@@ -256,6 +290,8 @@ public sealed class PipingTests : IDisposable
         var grid = ShipGrid.FromFrames([new(3, 0, 1800), new(4, 0, 2400), new(5, -3000, 0)]);
         Assert.Equal(new[] { "FR2 +100", "CL 0 PS", "BL 0 AB" }, grid.Describe(V(1300, 0)));
         Assert.False(ShipGrid.FromFrames([new(3, 0, 1800), new(4, 0, 2400)]).HasFrames);
+        // Reference planes from a semicolon list with decimal commas, as regional spreadsheets write them.
+        Assert.Equal(new[] { ("FR10", 6000.5), ("FR11", 6600.0) }, ShipReferences.ParsePlanes("Name;Position\nFR11;6600\nFR10;6000,5\n").Select(p => (p.Name, p.Position)));
     }
 
     [Theory]
@@ -263,9 +299,13 @@ public sealed class PipingTests : IDisposable
     [InlineData("2.5in", 63.5)]
     [InlineData("1,5 m", 1500.0)]
     [InlineData("30 MM", 30.0)]
+    [InlineData("2.5ft", 762.0)]
     [InlineData("1e999", null)]
     [InlineData("none", null)]
     public void LengthsAreReadInTheirUnit(string text, double? mm) => Assert.Equal(mm ?? -1, ValueParser.Millimetres(text) ?? -1, 9);
+
+    [Fact]
+    public void PointOfThreeLengthsIsReadInMillimetres() => Assert.Equal(V(1000, 50.8, 3), ValueParser.Point("1 m", "2 in", "3"));
 
     [Theory]
     [InlineData("PIPE 2\" SCH40", null, PipeKind.Pipe)]
@@ -305,5 +345,11 @@ public sealed class PipingTests : IDisposable
         Assert.Equal(("A1", "A_105", "FLANGED"), (flange.Spec, flange.Attributes["Material"], flange.EndTypes[1]));
         Assert.Equal(new[] { V(500, 0, 30), V(500, 0, 100) }, r.Parts[2].Ends);
         Assert.Equal(25, r.Parts[2].BranchBore);
+
+        // The olet goes into the IFC from its tap to its branch end, and reads back as such.
+        var ifc = Path.Combine(_dir, "olet.ifc");
+        PcfIfcWriter.Write(ifc, "olet", PcfToIfc.Prepare(doc, "l1.pcf").Elements.Where(e => e.Name == "L-1-3").ToList());
+        var olet = PipeNetworkBuilder.Build(IfcPipeReader.Read(ifc)).Network.Components.Single();
+        Assert.Equal((PipeKind.Equipment, V(500, 0, 30), V(500, 0, 100)), (olet.Kind, olet.Ports[0].Point, olet.Ports[1].Point));
     }
 }

@@ -749,11 +749,12 @@ internal static class IsoDrawer
                 // units.
                 double bigHalf = (maxP >= minP ? 0.95 : 0.5) * u, smallHalf = (maxP >= minP ? 0.5 : 0.95) * u;
                 // Reducers shorter than 0.6 units are drawn one unit long around their centre, so
-                // the cone stays readable.
+                // the cone stays readable; the entry end stays on its own side.
                 if (run1 < 0.6 * u)
                 {
-                    big = mid - dir * (0.5 * u);
-                    small = mid + dir * (0.5 * u);
+                    Pt half = dir * (it.EntryT <= it.ExitT ? 0.5 * u : -0.5 * u);
+                    big = mid - half;
+                    small = mid + half;
                 }
                 Vec3 pipeDir = (run.B.Position - run.A.Position).Normalized();
                 string? flat = IsoReducer.FlatLabel(comp, pipeDir);

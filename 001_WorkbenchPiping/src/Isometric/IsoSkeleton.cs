@@ -85,6 +85,13 @@ public sealed class IsoSkeleton
         private IsoNode NewNode(string key, IsoNodeKind kind, Vec3 pos, PipeComponent owner)
         { var n = new IsoNode(key, kind, pos, owner); _sk.Nodes.Add(n); return n; }
 
+        /// <summary>Leaves a part out of the skeleton with its links, so the runs of its neighbours end there.</summary>
+        private void Drop(PipeComponent p)
+        {
+            _parts.Remove(p.Id); _sk.Parts.Remove(p);
+            foreach (var key in _link.Where(l => l.Key.Item1 == p.Id || l.Value.Id == p.Id).Select(l => l.Key).ToList()) _link.Remove(key);
+        }
+
         private void MakeCorner(PipeComponent p)
         {
             switch (p.Kind)
@@ -108,7 +115,7 @@ public sealed class IsoSkeleton
                     (PipePort Run0, PipePort Run1, PipePort Branch)? t = PipeGeometry.TeeEnds(p);
                     // A tee whose run and branch ends cannot be told apart is dropped from the
                     // skeleton altogether, so no run can start from it or stop at it.
-                    if (t is null) { _parts.Remove(p.Id); _sk.Parts.Remove(p); break; }
+                    if (t is null) { Drop(p); break; }
                     IsoNode n = NewNode("T:" + p.Id, IsoNodeKind.Tee, PipeGeometry.TeeCentre(t.Value), p);
                     foreach (PipePort q in p.Ports) _cornerNode[(p.Id, q.Index)] = n;
                     break;
@@ -119,7 +126,7 @@ public sealed class IsoSkeleton
                     PipePort port1 = p.Ports.First(x => x.Index == 1), port2 = p.Ports.FirstOrDefault(x => x.Index == 2) ?? port1;
                     // A bent pipe with no bend nodes has no corner to place and is dropped like an
                     // unreadable tee.
-                    if (nodes.Count == 0) { _parts.Remove(p.Id); _sk.Parts.Remove(p); break; }
+                    if (nodes.Count == 0) { Drop(p); break; }
                     // With two or more bend nodes, the list is reversed when port 2 is nearer the
                     // first node than the last. With a single node, the port nearer to it is taken
                     // as the start.
@@ -250,8 +257,9 @@ public sealed class IsoSkeleton
                 if (branch.Kind is not (PipeKind.Pipe or PipeKind.BentPipe)) continue;
                 // The tap node is the branch's free end, and only when exactly one run ends there.
                 if (!_free.TryGetValue($"F:{tap.Branch}:{tap.BranchPort}", out IsoNode? at) || at.Runs.Count != 1) continue;
+                // A pipe cut at an earlier tap is on both halves; the half the tap lies on is taken.
                 IsoRun? run = host.Kind == PipeKind.Pipe
-                    ? _sk.Runs.FirstOrDefault(r => r.Items.Any(i => i.Component.Id == host.Id))
+                    ? _sk.Runs.FirstOrDefault(r => r.Items.Any(i => i.Component.Id == host.Id) && r.T(tap.Point) is > .001 and < .999)
                     : BentPipeRunAt(host, tap.Point);
                 if (run is null) continue;
                 double s = run.T(tap.Point);
@@ -262,9 +270,9 @@ public sealed class IsoSkeleton
                 at.Kind = IsoNodeKind.Tap;
                 at.Key = "K:" + tap.Host + ":" + tap.Branch;
                 at.Position = tap.Point;
-                // The branch run is extended to the tap point and its items placed again, because
-                // its end node has moved.
-                at.Runs[0].Path.Add(tap.Point);
+                // The branch run is extended to the tap point, at the end of its path where the
+                // node is, and its items placed again, because its end node has moved.
+                if (at.Runs[0].A == at) at.Runs[0].Path.Insert(0, tap.Point); else at.Runs[0].Path.Add(tap.Point);
                 PlaceItems(at.Runs[0]);
                 Split(run, at, s);
             }

@@ -84,11 +84,11 @@ public sealed class ShipReferences
             // Any line beginning with "Name" is taken as a header, so a plane whose name starts
             // with "Name" is dropped too.
             if (line.Length == 0 || line.StartsWith("Name", StringComparison.OrdinalIgnoreCase)) continue;
-            // Both comma and semicolon separate cells, but positions always parse with invariant
-            // culture, so a decimal comma is not read as a fraction.
-            var cells = line.Split(',', ';');
+            // A line with a semicolon is split on semicolons, and its positions may then carry a
+            // decimal comma, as regional spreadsheets write them; otherwise commas separate cells.
+            var cells = line.Contains(';') ? line.Split(';') : line.Split(',');
             if (cells.Length < 2) continue;
-            if (!double.TryParse(cells[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double pos)) continue;
+            if (!double.TryParse(cells[1].Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double pos)) continue;
             if (cells[0].Trim().Length == 0) continue;
             rows.Add(new ReferencePlane(cells[0].Trim(), pos));
         }

@@ -567,7 +567,7 @@ public static class PcfBuilder
             }
             else
             {
-                Line(r, "PATHANGLE", N0(angle)); // the change of direction along the path
+                Line(r, "PATHANGLE", N0(pathAngle)); // the part's own angle along the path
                 Line(r, "ANGLE", N0(turn * 100)); // written as the turn, degrees times a hundred
             }
             // Outside ISOGEN the ends are rounded to two places first, so the centre matches the

@@ -209,10 +209,11 @@ public static class PcfToIfc
                     Add($"End {e + 1} End Treatment", EndType(e));
                 }
                 break;
+            case PipeKind.Equipment when p.Keyword == "OLET":
             case PipeKind.Coupling:
             case PipeKind.Union:
-                // An OLET runs from its centre to its branch rather than between its two end
-                // points.
+                // An OLET, imported as equipment, runs from its centre to its branch rather than
+                // between its two end points.
                 var isOlet = p.Keyword == "OLET";
                 var first = isOlet ? p.Centre ?? a : a;
                 var second = isOlet ? p.Branch ?? b : b;

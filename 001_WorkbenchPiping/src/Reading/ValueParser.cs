@@ -61,6 +61,7 @@ public static class ValueParser
             "cm" => v * 10,
             "m" => v * 1000,
             "in" or "\"" => v * 25.4,
+            "ft" => v * 304.8,
             // An unrecognised unit is taken at its face value rather than dropped.
             _ => v
         };
@@ -122,12 +123,12 @@ public static class ValueParser
         return x is null || y is null || z is null ? null : new Vec3(x.Value, y.Value, z.Value);
     }
 
-    /// <summary>A point written as three length properties rather than as one value.</summary>
+    /// <summary>A point written as three length properties rather than as one value, in millimetres.</summary>
     public static Vec3? Point(string? x, string? y, string? z)
     {
-        var xv = Value(x);
-        var yv = Value(y);
-        var zv = Value(z);
+        var xv = Millimetres(x);
+        var yv = Millimetres(y);
+        var zv = Millimetres(z);
         return xv is null || yv is null || zv is null ? null : new Vec3(xv.Value, yv.Value, zv.Value);
     }
 

@@ -62,7 +62,8 @@ public sealed class SpoolEdits
         try
         {
             using var doc = JsonDocument.Parse(json);
-            if (!doc.RootElement.TryGetProperty("moves", out var moves) || moves.ValueKind != JsonValueKind.Object)
+            if (doc.RootElement.ValueKind != JsonValueKind.Object
+                || !doc.RootElement.TryGetProperty("moves", out var moves) || moves.ValueKind != JsonValueKind.Object)
             {
                 return Empty;
             }

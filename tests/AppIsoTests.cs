@@ -74,6 +74,15 @@ public class AppIsoTests : AppTestBase
             Until(() => form.IsDisposed);
             Assert.Contains("ERROR: System.InvalidOperationException: --out <folder> is missing", File.ReadAllText(log));
             Assert.Equal(1, Environment.ExitCode);
+
+            // A log that cannot be written still ends the run with its exit code.
+            Environment.ExitCode = 0;
+            Directory.CreateDirectory(Path.Combine(_dir, "export-iso.log"));
+            var free = new MainForm([], Licence(false));
+            free.ReadBatchIso(["--export-iso", "model.ifc", "--out", _dir]);
+            Shown(free);
+            Until(() => free.IsDisposed);
+            Assert.Equal(1, Environment.ExitCode);
         }
         finally { Environment.ExitCode = 0; File.Delete(log); }
     });

@@ -87,16 +87,16 @@ internal static class FileAssociation
         NotifyShell(classesPath);
     }
 
-    // Undoes [Associate]. Only removes the extension key if it still points at us — never
-    // stomp on another app's registration.
+    // Undoes [Associate]. Only clears the extension's default if it still points at us, and
+    // takes out only our own Open With listing — never stomp on another app's registration.
     public static void Remove(string ext, string progId, string classesPath = DefaultClassesPath)
     {
-        using (var k = Registry.CurrentUser.OpenSubKey(classesPath + "\\" + ext))
-            if (k is not null && (k.GetValue("") as string) == progId)
+        using (var k = Registry.CurrentUser.OpenSubKey(classesPath + "\\" + ext, writable: true))
+            if (k is not null)
             {
-                // The key is closed before its tree is deleted, so no open handle is left on it.
-                k.Close();
-                Registry.CurrentUser.DeleteSubKeyTree(classesPath + "\\" + ext, throwOnMissingSubKey: false);
+                if ((k.GetValue("") as string) == progId) k.DeleteValue("", throwOnMissingValue: false);
+                using var owp = k.OpenSubKey("OpenWithProgids", writable: true);
+                owp?.DeleteValue(progId, throwOnMissingValue: false);
             }
         // The ProgId tree is deleted unconditionally; missing keys are tolerated, so calling this
         // twice is harmless.

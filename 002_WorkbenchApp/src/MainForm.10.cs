@@ -146,7 +146,7 @@ public partial class MainForm : Form
                     // The spool ref is matched against the C# text of kg, so the formatting of the
                     // double must equal the ref stored in the page. When items is null the spool
                     // must have no items; otherwise its assigned count must equal items.
-                    var pending = alu.JsBool("window.workbenchIso.state().spools.some((s) => s.ref === '" + kg + "' && " + (items == null ? "s.n === 0" : "s.assigned === " + items) + ")");
+                    var pending = alu.JsBool("JSON.parse(window.workbenchIso.state()).spools.some((s) => s.ref === '" + kg + "' && " + (items == null ? "s.n === 0" : "s.assigned === " + items) + ")");
                     return pending;
                 }
 

@@ -5,7 +5,7 @@ namespace Workbench.App;
 
 public partial class MainForm : Form
 {
-    private Action HideAllWindowsStep() => async () => await Js("window.workbenchWindows.hideAll()");
+    private Func<Task> HideAllWindowsStep() => async () => await Js("window.workbenchWindows.hideAll()");
 
     private Func<Task<bool>> HasSpools() =>
         async () => await JsBool("JSON.parse(window.workbenchSpools.state()).spools > 0");

@@ -132,7 +132,7 @@ public partial class MainForm : Form
         {
             // A log that cannot be written is ignored, so the exit code is still set to 1.
             try { File.AppendAllText(log, "ERROR: " + ex + Environment.NewLine); }
-            catch (IOException) { }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
             Environment.ExitCode = 1;
         }
         // This is reached on success and on failure alike, so a batch run always closes the window

@@ -100,6 +100,7 @@ public sealed class DrawingTests : IDisposable
         // The frame's top edge at y 10 lies at 200 with y turned up; a dashed pipe line names its line type.
         Assert.Contains(entities, e => e[0].Value == "LINE" && e.Contains((8, "BORDER")) && Has(e, 10, 10) && Has(e, 20, 200) && Has(e, 21, 200));
         Assert.Contains(entities, e => e[0].Value == "LINE" && e.Contains((8, "PIPE")) && e.Contains((6, "DASHED")));
+        Assert.Contains(entities, e => e[0].Value == "LINE" && e.Contains((8, "PIPE")) && !e.Any(p => p.Code == 6));
     }
 
     [Fact]

@@ -440,14 +440,14 @@ public static class SheetComposer
         var g = t.Gizmo!;
         // The drawing's own axis directions when known; a default three-axis set otherwise.
         var dirs = axes.Count >= 3
-            ? axes.Select(a => a.Direction.Normalized()).ToArray()
+            ? axes.Select(a => a.Direction).ToArray()
             : [new Pt(0.866, -0.5), new Pt(-0.866, -0.5), new Pt(0, -1)];
         for (int d = 0; d < 3; d++)
         {
-            var dir = dirs[d];
             // A projected axis shorter than 0.1 points almost along the view and would draw as a
-            // stub.
-            if (dir.Length < 0.1) continue; // axis along the view direction: edge-on, nothing to draw
+            // stub, so it is tested before it is made unit length.
+            if (dirs[d].Length < 0.1) continue; // axis along the view direction: edge-on, nothing to draw
+            var dir = dirs[d].Normalized();
             var tip = g.Origin + dir * g.Length;
             sheet.Add(new IsoLine("ORIENTATION", g.Origin, tip));
             var perp = dir.Perpendicular();

@@ -150,6 +150,24 @@ public sealed class InteropTests : IDisposable
     }
 
     [Fact]
+    public void ProxyGraphicsArcStartsOnItsStartVector()
+    {
+        // One chunk, a circular arc (type 4): centre, radius, normal, start vector, sweep.
+        var chunk = new MemoryStream();
+        using (var w = new BinaryWriter(chunk))
+        {
+            w.Write(104); w.Write(1); w.Write(96); w.Write(4);
+            foreach (var d in new[] { 0, 0, 0, 1.0, 0, 0, 1, 1, 0, 0, Math.PI / 2 }) w.Write(d);
+        }
+        var path = Dxf("proxy.dxf", "0|SECTION|2|ENTITIES|0|ACAD_PROXY_ENTITY|8|0|100|AcDbEntity|92|104|310|"
+            + BitConverter.ToString(chunk.ToArray()).Replace("-", ""), "0|ENDSEC|0|EOF");
+
+        var arc = Assert.Single(Assert.Single(CadDwgDxfReader.Read(path).LooseEntities).Geometry.Polylines);
+        Near(new(1, 0, 0), arc.Points[0]);
+        Near(new(0, 1, 0), arc.Points[^1]);
+    }
+
+    [Fact]
     public void DwgIsRefusedWithItsReason()
     {
         var dwg = Path.Combine(_dir, "plan.dwg");

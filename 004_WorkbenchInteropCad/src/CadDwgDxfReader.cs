@@ -489,8 +489,8 @@ public static class CadDwgDxfReader
                 case ProxyCircularArc pa:
                 {
                     // Proxy arc sweeps are in radians, while SampleCircle takes degrees. For
-                    // example, π/2 becomes 90.
-                    AddPolyline(g, SampleCircle(pa.Center, pa.Radius, pa.Normal, 0, pa.SweepAngle * 180.0 / Math.PI), closed: false);
+                    // example, π/2 becomes 90. The sweep starts on the arc's own start vector.
+                    AddPolyline(g, SampleCircle(pa.Center, pa.Radius, pa.Normal, 0, pa.SweepAngle * 180.0 / Math.PI, startAxis: pa.StartVector), closed: false);
                     any = true;
                     break;
                 }
@@ -499,15 +499,15 @@ public static class CadDwgDxfReader
         return any;
     }
 
-    private static IEnumerable<XYZ> SampleCircle(XYZ center, double radius, XYZ normal, double startDeg, double endDeg, int segments = 32)
+    private static IEnumerable<XYZ> SampleCircle(XYZ center, double radius, XYZ normal, double startDeg, double endDeg, int segments = 32, XYZ? startAxis = null)
     {
         // Build orthonormal axes from the normal vector.
         var n = NormalizeXYZ(normal);
         // The reference axis must not be nearly parallel to the normal, or the cross product
         // collapses toward zero. World Z is used unless the normal is mostly along Z, in which
-        // case world X is used.
+        // case world X is used. A given start axis is angle zero instead.
         var refVec = Math.Abs(n.Z) < 0.9 ? new XYZ(0, 0, 1) : new XYZ(1, 0, 0);
-        var u = NormalizeXYZ(CrossXYZ(n, refVec));
+        var u = startAxis is { } s ? NormalizeXYZ(s) : NormalizeXYZ(CrossXYZ(n, refVec));
         // n and u are orthonormal, so v is already unit length and needs no normalising.
         var v = CrossXYZ(n, u);
         var start = startDeg * Math.PI / 180.0;

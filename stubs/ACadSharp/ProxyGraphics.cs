@@ -17,6 +17,8 @@ public sealed class ProxyCircularArc : IProxyGeometry
     public XYZ Center { get; internal set; }
     public double Radius { get; internal set; }
     public XYZ Normal { get; internal set; }
+    /// <summary>From the centre towards the arc's start.</summary>
+    public XYZ StartVector { get; internal set; }
     /// <summary>Radians.</summary>
     public double SweepAngle { get; internal set; }
 }
@@ -75,8 +77,7 @@ internal static class ProxyGraphicsDecoder
                     list.Add(new ProxyCircle { Center = P(), Radius = r.ReadDouble(), Normal = P() });
                     break;
                 case 4:
-                    var arc = new ProxyCircularArc { Center = P(), Radius = r.ReadDouble(), Normal = P() };
-                    P(); // start vector
+                    var arc = new ProxyCircularArc { Center = P(), Radius = r.ReadDouble(), Normal = P(), StartVector = P() };
                     arc.SweepAngle = r.ReadDouble();
                     list.Add(arc);
                     break;

@@ -11,8 +11,8 @@ using System.Drawing.Imaging;
 namespace Workbench.Core.Encoding
 {
 	/// <summary>
-	/// ContactEncoder over a PC/SC reader. Initialize creates mSmartCardReader, so calling Close or
-	/// any Transmit before it throws NullReferenceException.
+	/// ContactEncoder over a PC/SC reader. Initialize creates mSmartCardReader, so calling any
+	/// Transmit before it throws NullReferenceException; Close then does nothing.
 	/// </summary>
 	class PCSCContactEncoder : ContactEncoder
 	{
@@ -47,6 +47,8 @@ namespace Workbench.Core.Encoding
         /// <exception cref="EncoderException">Exception in the contact encoder.</exception>
         public override void Close()
         {
+            // Initialize failed before the reader was made: there is nothing to release.
+            if (mSmartCardReader == null) return;
             // Any card connection is released before the direct-mode connection below is opened.
             if (mSmartCardReader.IsConnected)
             {

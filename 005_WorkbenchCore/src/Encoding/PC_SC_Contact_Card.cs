@@ -84,13 +84,14 @@ namespace Workbench.Core.Encoding
 
         /// <summary>
         /// Each reader-info getter creates and initializes a fresh encoder for the named reader on
-        /// every call. Nothing is cached between calls.
+        /// every call, and closes it once read. Nothing is cached between calls.
         /// </summary>
         public static string GetReaderVendorName(string strReader)
         {
             PCSCContactEncoder peC_Card = new PCSCContactEncoder();
             peC_Card.Initialize(strReader);
             string readerCapabilitiesString = peC_Card.GetReaderCapabilitiesString(SCardReaderCapability.VendorName);
+            peC_Card.Close();
             return readerCapabilitiesString;
         }
 
@@ -99,6 +100,7 @@ namespace Workbench.Core.Encoding
             PCSCContactEncoder peC_Card = new PCSCContactEncoder();
             peC_Card.Initialize(strReader);
             string readerCapabilitiesByteToString = peC_Card.GetReaderCapabilitiesByteToString(SCardReaderCapability.VendorIFDSerialNo);
+            peC_Card.Close();
             return readerCapabilitiesByteToString;
         }
 
@@ -107,6 +109,7 @@ namespace Workbench.Core.Encoding
             PCSCContactEncoder peC_Card = new PCSCContactEncoder();
             peC_Card.Initialize(strReader);
             string vendorIFDVersion = peC_Card.getVendorIFDVersion();
+            peC_Card.Close();
             return vendorIFDVersion;
         }
 
@@ -115,6 +118,7 @@ namespace Workbench.Core.Encoding
             PCSCContactEncoder peC_Card = new PCSCContactEncoder();
             peC_Card.Initialize(strReader);
             string readerCapabilitiesString = peC_Card.GetReaderCapabilitiesString(SCardReaderCapability.VendorIFDType);
+            peC_Card.Close();
             return readerCapabilitiesString;
         }
 
@@ -123,6 +127,7 @@ namespace Workbench.Core.Encoding
             PCSCContactEncoder peC_Card = new PCSCContactEncoder();
             peC_Card.Initialize(strReader);
             string readerCapabilitiesString = peC_Card.GetReaderCapabilitiesString(SCardReaderCapability.DeviceSystemName);
+            peC_Card.Close();
             return readerCapabilitiesString;
         }
 
@@ -131,6 +136,7 @@ namespace Workbench.Core.Encoding
             PCSCContactEncoder peC_Card = new PCSCContactEncoder();
             peC_Card.Initialize(strReader);
             string readerCapabilitiesString = peC_Card.GetReaderCapabilitiesString(SCardReaderCapability.DeviceFriendlyName);
+            peC_Card.Close();
             return readerCapabilitiesString;
         }
 
@@ -139,6 +145,7 @@ namespace Workbench.Core.Encoding
             PCSCContactEncoder peC_Card = new PCSCContactEncoder();
             peC_Card.Initialize(strReader);
             string readerCapabilitiesIntToString = peC_Card.GetReaderCapabilitiesIntToString(SCardReaderCapability.ProtocolMaxDataRate);
+            peC_Card.Close();
             return readerCapabilitiesIntToString;
         }
 
@@ -190,11 +197,14 @@ namespace Workbench.Core.Encoding
             RegistryKey localMachine = Registry.LocalMachine;
             try
             {
-                RegistryKey rootKey = localMachine.OpenSubKey(@"System\CurrentControlSet\Control\CardMan", true);
-                // A missing ProxFormat value falls back to 0.
-                int i = (int)rootKey.GetValue("ProxFormat", 0);
-                rootKey.SetValue("ProxFormat", iValue);  // This value controls the wiegand output on the scard
-                returnValue = i; //  Return the current value
+                using (RegistryKey rootKey = localMachine.OpenSubKey(@"System\CurrentControlSet\Control\CardMan", true))
+                {
+                    // A missing ProxFormat value, or CardMan key, falls back to 0; without the key
+                    // nothing is written.
+                    int i = (int)(rootKey?.GetValue("ProxFormat", 0) ?? 0);
+                    rootKey?.SetValue("ProxFormat", iValue);  // This value controls the wiegand output on the scard
+                    returnValue = i; //  Return the current value
+                }
             }
             catch (System.Security.SecurityException) //must not have administrative rights
             {
@@ -578,6 +588,7 @@ namespace Workbench.Core.Encoding
                     {
                         //It may be a Gem memory card.
                         bSuccess=PerformGemClubMemoTest(objContactEncoder);
+                        objContactEncoder.Close();
                         // Returns an empty string whatever the memory test result was. Success or
                         // failure appears only in the status text.
                         return string.Empty;
@@ -585,11 +596,13 @@ namespace Workbench.Core.Encoding
                     else if (objStateInfo.vbATR.Length == 20 && verifyPattern(objStateInfo.vbATR, bytContactlessPattern, 7))
                     {
                         PerformContactlessTest(objStateInfo.vbATR, objContactEncoder);
+                        objContactEncoder.Close();
                         return Workbench.Core.Properties.Resources.TestComplete;
                     }
                     else if (ParseProxATR(objStateInfo.vbATR, out strCardInfoMessage))
                     {
                         UpdateStatusText("Card Format: " + strCardInfoMessage);
+                        objContactEncoder.Close();
                         return Workbench.Core.Properties.Resources.TestComplete;
                     }
                     else
@@ -598,6 +611,7 @@ namespace Workbench.Core.Encoding
                         // The raw ATR is shown so an unrecognised card can still be identified by
                         // hand.
                         UpdateStatusText(DumpHexString(objStateInfo.vbATR));
+                        objContactEncoder.Close();
                         return Properties.Resources.SC_CardSpecificTestNotPerformed;
                     }
                 }
@@ -892,7 +906,7 @@ namespace Workbench.Core.Encoding
                     UpdateStatusText("SRF55V10S");
                     break;
                 case 0x0011:
-                    UpdateStatusText("SRF55V10S");
+                    UpdateStatusText("SRF55V02S");
                     break;
                 case 0x0012:
                     UpdateStatusText("TAG_IT");

@@ -278,7 +278,7 @@ namespace Workbench.Core.Printers {
 
                     // The reply has the form "Name=123;Other=4;". A pair only matches when it ends
                     // with ';'.
-                    var regEx = new Regex("(\\w*)=(\\d*);");
+                    var regEx = new Regex("(\\w*)=(\\d+);");
                     if (Sensors == null) {
                         Sensors = new List<Components.Sensor>();
                     }
@@ -287,9 +287,8 @@ namespace Workbench.Core.Printers {
                     // value.
                     foreach (Match m in regEx.Matches(sensorInfo)) {
                         var name = m.Groups[1].Value;
-                        // A pair with an empty number such as "X=;" matches the pattern.
-                        // Convert.ToInt64 then throws FormatException, which the
-                        // ArgumentNullException handler below does not catch.
+                        // A pair with an empty number such as "X=;" does not match the pattern,
+                        // so that sensor keeps its old value.
                         var val = Convert.ToInt64(m.Groups[2].Value);
                         var sensor = Sensors.FirstOrDefault(s => s.Name == name);
                         if (sensor == null) {
@@ -660,13 +659,14 @@ namespace Workbench.Core.Printers {
             } catch (ArgumentNullException) {
                 sw.Stop();
 
-                // This uses the same 5-minute grace period as above, but here the state is set to
-                // Offline only inside the grace period.
+                // This uses the same 5-minute grace period as above: Offline after it, Unknown
+                // inside it.
                 if (LastSuccessfulConnection == DateTime.MinValue || (DateTime.Now - LastSuccessfulConnection).TotalMinutes > 5) {
+                    ConnectionState = PrinterConnectionState.Offline;
                     PrinterManager.Instance.PrinterLoaded(this, sw.Elapsed, false);
                     return;
                 }
-                ConnectionState = PrinterConnectionState.Offline;
+                ConnectionState = PrinterConnectionState.Unknown;
                 PrinterManager.Instance.PrinterLoaded(this, sw.Elapsed, false);
             }
             catch (ObjectDisposedException) {
@@ -693,9 +693,10 @@ namespace Workbench.Core.Printers {
             Task.Factory.StartNew(() => {
                 var ts = TaskScheduler.Default;
                 var tokenSource = new CancellationTokenSource();
+                bool loaded = false;
 
                 var t = new Task(() => {
-                    if (!LoadCardCount()) {
+                    if (!(loaded = LoadCardCount())) {
                         ConnectionState = PrinterConnectionState.Offline;
                         PrinterManager.Instance.PrinterLoaded(this, new TimeSpan(), false);
                     }
@@ -717,9 +718,10 @@ namespace Workbench.Core.Printers {
                     PrinterManager.Instance.PrinterLoaded(this, new TimeSpan(), false);
                 }
                 else {
-                    // Online is reported only when the printer was not already connected, so
-                    // listeners are not told again about a connection that was already up.
-                    if (!this.Connected) {
+                    // Online is reported only when the card count was read and the printer was not
+                    // already connected, so listeners are not told again about a connection that was
+                    // already up.
+                    if (loaded && !this.Connected) {
                         ConnectionState = PrinterConnectionState.Online;
                         PrinterManager.Instance.UpdatePrinterConnection(this);
                         PrinterManager.Instance.PrinterLoaded(this, new TimeSpan(), true);
@@ -799,6 +801,7 @@ namespace Workbench.Core.Printers {
             var p = PrinterManager.Instance.GetPrinterInfo(this);
             string xmlDevMode = string.Empty;
             p.DevmodeToXMLEx(ref xmlDevMode, devMode);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(devMode);
 
             return xmlDevMode;
         }
@@ -1118,6 +1121,7 @@ namespace Workbench.Core.Printers {
 
                         var laminateInfo2 = PrinterManager.Instance.GetPrinterData(this, "LaminateInfo_1");
                         if (!string.IsNullOrEmpty(laminateInfo2)) {
+                            if (Laminator == null) Laminator = new Components.Laminator();
                             if (Laminator.Laminate2 == null) {
                                 Laminator.Laminate2 = new Components.Laminate();
                             }

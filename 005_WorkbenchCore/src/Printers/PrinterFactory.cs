@@ -40,7 +40,7 @@ namespace Workbench.Core.Printers
 
             // The model is taken from the shared list, so every printer with the same driver
             // shares one Model instance.
-            printer.Model = PrinterManager.Instance.LoadedModels.FirstOrDefault(m => m.Name == pinfo2.pDriverName);
+            printer.Model = PrinterManager.Instance.LoadedModels?.FirstOrDefault(m => m.Name == pinfo2.pDriverName);
            if (printer.Model == null)
             {
                 logger.Error("Printer model null for {0}", printerName);

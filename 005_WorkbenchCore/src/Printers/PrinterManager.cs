@@ -84,20 +84,20 @@ namespace Workbench.Core.Printers
         private void UpdatePrinters()
         {
             //First update the printers
-            try
+            foreach (var printer in Printers)
             {
-                foreach (var printer in Printers)
+                try
                 {
                     printer.UpdatePrinter();
                 }
-            }
-            catch (Exception ex)
-            {
-                logger.LogException(LogLevel.Error, "Error updating printer.", ex);
+                catch (Exception ex)
+                {
+                    logger.LogException(LogLevel.Error, "Error updating printer.", ex);
+                }
             }
            
-            // Listeners are told of the refresh even when an update threw. The try block wraps the
-            // whole loop, so one failing printer stops the updates of the printers after it.
+            // Listeners are told of the refresh even when an update threw. Each printer has its
+            // own try block, so one failing printer does not stop the updates of the others.
             InitialPrintersLoaded = true;
             if (PrintersRefreshed != null) PrintersRefreshed(this, new PrinterEventArgs());
 
@@ -243,25 +243,24 @@ namespace Workbench.Core.Printers
         //------------------------------------------------------------------------------
         public void UpdatePrinterConnection(Printer printer)
         {
+            // WasConnected is set, and a pending legacy firmware update is completed, whether or
+            // not anyone subscribes to PrinterConnected.
+            printer.WasConnected = true;
+            // For legacy models the reconnect after a firmware update is taken as its
+            // completion, so the in-progress flag is cleared and completion is recorded before
+            // listeners are notified.
+            if (printer.Model.IsLegacy())
+            {
+                if (printer.Firmware.UpdateInProgress)
+                {
+                    printer.Firmware.UpdateInProgress = false;
+                    printer.Firmware.SetFirmwareUpdateComplete();
+                }
+            }
             if (PrinterConnected != null)
             {
                 logger.Trace("Printer connected: {0}", printer.InstalledName);
                 var newEvent = new PrinterEventArgs() { Printer = printer };
-                // WasConnected is set, and a pending legacy firmware update is completed, only
-                // when someone subscribes to PrinterConnected. With no subscribers these steps are
-                // skipped as well.
-                printer.WasConnected = true;
-                // For legacy models the reconnect after a firmware update is taken as its
-                // completion, so the in-progress flag is cleared and completion is recorded before
-                // listeners are notified.
-                if (printer.Model.IsLegacy())
-                {
-                    if (printer.Firmware.UpdateInProgress)
-                    {
-                        printer.Firmware.UpdateInProgress = false;
-                        printer.Firmware.SetFirmwareUpdateComplete();
-                    }
-                }
                 PrinterConnected(this, newEvent);
             }
             else
@@ -458,7 +457,8 @@ namespace Workbench.Core.Printers
             try
             {
                 string existingConfigFile = new Security(printer.InstalledName).ConfigurationFile;
-                var destConfigFilePath = String.Format(@"{0}\{1}_Config.xml", destinationDataFolder, printer.InstalledName);
+                // A network printer's name ("\\server\printer") keeps its backslashes out of the path.
+                var destConfigFilePath = String.Format(@"{0}\{1}_Config.xml", destinationDataFolder, printer.InstalledName.Replace('\\', '_'));
                 if (!Directory.Exists(destinationDataFolder))
                     Directory.CreateDirectory(destinationDataFolder);
 
@@ -558,9 +558,9 @@ Encoding.UTF8);
             if (resources == null)
             {
                 resources = new Dictionary<object, object>();
-                // The resource set is read without creating it or falling back to parent cultures,
-                // so only entries already loaded for that exact culture are included.
-                var resourceSet = Workbench.Core.Properties.Resources.ResourceManager.GetResourceSet(CurrentUICulture, false, false);
+                // The resource set is loaded when it is not yet, falling back to parent cultures as
+                // the resource manager does.
+                var resourceSet = Workbench.Core.Properties.Resources.ResourceManager.GetResourceSet(CurrentUICulture, true, true);
                 foreach (System.Collections.DictionaryEntry resource in resourceSet)
                 {
                     if (resource.Key != null)

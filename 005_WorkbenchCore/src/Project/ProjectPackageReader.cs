@@ -26,7 +26,7 @@ public sealed class ProjectPackageReader : IDisposable
     /// <summary>Snapshot images keyed by bare file name (viewpoint snapshots).</summary>
     public IReadOnlyDictionary<string, byte[]> Images { get; private set; } = new Dictionary<string, byte[]>();
 
-    private readonly MemoryStream _memory;
+    private readonly Stream _file;
     private readonly ZipArchive _zip;
 
     /// <summary>Entries up to this size are buffered in memory; larger ones go to a temp file.</summary>
@@ -36,33 +36,33 @@ public sealed class ProjectPackageReader : IDisposable
     /// Private so a reader only exists after Open has loaded and validated the manifest and at
     /// least one IFC entry.
     /// </summary>
-    private ProjectPackageReader(MemoryStream memory, ZipArchive zip) { _memory = memory; _zip = zip; }
+    private ProjectPackageReader(Stream file, ZipArchive zip) { _file = file; _zip = zip; }
 
     public static ProjectPackageReader Open(string path)
     {
-        // The file is buffered once and the archive stays open for the reader's
-        // lifetime, so entries can be opened on demand.
-        var memory = new MemoryStream(File.ReadAllBytes(path), writable: false);
+        // The file stays open, for reading, and for replacing by a save over it, for the reader's
+        // lifetime, so entries can be opened on demand and a package of any size is read.
+        var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete);
         ZipArchive? zip = null;
         try
         {
-            // The archive takes ownership of the buffer (leaveOpen false), so from here on
-            // disposing the archive also releases the memory stream.
-            zip = new ZipArchive(memory, ZipArchiveMode.Read, leaveOpen: false);
-            var reader = new ProjectPackageReader(memory, zip);
+            // The archive takes ownership of the file (leaveOpen false), so from here on
+            // disposing the archive also releases the file stream.
+            zip = new ZipArchive(file, ZipArchiveMode.Read, leaveOpen: false);
+            var reader = new ProjectPackageReader(file, zip);
             reader.Load();
             return reader;
         }
         catch (InvalidDataException) when (zip is null)
         {
-            memory.Dispose();
+            file.Dispose();
             throw new PackageFormatException("this file is not a valid ZIP package.");
         }
         catch
         {
-            // Once the archive exists it owns the memory stream, so disposing the archive alone is
+            // Once the archive exists it owns the file stream, so disposing the archive alone is
             // enough.
-            if (zip is not null) zip.Dispose(); else memory.Dispose();
+            if (zip is not null) zip.Dispose(); else file.Dispose();
             throw;
         }
     }
@@ -125,9 +125,9 @@ public sealed class ProjectPackageReader : IDisposable
 
     public void Dispose()
     {
-        // The archive goes first; disposing the memory stream again afterwards is harmless.
+        // The archive goes first; disposing the file stream again afterwards is harmless.
         _zip.Dispose();
-        _memory.Dispose();
+        _file.Dispose();
     }
 
     /// <summary>

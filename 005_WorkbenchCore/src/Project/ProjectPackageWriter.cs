@@ -76,7 +76,8 @@ public sealed class ProjectPackageWriter : IDisposable
     {
         if (_zip is null) throw new InvalidOperationException("The package is already closed.");
         // The zip must be disposed before the move because its central directory is only written
-        // on dispose.
+        // on dispose. It is disposed here first, so a failure to write it stops the move.
+        _zip.Dispose();
         CloseStreams();
         // overwrite true replaces an existing package at the final path.
         File.Move(_tempPath, _finalPath, overwrite: true);
@@ -96,8 +97,8 @@ public sealed class ProjectPackageWriter : IDisposable
 
     private void CloseStreams()
     {
-        // IOExceptions are swallowed so that closing always finishes; a failure while finishing
-        // the zip therefore goes unreported before Complete moves the file.
+        // IOExceptions are swallowed so that closing always finishes; Complete has already
+        // finished the zip itself, so its failure is reported there.
         try { _zip?.Dispose(); } catch (IOException) { }
         try { _stream?.Dispose(); } catch (IOException) { }
         _zip = null;

@@ -237,8 +237,9 @@ public static class ModelDiff
         if (!v.TryGetValue("CG Point", out var s)) return null;
         var m = Coordinates.Match(s);
         // The regex accepts any run of digits, signs, dots and e, so a text such as "1.2.3"
-        // matches and then D throws FormatException.
-        return m.Success ? new[] { D(m.Groups["x"].Value), D(m.Groups["y"].Value), D(m.Groups["z"].Value) } : null;
+        // matches; a coordinate that then does not parse makes the point absent.
+        return m.Success && D(m.Groups["x"].Value) is { } x && D(m.Groups["y"].Value) is { } y && D(m.Groups["z"].Value) is { } z
+            ? new[] { x, y, z } : null;
     }
 
     static double[]? Named(IReadOnlyDictionary<string, string> v, string name)
@@ -253,5 +254,5 @@ public static class ModelDiff
         return x is null || y is null || z is null ? null : new[] { x.Value, y.Value, z.Value };
     }
 
-    static double D(string s) => double.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture);
+    static double? D(string s) => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : null;
 }

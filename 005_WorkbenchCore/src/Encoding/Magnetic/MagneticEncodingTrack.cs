@@ -168,11 +168,13 @@ namespace Workbench.Core.Encoding.Magnetic
                     encodingType = SetEncodingFormatType();
                     break;
                 case TrackEncodingFormat.Raw:
-                    // Character size and bit reversal come from the track 1 settings of
+                    // Character size and bit reversal come from this track's settings in
                     // RawEncodeMode. A size of 0 gives 4 bits and any other value gives 8, so the
                     // default 0 decodes as ABA four-bit.
-                    nCharBits = RawEncodeMode.CharacterSizeTrack1 == 0 ? 4 : 8;
-                    bReverseChar = RawEncodeMode.ReverseCharBitsTrack1;
+                    nCharBits = (TrackNumber == MagneticTrackNumber.Two ? RawEncodeMode.CharacterSizeTrack2
+                        : TrackNumber == MagneticTrackNumber.Three ? RawEncodeMode.CharacterSizeTrack3 : RawEncodeMode.CharacterSizeTrack1) == 0 ? 4 : 8;
+                    bReverseChar = TrackNumber == MagneticTrackNumber.Two ? RawEncodeMode.ReverseCharBitsTrack2
+                        : TrackNumber == MagneticTrackNumber.Three ? RawEncodeMode.ReverseCharBitsTrack3 : RawEncodeMode.ReverseCharBitsTrack1;
                     bReverseField = false;
                     bReversedMSB = false;
                     parityType = DecodeMag.ParityType.NO_PARITY;

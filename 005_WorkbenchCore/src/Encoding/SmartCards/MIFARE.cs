@@ -38,12 +38,12 @@ namespace Workbench.Core.Encoding.SmartCards
         public override void Dock()
         {
             // The move runs on a background task, so Dock returns before the card reaches the
-            // MagStripe station.
+            // contactless station.
             System.Threading.Tasks.Task.Factory.StartNew(() =>
             {
                 var move = new Movement(CurrentPrinter.InstalledName);
 
-                move.MoveTo(Station.MagStripe_Station);
+                move.MoveTo(Station.Contactless_Station);
             }).ContinueWith(t =>
             {
                 // The continuation also runs after a successful move. A null Exception means the

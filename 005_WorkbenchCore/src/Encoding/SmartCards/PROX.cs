@@ -69,8 +69,8 @@ namespace Workbench.Core.Encoding.SmartCards
                 // Reports LastSNRead, not the ReadCard response, which only decides whether this
                 // branch runs.
                 OnResponseReceived(hid.LastSNRead);
-                hid.Close();
             }
+            hid.Close();
         }
     }
 }

@@ -91,6 +91,7 @@ namespace Workbench.Core.Encoding.SmartCards
             catch
             {
                 result = "Error reading iClass block";
+                iclass.Close();
             }
             OnResponseReceived(result);
         }

@@ -245,7 +245,7 @@ public static class ModelDiff
     static double[]? Named(IReadOnlyDictionary<string, string> v, string name)
     {
         static double? Get(IReadOnlyDictionary<string, string> v, string key) =>
-            v.TryGetValue(key, out var s) && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : default(double?);
+            v.TryGetValue(key, out var s) ? D(s) : null;
 
         var x = Get(v, name + " X");
         var y = Get(v, name + " Y");

@@ -33,8 +33,7 @@ public static class StockNesting
     /// </remarks>
     public static StockPlan Plan(IEnumerable<CutPipe> pipes, StockOptions options)
     {
-        var opt = options;
-        var lengths = opt.Lengths;
+        var lengths = options.Lengths;
         if (lengths.Count == 0)
             throw new ArgumentOutOfRangeException(nameof(options), "Give at least one length of bar, more than zero.");
         // The last entry of Lengths is the one every new bar starts as, and the limit above which
@@ -42,13 +41,13 @@ public static class StockNesting
         var barMm = lengths[^1];
         // A negative or NaN kerf, bend allowance or minimum offcut counts as zero instead of
         // failing.
-        var kerf = opt.KerfMm >= 0 && !double.IsNaN(opt.KerfMm) ? opt.KerfMm : 0;
-        var allowance = opt.BendAllowanceMm >= 0 && !double.IsNaN(opt.BendAllowanceMm) ? opt.BendAllowanceMm : 0;
-        var minOffcut = opt.MinOffcutMm >= 0 && !double.IsNaN(opt.MinOffcutMm) ? opt.MinOffcutMm : 0;
+        var kerf = options.KerfMm >= 0 && !double.IsNaN(options.KerfMm) ? options.KerfMm : 0;
+        var allowance = options.BendAllowanceMm >= 0 && !double.IsNaN(options.BendAllowanceMm) ? options.BendAllowanceMm : 0;
+        var minOffcut = options.MinOffcutMm >= 0 && !double.IsNaN(options.MinOffcutMm) ? options.MinOffcutMm : 0;
         // Offcuts with no length or no quantity are dropped. The rest are keyed by Group with the
         // same ordinal comparison as the pipe groups, so a stock name must match exactly, case
         // included.
-        var stock = (opt.Offcuts ?? Array.Empty<Offcut>())
+        var stock = (options.Offcuts ?? Array.Empty<Offcut>())
             .Where(o => o.LengthMm > 0 && o.Quantity > 0).GroupBy(o => o.Group, StringComparer.Ordinal)
             .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.Ordinal);
         var bars = new List<StockBar>();
@@ -56,7 +55,7 @@ public static class StockNesting
         var leftoverList = new List<Offcut>();
         // A pipe's group key is either its stock name or its size string. Offcut groups have to be
         // written the same way to be used.
-        string Fits(CutPipe p) => opt.Grouping == StockGrouping.Dimensions ? Dimensions(p) : p.StockName;
+        string Fits(CutPipe p) => options.Grouping == StockGrouping.Dimensions ? Dimensions(p) : p.StockName;
 
         // What a pipe takes of the bar: its length, plus the bend allowance for each bend of a bent pipe.
         double Drawn(CutPipe p) => p.LengthMm + (p.Kind == Workbench.Piping.Model.PipeKind.BentPipe ? p.Bends * allowance : 0);
@@ -124,7 +123,7 @@ public static class StockNesting
         }
 
         // Leftovers are sorted by group, then longest first.
-        return new StockPlan(opt, bars, tooLong,
+        return new StockPlan(options, bars, tooLong,
             leftoverList.OrderBy(o => o.Group, StringComparer.Ordinal).ThenByDescending(o => o.LengthMm).ToList());
     }
 

@@ -685,7 +685,7 @@ internal static class IsoDrawer
                 // A blind is a filled plate. Slip-on flanges get a short hub,
                 // weld necks a tapered neck, on the side facing away from the
                 // welded end.
-                bool flan = comp.StockName.Contains("SLIP", StringComparison.OrdinalIgnoreCase)
+                bool slipOn = comp.StockName.Contains("SLIP", StringComparison.OrdinalIgnoreCase)
                     || comp.StockName.Contains("FLG-PL", StringComparison.OrdinalIgnoreCase);
                 if (blind)
                 {
@@ -699,37 +699,37 @@ internal static class IsoDrawer
                 Pl(LayerFlange,
                     a - dir * inset + across * ft, a + dir * inset + across * ft,
                     a + dir * inset - across * ft, a - dir * inset - across * ft);
-                if (flan && !comp.StockName.Contains("WELD NECK", StringComparison.OrdinalIgnoreCase)
+                if (slipOn && !comp.StockName.Contains("WELD NECK", StringComparison.OrdinalIgnoreCase)
                          && !comp.StockName.Contains("WELDNECK", StringComparison.OrdinalIgnoreCase))
                 {
                     PipePort up = comp.Ports.FirstOrDefault(x => x.Index == it.EntryPort);
                     PipePort dn = comp.Ports.FirstOrDefault(x => x.Index != it.EntryPort);
-                    string eck = PcfBuilder.EndCode(up);
+                    string entryCode = PcfBuilder.EndCode(up);
                     // The hub points toward the entry side when the entry end is butt- or
                     // socket-welded, or when the exit end is neither of those. Otherwise it points
                     // toward the exit side.
-                    bool enter = eck is "BW" or "SW" || PcfBuilder.EndCode(dn) is not ("BW" or "SW");
+                    bool enter = entryCode is "BW" or "SW" || PcfBuilder.EndCode(dn) is not ("BW" or "SW");
                     // The comparison is evaluated before the ternary. Equality of the two booleans
                     // flips the hub against dir when the item runs forward and the entry side is
                     // chosen.
-                    Pt out_ = enter == it.EntryT <= it.ExitT ? dir * -1.0 : dir;
-                    Pt that = a + out_ * inset, tip = a + out_ * (0.9 * u);
+                    Pt hubDir = enter == it.EntryT <= it.ExitT ? dir * -1.0 : dir;
+                    Pt hubBase = a + hubDir * inset, tip = a + hubDir * (0.9 * u);
                     Pl(LayerFlange,
-                        that + across * 0.5 * u, tip + across * 0.5 * u,
-                        tip - across * 0.5 * u, that - across * 0.5 * u);
+                        hubBase + across * 0.5 * u, tip + across * 0.5 * u,
+                        tip - across * 0.5 * u, hubBase - across * 0.5 * u);
                 }
                 if (comp.StockName.Contains("WELD NECK", StringComparison.OrdinalIgnoreCase)
                     || comp.StockName.Contains("WELDNECK", StringComparison.OrdinalIgnoreCase))
                 {
                     PipePort up = comp.Ports.FirstOrDefault(x => x.Index == it.EntryPort);
                     PipePort dn = comp.Ports.FirstOrDefault(x => x.Index != it.EntryPort);
-                    string eck = PcfBuilder.EndCode(up);
-                    bool enter = eck is "BW" or "SW" || PcfBuilder.EndCode(dn) is not ("BW" or "SW");
-                    Pt out_ = enter == it.EntryT <= it.ExitT ? dir * -1.0 : dir;
-                    Pt that = a + out_ * inset, tip = a + out_ * (1.4 * u);
+                    string entryCode = PcfBuilder.EndCode(up);
+                    bool enter = entryCode is "BW" or "SW" || PcfBuilder.EndCode(dn) is not ("BW" or "SW");
+                    Pt hubDir = enter == it.EntryT <= it.ExitT ? dir * -1.0 : dir;
+                    Pt hubBase = a + hubDir * inset, tip = a + hubDir * (1.4 * u);
                     Pl(LayerFlange,
-                        that + across * 0.55 * u, tip + across * 0.2 * u,
-                        tip - across * 0.2 * u, that - across * 0.55 * u);
+                        hubBase + across * 0.55 * u, tip + across * 0.2 * u,
+                        tip - across * 0.2 * u, hubBase - across * 0.55 * u);
                 }
                 }
                 break;
@@ -813,11 +813,11 @@ internal static class IsoDrawer
                 // Two triangles meeting at the centre, plus a stem and
                 // handwheel.
                 double seg = System.Math.Clamp(run1, 2 * u, 3.5 * u) / 2;
-                double haf = 0.9 * u;
+                double half = 0.9 * u;
                 Pl(LayerValve,
-                    mid - dir * seg + across * haf, mid - dir * seg - across * haf, mid);
+                    mid - dir * seg + across * half, mid - dir * seg - across * half, mid);
                 Pl(LayerValve,
-                    mid + dir * seg + across * haf, mid + dir * seg - across * haf, mid);
+                    mid + dir * seg + across * half, mid + dir * seg - across * half, mid);
                 // The stem goes on the same side as the flat-on-top reference above, so all valves
                 // on a sheet point the same way.
                 Pt up = across.Y <= 0 ? across : across * -1;

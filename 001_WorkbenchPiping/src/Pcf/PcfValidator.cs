@@ -54,8 +54,8 @@ public static class PcfValidator
     {
         // A row of -1 marks an issue that belongs to the whole file rather than to one record.
         var issues = new List<PcfIssue>();
-        void Error(int r, string it, string kv) => issues.Add(new PcfIssue(PcfSeverity.Error, r, it, kv));
-        void Warn(int r, string it, string kv) => issues.Add(new PcfIssue(PcfSeverity.Warning, r, it, kv));
+        void Error(int r, string keyword, string message) => issues.Add(new PcfIssue(PcfSeverity.Error, r, keyword, message));
+        void Warn(int r, string keyword, string message) => issues.Add(new PcfIssue(PcfSeverity.Warning, r, keyword, message));
 
         // This returns early because every later check reads Records[0] and would fail on an empty
         // list.

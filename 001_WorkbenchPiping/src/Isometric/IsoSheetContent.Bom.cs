@@ -38,13 +38,13 @@ public static partial class IsoSheetContent
             var c = g.First();
             // The row shows the largest nominal size of the first part's ports, or is blank when
             // none is known.
-            var inch = c.Ports.Select(x => x.NominalMm ?? 0).DefaultIfEmpty(0).Max();
+            var nominalMm = c.Ports.Select(x => x.NominalMm ?? 0).DefaultIfEmpty(0).Max();
             // Reducers and sleeves with a length read "stock x 300 mm"; flanges use the flange
             // format; everything else shows only the stock name.
             var partNo = c.Kind is PipeKind.Reducer or PipeKind.Sleeve && g.Key.Item2 > 0 ? $"{g.Key.Item1} x {g.Key.Item2.ToString("0", Inv)} mm"
                 : c.Kind == PipeKind.Flange && g.Key.Item2 > 0 ? FlangeDescription(g.Key.Item1, g.Key.Item2) : g.Key.Item1;
             rows.Add((new BomRow((++item).ToString(Inv), partNo, g.Count().ToString(Inv),
-                inch > 0 ? inch.ToString("0.#", Inv) : "", g.Key.Item2 > 0 ? g.Key.Item2.ToString("0", Inv) : "",
+                nominalMm > 0 ? nominalMm.ToString("0.#", Inv) : "", g.Key.Item2 > 0 ? g.Key.Item2.ToString("0", Inv) : "",
                 g.Sum(x => x.WeightKg ?? 0).ToString("F2", Inv)), g.ToList()));
         }
         return rows;

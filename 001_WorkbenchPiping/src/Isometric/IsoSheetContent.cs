@@ -189,24 +189,24 @@ public static partial class IsoSheetContent
             }
             scale = spanD / spanV;
             // The plan corner keeps A's Y and Z and takes B's X, so the legs run X first, then Y.
-            var z = horizontal ? Put(new Vec3(run.PointB.X, run.PointA.Y, run.PointA.Z)) : (Pt?)null;
+            var planCorner = horizontal ? Put(new Vec3(run.PointB.X, run.PointA.Y, run.PointA.Z)) : (Pt?)null;
             // The vertical corner is B's plan position at A's height, so the legs run in plan
             // first, then up.
-            var l = vertical ? Put(new Vec3(run.PointB.X, run.PointB.Y, run.PointA.Z)) : (Pt?)null;
+            var elevCorner = vertical ? Put(new Vec3(run.PointB.X, run.PointB.Y, run.PointA.Z)) : (Pt?)null;
             // Legs must exist before Leg is called; the local function writes into this list.
             legs = new List<DimensionItem>();
-            if (z is Pt ground)
+            if (planCorner is Pt ground)
             {
                 Leg(run.PA, ground, "Δx=", dx);
                 Leg(ground, run.PB, "Δy=", dy);
             }
-            if (l is Pt pipe)
+            if (elevCorner is Pt pipe)
             {
                 // This is the signed plan distance again, equal to the diagonal above.
                 Leg(run.PA, pipe, "Δxy=", Math.Sqrt(Math.Pow(run.PointB.X - run.PointA.X, 2) + Math.Pow(run.PointB.Y - run.PointA.Y, 2)));
                 Leg(pipe, run.PB, "Δz=", dz);
             }
-            result.Add((new SlopeTriangle(run.PA, run.PB, z, l), legs));
+            result.Add((new SlopeTriangle(run.PA, run.PB, planCorner, elevCorner), legs));
         }
         return result;
     }

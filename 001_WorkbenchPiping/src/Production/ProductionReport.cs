@@ -15,7 +15,7 @@ public static class ProductionReport
         c.Kind is PipeKind.Pipe or PipeKind.BentPipe;
 
     /// <summary>A bend modelled as an elbow with the PCF keyword "BEND"; it is bent from the pipe it joins.</summary>
-    internal static bool FittedComponent(PipeComponent c) =>
+    internal static bool ModelledBend(PipeComponent c) =>
         c.Kind == PipeKind.Elbow
         && c.Properties.TryGetValue("PCF Keyword", out string? kw) && kw == "BEND";
 
@@ -39,8 +39,8 @@ public static class ProductionReport
 
         // A modelled bend is bent from the pipe it joins, so there is no weld between them.
         bool NoWeldHere(PipeComponent a, PipeComponent b) =>
-            FittedComponent(a) && (CutAndMeasured(b) || FittedComponent(b))
-            || FittedComponent(b) && (CutAndMeasured(a) || FittedComponent(a));
+            ModelledBend(a) && (CutAndMeasured(b) || ModelledBend(b))
+            || ModelledBend(b) && (CutAndMeasured(a) || ModelledBend(a));
         foreach (var c in network.Connections)
         {
             var a = network.Find(c.A);
@@ -52,7 +52,7 @@ public static class ProductionReport
         // Cutting: each group is one piece cut from stock. A modelled bend counts its recorded length and
         // one bend; a pipe counts its axis length and its bend nodes.
         var cut = new List<CutPipe>();
-        var groups = network.Components.Where(c => CutAndMeasured(c) || FittedComponent(c)).GroupBy(c => Find(c.Id));
+        var groups = network.Components.Where(c => CutAndMeasured(c) || ModelledBend(c)).GroupBy(c => Find(c.Id));
         foreach (var group in groups)
         {
             var members = group.OrderBy(m => m.Id, StringComparer.Ordinal).ToList();
@@ -62,9 +62,9 @@ public static class ProductionReport
             if (spool == null) continue; // not part of a spool
             // A modelled bend with no recorded length adds 0 mm. A pipe adds the sum of its axis
             // segment lengths, so a pipe with segments of 300 and 450 mm counts 750 mm.
-            double length = members.Sum(m => FittedComponent(m) ? m.LengthMm ?? 0
+            double length = members.Sum(m => ModelledBend(m) ? m.LengthMm ?? 0
                 : m.AxisSegments().Sum(x => x.Point.DistanceTo(x.Next)));
-            int bends = members.Sum(m => FittedComponent(m) ? 1 : m.BendNodes.Count);
+            int bends = members.Sum(m => ModelledBend(m) ? 1 : m.BendNodes.Count);
             // Weight stays null only when no member has one; otherwise a missing member weight
             // counts as 0.
             double? weight = members.Any(m => m.WeightKg != null) ? members.Sum(m => m.WeightKg ?? 0) : null;

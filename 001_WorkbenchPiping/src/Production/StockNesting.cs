@@ -3,6 +3,7 @@ namespace Workbench.Piping.Production;
 using System.Globalization;
 using System.Net;
 using System.Text;
+using Workbench.Piping.Model;
 
 /// <summary>
 /// Fits cut pipes into stock bars of one or more lengths to see what bars to buy.
@@ -55,11 +56,11 @@ public static class StockNesting
         var leftoverList = new List<Offcut>();
         // A pipe's group key is either its stock name or its size string. Offcut groups have to be
         // written the same way to be used.
-        string Fits(CutPipe p) => options.Grouping == StockGrouping.Dimensions ? Dimensions(p) : p.StockName;
+        string GroupKey(CutPipe p) => options.Grouping == StockGrouping.Dimensions ? Dimensions(p) : p.StockName;
 
         // What a pipe takes of the bar: its length, plus the bend allowance for each bend of a bent pipe.
-        double Drawn(CutPipe p) => p.LengthMm + (p.Kind == Workbench.Piping.Model.PipeKind.BentPipe ? p.Bends * allowance : 0);
-        var groups = pipes.GroupBy(Fits, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.ToList(), StringComparer.Ordinal);
+        double CutLength(CutPipe p) => p.LengthMm + (p.Kind == PipeKind.BentPipe ? p.Bends * allowance : 0);
+        var groups = pipes.GroupBy(GroupKey, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.ToList(), StringComparer.Ordinal);
         // Groups that only have offcuts are visited too, so unused stock still comes back as
         // leftovers. Ordinal order keeps bar numbering and output the same from run to run.
         foreach (var key in groups.Keys.Union(stock.Keys, StringComparer.Ordinal).OrderBy(k => k, StringComparer.Ordinal))
@@ -75,9 +76,9 @@ public static class StockNesting
             {
                 // Spool and part break ties between equal lengths so the plan does not depend on
                 // input order.
-                foreach (var p in group.OrderByDescending(Drawn).ThenBy(p => p.Spool, StringComparer.Ordinal).ThenBy(p => p.Part, StringComparer.Ordinal))
+                foreach (var p in group.OrderByDescending(CutLength).ThenBy(p => p.Spool, StringComparer.Ordinal).ThenBy(p => p.Part, StringComparer.Ordinal))
                 {
-                    var need = Drawn(p);
+                    var need = CutLength(p);
                     // A pipe longer than the longest bar is set aside; the 1e-9 absorbs rounding,
                     // so an exact fit still counts.
                     if (need > barMm + 1e-9) { tooLong.Add(p); continue; }

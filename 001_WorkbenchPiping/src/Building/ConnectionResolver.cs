@@ -76,13 +76,13 @@ public static class ConnectionResolver
 
                 if (!byId.TryGetValue(port.ConnectedName, out var target))
                 {
-                    unresolved.Add(new UnresolvedConnection(comp.Id, port.Index, port.ConnectedName, "The part named as connected is not in the model"));
+                    unresolved.Add(new UnresolvedConnection(comp.Id, port.Index, port.ConnectedName, UnresolvedReasons.TargetNotInModel));
                     continue;
                 }
 
                 if (!target.HasPorts)
                 {
-                    unresolved.Add(new UnresolvedConnection(comp.Id, port.Index, port.ConnectedName, "The part named as connected has no connection points"));
+                    unresolved.Add(new UnresolvedConnection(comp.Id, port.Index, port.ConnectedName, UnresolvedReasons.TargetHasNoPorts));
                     continue;
                 }
 

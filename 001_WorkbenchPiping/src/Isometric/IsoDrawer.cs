@@ -12,17 +12,17 @@ namespace Workbench.Piping.Isometric;
 /// </summary>
 internal static class IsoDrawer
 {
-    public const string LayerPipe = "PIPING-PIPE";
-    public const string LayerElbow = "PIPING-ELBOW";
-    public const string LayerBend = "PIPING-BEND";
-    public const string LayerTee = "PIPING-TEE";
-    public const string LayerValve = "PIPING-VALVE";
-    public const string LayerReducer = "PIPING-REDUCER";
-    public const string LayerFlange = "PIPING-FLANGE";
-    public const string LayerCoupling = "PIPING-COUPLING";
-    public const string LayerWelds = "WELDS";
-    public const string LayerEnds = "ENDPOINTS";
-    public const string LayerSleeve = "PIPING-SLEEVE";
+    public const string LayerPipe = IsoLayers.Pipe;
+    public const string LayerElbow = IsoLayers.Elbow;
+    public const string LayerBend = IsoLayers.Bend;
+    public const string LayerTee = IsoLayers.Tee;
+    public const string LayerValve = IsoLayers.Valve;
+    public const string LayerReducer = IsoLayers.Reducer;
+    public const string LayerFlange = IsoLayers.Flange;
+    public const string LayerCoupling = IsoLayers.Coupling;
+    public const string LayerWelds = IsoLayers.Welds;
+    public const string LayerEnds = IsoLayers.Ends;
+    public const string LayerSleeve = IsoLayers.Sleeve;
 
     private const double MinSleeveSpan = 3.0;
 
@@ -51,13 +51,13 @@ internal static class IsoDrawer
         sheet.AddLayer(LayerPipe, 6, 0.35);
         sheet.AddLayer(LayerElbow, 6, 0.35);
         sheet.AddLayer(LayerBend, 6, 0.35);
-        sheet.AddLayer(LayerTee, 7, 0.35);
-        sheet.AddLayer(LayerValve, 7, 0.35);
+        sheet.AddLayer(LayerTee, AciColor.White, 0.35);
+        sheet.AddLayer(LayerValve, AciColor.White, 0.35);
         sheet.AddLayer(LayerReducer, 5, 0.25);
         sheet.AddLayer(LayerFlange, 5, 0.25);
         sheet.AddLayer(LayerCoupling, 5, 0.25);
         sheet.AddLayer(LayerSleeve, 5, 0.18);
-        sheet.AddLayer(LayerWelds, 7, 0.25);
+        sheet.AddLayer(LayerWelds, AciColor.White, 0.25);
         sheet.AddLayer(LayerEnds, 3, 0.25);
 
         (double w, double he) = IsoLayout.Size(sk);

@@ -41,7 +41,7 @@ public static partial class IsoSheetContent
             Picture = picture,
             Axes = Axes(drawing.View),
             Bom = Bom(spool),
-            WeldLayer = weldNumbers ? "WELDS" : null,
+            WeldLayer = weldNumbers ? IsoLayers.Welds : null,
             Slopes = slopes ? SlopeTriangles(drawing).Select(x => x.Item1).ToList()
                             : Array.Empty<SlopeTriangle>(),
             EndLabels = endPositions

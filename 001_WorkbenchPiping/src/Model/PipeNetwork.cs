@@ -52,7 +52,7 @@ public sealed class PipeNetwork {
     Tapped = Taps.Count,
     Free = FreePorts().Count(),
     NamedTargetMissing = Unresolved.Count(u =>
-      u.Reason == "The part named as connected is not in the model"),
+      u.Reason == UnresolvedReasons.TargetNotInModel),
     NamedFar = Connections.Count(c =>
       c.Source == ConnectionSource.Named && c.GapMm > farGapMm)
   };

@@ -169,9 +169,8 @@ public static class PartGeometry
         var centre = p.Centre ?? Vec3.Lerp(a, b, 0.5);
 
         var meshes = new List<PipeMesh> { PipeMesh.Cylinder(a, b, runOd / 2, Segments, true, true) };
-        bool standard;
         // The branch bore falls back to the first positive end bore, then to 50 mm.
-        double branchOd = PipeSizes.OuterDiameterMm(p.BranchBore ?? p.EndBores.FirstOrDefault(x => x > 0) ?? DefaultBoreMm, out standard);
+        double branchOd = PipeSizes.OuterDiameterMm(p.BranchBore ?? p.EndBores.FirstOrDefault(x => x > 0) ?? DefaultBoreMm, out _);
         if (p.Branch is { } end && end.DistanceTo(centre) > 0.5)
             meshes.Add(PipeMesh.Cylinder(centre, end, branchOd / 2, Segments, false, true));
         else
@@ -202,9 +201,8 @@ public static class PartGeometry
         double stemH = Math.Max(od * 0.9, bodyLen * 0.5);
         var top = stemBase + side * (bodyR + stemH);
         meshes.Add(PipeMesh.Cylinder(stemBase, top, Math.Max(od * 0.12, 3), 12, false, true));
-        var hub = top;
         var hubEnd = top + side * Math.Max(od * 0.08, 3);
-        meshes.Add(PipeMesh.Cylinder(hub, hubEnd, Math.Max(od * 0.6, 10), Segments, true, true));
+        meshes.Add(PipeMesh.Cylinder(top, hubEnd, Math.Max(od * 0.6, 10), Segments, true, true));
 
         // The centre of gravity is the middle of the body, and the stem and wheel are left out of
         // it.

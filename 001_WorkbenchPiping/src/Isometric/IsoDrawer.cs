@@ -623,7 +623,7 @@ internal static class IsoDrawer
         // Every body is tagged and grouped by the component's id, so each
         // stays selectable.
         Pt mid = Pt.Lerp(p0, p1, 0.5);
-        double run1 = p0.DistanceTo(p1);
+        double span = p0.DistanceTo(p1);
         string id = comp.Id;
         IsoPolyline Pl(string layer, params Pt[] pts) =>
             sheet.Add(new IsoPolyline(layer, pts, true, false) { Tag = id, Group = id });
@@ -633,13 +633,13 @@ internal static class IsoDrawer
         switch (comp.Kind)
         {
             case PipeKind.Sleeve:
-                DrawSleeve(c, run, it, mid, dir, across, run1, F);
+                DrawSleeve(c, run, it, mid, dir, across, span, F);
                 break;
 
             case PipeKind.Coupling:
             {
                 // Rectangle across the run with one line across its centre.
-                double seg = System.Math.Clamp(run1, 0.8 * u, 2.6 * u) / 2;
+                double seg = Math.Clamp(span, 0.8 * u, 2.6 * u) / 2;
                 double d = 0.75 * u;
                 Pl(LayerCoupling,
                     mid - dir * seg + across * d, mid + dir * seg + across * d,
@@ -665,7 +665,7 @@ internal static class IsoDrawer
                 // Flange disc across the run. At a run end it sits back from
                 // the end by its own thickness, a blind by twice that.
                 bool blind = comp.StockName.Contains("BLIND", StringComparison.OrdinalIgnoreCase);
-                double inset = Math.Clamp(run1 / 2, 0.18 * u, 0.4 * u);
+                double inset = Math.Clamp(span / 2, 0.18 * u, 0.4 * u);
                 double shift = blind ? 2.0 * inset : inset;
                 double ft = 1.1 * u;
                 // At a run end the disc is pulled inward by the inset, or by twice the inset for a
@@ -674,7 +674,7 @@ internal static class IsoDrawer
                 if (it.T1 >= 0.999999 || it.T0 <= 1e-6)
                 {
                     Pt far = it.T1 >= 0.999999 ? p1 : p0;
-                    double pipeCut = FlangePipeCut(c, run1, comp);
+                    double pipeCut = FlangePipeCut(c, span, comp);
                     Pt end = it.T1 >= 0.999999 ? p1 - dir * pipeCut : p0 + dir * pipeCut;
                     double nom = comp.Ports.Count >= 2 ? comp.Ports[0].Point.DistanceTo(comp.Ports[1].Point) : comp.LengthMm ?? 0;
                     // Flange dimension data is collected only for end flanges that have a known
@@ -750,7 +750,7 @@ internal static class IsoDrawer
                 double bigHalf = (maxP >= minP ? 0.95 : 0.5) * u, smallHalf = (maxP >= minP ? 0.5 : 0.95) * u;
                 // Reducers shorter than 0.6 units are drawn one unit long around their centre, so
                 // the cone stays readable; the entry end stays on its own side.
-                if (run1 < 0.6 * u)
+                if (span < 0.6 * u)
                 {
                     Pt half = dir * (it.EntryT <= it.ExitT ? 0.5 * u : -0.5 * u);
                     big = mid - half;
@@ -812,7 +812,7 @@ internal static class IsoDrawer
             {
                 // Two triangles meeting at the centre, plus a stem and
                 // handwheel.
-                double seg = System.Math.Clamp(run1, 2 * u, 3.5 * u) / 2;
+                double seg = Math.Clamp(span, 2 * u, 3.5 * u) / 2;
                 double half = 0.9 * u;
                 Pl(LayerValve,
                     mid - dir * seg + across * half, mid - dir * seg - across * half, mid);

@@ -60,9 +60,9 @@ internal static class IsoDrawer
         sheet.AddLayer(LayerWelds, AciColor.White, 0.25);
         sheet.AddLayer(LayerEnds, 3, 0.25);
 
-        (double w, double he) = IsoLayout.Size(sk);
+        (double w, double h) = IsoLayout.Size(sk);
         // Symbol size reads off the spool's overall extent.
-        double u = Math.Max(Math.Max(w, he) * options.SymbolScale, 6.0);
+        double u = Math.Max(Math.Max(w, h) * options.SymbolScale, 6.0);
         var c = new Ctx(sheet, view, u)
         {
             FlangeGaps = flangeGaps ?? new Dictionary<string, double>(),
@@ -90,7 +90,7 @@ internal static class IsoDrawer
                          + Math.Pow(r.B.Position.Y - r.A.Position.Y, 2)),
                 r.A.Position, r.B.Position))
             .ToList();
-        var stats = new IsoStats(w, he, IsoLayout.Crossings(sk),
+        var stats = new IsoStats(w, h, IsoLayout.Crossings(sk),
             sk.Runs.Count, sk.Nodes.Count);
         return new IsoResult(sheet, view, mode, sk, stats, u, runs, c.Sleeves,
             c.Reducers, c.Flanges, welds, StartNode(sk)?.P);
@@ -792,7 +792,7 @@ internal static class IsoDrawer
                     .Select(r => (r, Math.Abs((r <= it.T0 ? it.T0 : it.T1) - r) * run.Length3D))
                     .Where(x => x.Item2 >= 1).OrderBy(x => x.Item2).Cast<(double, double)?>()
                     .FirstOrDefault();
-                Pt? runAnchor = null, diag = null; double runSpan2 = 0;
+                Pt? runAnchor = null, nearEnd = null; double referenceMm = 0;
                 if (onSpan is not null)
                 {
                     var (on, mm) = onSpan.Value;
@@ -800,11 +800,11 @@ internal static class IsoDrawer
                     // meets the reducer on the side facing its anchor.
                     Pt hi = it.EntryT <= it.ExitT ? big : small, lo = it.EntryT <= it.ExitT ? small : big;
                     runAnchor = Pt.Lerp(run.A.P, run.B.P, F(on));
-                    diag = on <= it.T0 ? hi : lo;
-                    runSpan2 = mm;
+                    nearEnd = on <= it.T0 ? hi : lo;
+                    referenceMm = mm;
                 }
                 c.Reducers.Add(new IsoReducerInfo(id, mid, IsoReducer.Sizes(comp),
-                    flat, runAnchor, diag, runSpan2, across));
+                    flat, runAnchor, nearEnd, referenceMm, across));
                 break;
             }
 

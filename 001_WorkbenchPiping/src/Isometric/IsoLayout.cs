@@ -120,7 +120,7 @@ internal static class IsoLayout
                 double dist0 = parent.P.DistanceTo(cur0);     // current child→run-parent distance
                 double minLen = 0.25 * runLength;             // minimum [schematic] run length
                 // Only ends are checked, so a moved end may still land on an inner node or a run.
-                bool placedAt(Pt at) => ends.All(e => ReferenceEquals(e, move) || e.P.DistanceTo(at) >= minSep);
+                bool IsClear(Pt at) => ends.All(e => ReferenceEquals(e, move) || e.P.DistanceTo(at) >= minSep);
                 bool done = false;
                 // 1) shorten along the run (preferred — the run keeps its meaning),
                 //    but never below the minimum run length.
@@ -134,7 +134,7 @@ internal static class IsoLayout
                     if (dist0 - shorten < minLen)
                         break;
                     var at = cur0 - dir * shorten;
-                    if (placedAt(at)) { move.P = at; done = true; }
+                    if (IsClear(at)) { move.P = at; done = true; }
                 }
                 // 2) then spread outwards if that still collides inside the run.
                 for (int s = 1; s <= 12 && !done; s++)
@@ -142,7 +142,7 @@ internal static class IsoLayout
                     // Lengthening uses half-minSep steps, up to 6 × minSep; if no spot clears
                     // every other end, the end stays where it was.
                     var at = cur0 + dir * (s * 0.5 * minSep);
-                    if (placedAt(at)) { move.P = at; done = true; }
+                    if (IsClear(at)) { move.P = at; done = true; }
                 }
             }
         }

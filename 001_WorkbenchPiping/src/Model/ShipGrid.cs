@@ -45,14 +45,14 @@ public sealed class ShipGrid {
     var s = usable.Sum(p => (p.Item1 - meanN) * (p.Item1 - meanN));
     // Least-squares slope of far distance against frame number: e.g. frames 3, 4 and 5 at 1800,
     // 2400 and 3000 give 600 per frame.
-    var s2 = usable.Sum(p => (p.Item1 - meanN) * (p.Item2 - meanFar)) / s;
+    var slope = usable.Sum(p => (p.Item1 - meanN) * (p.Item2 - meanFar)) / s;
     // A flat or falling slope cannot be a spacing.
-    if (s2 <= 0) return None;
+    if (slope <= 0) return None;
     // The slope is tried as millimetres, then inches, then metres, and the first that lands in 300
     // to 1500 mm wins; 0.6 fails as mm and inches but gives 600 as metres.
     foreach (var unit in Units)
-      if (s2 * unit >= MinSpacingMm && s2 * unit <= MaxSpacingMm)
-        return new ShipGrid(s2 * unit, 0);
+      if (slope * unit >= MinSpacingMm && slope * unit <= MaxSpacingMm)
+        return new ShipGrid(slope * unit, 0);
     return None;
   }
 

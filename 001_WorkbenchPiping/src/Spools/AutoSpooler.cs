@@ -59,13 +59,13 @@ public static partial class AutoSpooler
         // ends at ineligible parts are ignored.
         void Witness(string id, int port)
         {
-            var component = byId.TryGetValue(id, out var witness) ? witness : null;
+            var component = byId.TryGetValue(id, out var part) ? part : null;
             if (component?.Kind == PipeKind.Sleeve)
                 sleevePort[id] = sleevePort.TryGetValue(id, out var known) ? Math.Min(known, port) : port;
         }
         // Parts that are not sleeves (or sleeves never witnessed) always pass; a sleeve passes
         // only at its lowest port, so for ports 1 and 2 only connections at port 1 become edges.
-        bool Through(string id, int port) => !sleevePort.TryGetValue(id, out var branchedAt) || port == branchedAt;
+        bool Through(string id, int port) => !sleevePort.TryGetValue(id, out var lowest) || port == lowest;
 
         // The sleeve table must be complete before any edge is tested, hence a separate first pass
         // over all connections.
@@ -146,7 +146,7 @@ public static partial class AutoSpooler
         var model = (current.Unassigned?.Parts ?? Array.Empty<PipeComponent>()).ToDictionary(p => p.Id, StringComparer.Ordinal);
         var regions = proposed.ToDictionary(s => s.Name, s => s.Parts.ToList(), StringComparer.Ordinal);
         var edited = new HashSet<string>(StringComparer.Ordinal);   // operator-named targets
-        var stand = left.ToList();
+        var leftOver = left.ToList();
 
         foreach (var (id, target) in edits.Moves)
         {
@@ -156,8 +156,8 @@ public static partial class AutoSpooler
             // Removing from every region and from the left-over keeps each part in one place even
             // if it was moved earlier in the same list.
             foreach (var region in regions.Values) region.RemoveAll(p => p.Id == id);
-            stand.RemoveAll(p => p.Id == id);
-            if (target is null) stand.Add(part);
+            leftOver.RemoveAll(p => p.Id == id);
+            if (target is null) leftOver.Add(part);
             else
             {
                 // A target name not yet proposed creates a new region under exactly that name.
@@ -173,7 +173,7 @@ public static partial class AutoSpooler
             .OrderBy(kv => kv.Key, StringComparer.Ordinal)
             .Select(kv => new SpoolSummary(kv.Key, kv.Value.OrderBy(p => p.Id, StringComparer.Ordinal).ToList()) { Proposed = true, Edited = edited.Contains(kv.Key) })
             .ToList();
-        return (list, stand.OrderBy(p => p.Id, StringComparer.Ordinal).ToList());
+        return (list, leftOver.OrderBy(p => p.Id, StringComparer.Ordinal).ToList());
     }
 
     /// <summary>The next free name for a fresh region derived from <paramref name="like"/> (its

@@ -43,13 +43,13 @@ namespace Workbench.Piping.Production
                 // fallback, and with neither the length is zero, not null.
                 var d = OuterMm ?? DiameterMm ?? 0d;
                 // Unlike InchDiameter, this is not divided by 25.4 and stays in millimetres.
-                return System.Math.PI * d;
+                return Math.PI * d;
             }
         }
 
         /// <summary>True when the joint has an end in the given spool.</summary>
         public bool Involves(string spool) =>
-            string.Equals(SpoolA, spool, System.StringComparison.Ordinal) ||
-            string.Equals(SpoolB, spool, System.StringComparison.Ordinal);
+            string.Equals(SpoolA, spool, StringComparison.Ordinal) ||
+            string.Equals(SpoolB, spool, StringComparison.Ordinal);
     }
 }

@@ -56,7 +56,7 @@ public static class DxfSheetWriter
         {
             // Colour 7 is the DXF index that shows black on light backgrounds and white on dark
             // ones. Weight is in millimetres: 0.35 becomes 35.
-            var layer = new ACadSharp.Tables.Layer(l.Name) { Color = new Color((short)(blackLines ? 7 : l.Color)), LineWeight = (LineWeightType)Nearest((int)Math.Round(l.Weight * 100)) };
+            var layer = new ACadSharp.Tables.Layer(l.Name) { Color = new Color((short)(blackLines ? AciColor.White : l.Color)), LineWeight = (LineWeightType)Nearest((int)Math.Round(l.Weight * 100)) };
             doc.Layers.Add(layer);
             layers[l.Name] = layer;
         }

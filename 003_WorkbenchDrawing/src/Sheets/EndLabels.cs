@@ -40,7 +40,7 @@ public static class EndLabels
         // Labels without lines are dropped before anything is drawn.
         var all = items.Where(i => i.Lines.Count > 0).Select(i => (i, At: to + (i.At - from) * scale)).ToList();
         if (all.Count == 0) return placed;
-        if (sheet.FindLayer(layer) is null) sheet.AddLayer(layer, 7, 0.18);
+        if (sheet.FindLayer(layer) is null) sheet.AddLayer(layer, AciColor.White, 0.18);
 
         var segs = Balloons.Obstacles(sheet);
         var chosen = new List<(Pt At, double R)>();

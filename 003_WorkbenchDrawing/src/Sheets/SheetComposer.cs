@@ -42,7 +42,7 @@ public static class SheetComposer
         // 1. Template furniture on its own layers, original DWG coordinates.
         foreach (var layer in template.Graphics.Layers)
             sheet.AddLayer(layer.Name, layer.Color, layer.Weight);
-        sheet.AddLayer(LayerValues, 7, 0.25);
+        sheet.AddLayer(LayerValues, AciColor.White, 0.25);
         foreach (var e in template.Graphics.Entities)
             sheet.Add(e);
         if (!HasPaperRectangle(template))
@@ -53,7 +53,7 @@ public static class SheetComposer
         Box? pictureBox = content.Picture is { } pic0 ? PictureBoxFor(template, pic0) : null;
         if (content.Picture is { } pic && pictureBox is { } pb)
         {
-            sheet.AddLayer(LayerPicture, 7, 0.25);
+            sheet.AddLayer(LayerPicture, AciColor.White, 0.25);
             sheet.Add(new IsoImage(LayerPicture, new Pt(pb.X0, pb.Y0), new Pt(pb.X1, pb.Y1), pic.Data, pic.MediaType, pic.PixelWidth, pic.PixelHeight) { Tag = "view3d" });
             sheet.Add(new IsoPolyline(LayerPicture, [new Pt(pb.X0, pb.Y0), new Pt(pb.X1, pb.Y0), new Pt(pb.X1, pb.Y1), new Pt(pb.X0, pb.Y1)], true) { Tag = "view3d" });
         }

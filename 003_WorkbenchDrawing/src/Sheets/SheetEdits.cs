@@ -88,7 +88,7 @@ public sealed class SheetEdits
             if (string.IsNullOrWhiteSpace(free.Text)) continue;
             // The notes layer is created only once a text with visible content is found, so a
             // spool with no such text gets no empty layer.
-            if (sheet.FindLayer(LayerNotes) is null) sheet.AddLayer(LayerNotes, 7, 0.25);
+            if (sheet.FindLayer(LayerNotes) is null) sheet.AddLayer(LayerNotes, AciColor.White, 0.25);
 
             // Heights outside the range are pulled to the nearest bound: 1 becomes MinHeight, 50
             // becomes 20; a value already inside is kept as is.

@@ -165,12 +165,12 @@ public static class SheetTemplates
 
         public Builder()
         {
-            _sheet.AddLayer(LayerFrame, 7, 0.50);
-            _sheet.AddLayer(LayerBlock, 7, 0.35);
+            _sheet.AddLayer(LayerFrame, AciColor.White, 0.50);
+            _sheet.AddLayer(LayerBlock, AciColor.White, 0.35);
             _sheet.AddLayer(LayerLabels, 8, 0.18);
-            _sheet.AddLayer(LayerBom, 7, 0.25);
-            _sheet.AddLayer(LayerBomText, 7, 0.18);
-            _sheet.AddLayer(LayerOrient, 7, 0.25);
+            _sheet.AddLayer(LayerBom, AciColor.White, 0.25);
+            _sheet.AddLayer(LayerBomText, AciColor.White, 0.18);
+            _sheet.AddLayer(LayerOrient, AciColor.White, 0.25);
         }
 
         public void Frame()

@@ -41,7 +41,7 @@ public static class SleeveNotes
         var centroid = new Pt(targetSheet.Average(p => p.X), targetSheet.Average(p => p.Y));
         if (sheet.FindLayer(Layer) is null)
         {
-            sheet.AddLayer(Layer, 7, 0.18);
+            sheet.AddLayer(Layer, AciColor.White, 0.18);
         }
         var obstacles = Balloons.Obstacles(sheet);
         // The starting spot, 10 mm plus half the note height below the centroid, is only used if

@@ -10,9 +10,6 @@ namespace Workbench.Drawing;
 /// <summary>Write a laid-out <see cref="IsoSheet"/> as an AutoCAD .dxf.</summary>
 public static class DxfSheetWriter
 {
-    /// <summary>Cap height as a fraction of the nominal letter height.</summary>
-    public const double CapHeightRatio = 0.716;
-
     /// <summary>Snap to the common metric line-weight ladder.</summary>
     private static readonly int[] Weights = [0, 5, 9, 13, 15, 18, 20, 25, 30, 35, 40, 50, 53, 60, 70, 80, 90, 100, 106, 120, 140, 158, 200, 211];
 
@@ -145,7 +142,7 @@ public static class DxfSheetWriter
                         doc.Entities.Add(new TextEntity
                         {
                             Layer = layer, Value = $"3D view: {Path.GetFileName(onFile)} (IMAGEATTACH)",
-                            InsertPoint = new XYZ(min.X + 1, Y(max.Y) + 1, 0), Height = 1.6, Style = textStyle
+                            InsertPoint = new XYZ(min.X + 1, Y(max.Y) + 1, 0), Height = TextSize.MinCapMm, Style = textStyle
                         });
                     }
                     break;
@@ -170,7 +167,7 @@ public static class DxfSheetWriter
                     break;
                 case IsoText text:
                     // A DXF text's height is its cap height, while an ISO letter height is the character cell.
-                    var dxfText = new TextEntity { Layer = layer, Value = text.Value, InsertPoint = P(text.At), Height = Math.Max(text.Height * CapHeightRatio, 1.6), Style = textStyle,
+                    var dxfText = new TextEntity { Layer = layer, Value = text.Value, InsertPoint = P(text.At), Height = Math.Max(text.Height * TextSize.CapRatio, TextSize.MinCapMm), Style = textStyle,
                         Rotation = text.Rotation * Math.PI / 180, ObliqueAngle = text.Oblique * Math.PI / 180 };
                     // A left text carries no horizontal alignment and needs only the InsertPoint.
                     if (text.Anchor != TextAnchor.Left)

@@ -30,7 +30,7 @@ public static class Balloons
         List<BalloonPlacement> placements = new();
         double r = Radius;
         // Text height never drops below the fixed floor, however small Radius is.
-        double fh = Math.Max(r * 0.95, 2.23463687150838);
+        double fh = Math.Max(r * 0.95, TextSize.MinEm);
         // The layer is created only once, so later calls reuse its colour and weight.
         if (sheet.FindLayer(Layer) is null) sheet.AddLayer(Layer, AciColor.White, 0.25);
         // Collected once, before any balloon is added. Balloons placed in this call are tracked

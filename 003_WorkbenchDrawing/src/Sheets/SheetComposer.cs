@@ -253,7 +253,7 @@ public static class SheetComposer
     }
 
     /// <summary>Fit text into width <paramref name="width"/> without exceeding height <paramref name="height"/>, shrinking down to <paramref name="minHeight"/>; truncate with "." if even the minimum size doesn't fit.</summary>
-    private static (string text, double height) Fit(string text, double width, double height, double minHeight = 2.23463687150838)
+    private static (string text, double height) Fit(string text, double width, double height, double minHeight = TextSize.MinEm)
     {
         var shrink = height;
         if (text.Length * CharWidth * shrink > width)
@@ -404,7 +404,7 @@ public static class SheetComposer
         var h = Math.Min(2.6, (rowHeight - 1) / 2.3);
         // Returns null when two lines at this height would be smaller than the minimum text height
         // Fit allows, so the caller falls back to one shrunk line.
-        if (h < 2.23463687150838) return null;
+        if (h < TextSize.MinEm) return null;
         var capacity = Math.Max((int)(width / (CharWidth * h)), 4);
         if (text.Length <= capacity) return (text, "", h);
         // Break at the last space, or after a comma, that fits.

@@ -6,7 +6,7 @@ public sealed class SheetEdits
     /// <summary>Manually added free text lives on its own layer.</summary>
     public const string LayerNotes = "NOTES";
     /// <summary>Free‑text heights are clamped to this range.</summary>
-    public const double MinHeight = 2.23463687150838;
+    public const double MinHeight = TextSize.MinEm;
     public const double MaxHeight = 20;
 
     /// <summary>Edits that apply to the project as a whole — every spool.</summary>

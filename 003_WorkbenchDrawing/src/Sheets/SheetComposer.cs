@@ -449,17 +449,17 @@ public static class SheetComposer
             if (dirs[d].Length < 0.1) continue; // axis along the view direction: edge-on, nothing to draw
             var dir = dirs[d].Normalized();
             var tip = g.Origin + dir * g.Length;
-            sheet.Add(new IsoLine("ORIENTATION", g.Origin, tip));
+            sheet.Add(new IsoLine(SheetTemplates.LayerOrient, g.Origin, tip));
             var perp = dir.Perpendicular();
             var head = 2.6;
             var w = 0.9;
-            sheet.Add(new IsoPolyline("ORIENTATION", [tip, tip - dir * head + perp * w, tip - dir * head - perp * w], true, true));
+            sheet.Add(new IsoPolyline(SheetTemplates.LayerOrient, [tip, tip - dir * head + perp * w, tip - dir * head - perp * w], true, true));
             var label = d < t.AxisLabels.Length ? t.AxisLabels[d] : "";
             var anchor = dir.X < -0.3 ? TextAnchor.Right : (dir.X > 0.3 ? TextAnchor.Left : TextAnchor.Center);
             // Labels sit past the tip, pushed sideways the way the arrow points. They drop 3.0
             // below the tip unless the arrow points up.
             var labelAt = tip + dir * 1.5 + new Pt(dir.X < -0.3 ? -0.8 : (dir.X > 0.3 ? 0.8 : 0), dir.Y < -0.3 ? -0.4 : 3.0);
-            sheet.Add(new IsoText("ORIENTATION", labelAt, label, 2.4, Anchor: anchor));
+            sheet.Add(new IsoText(SheetTemplates.LayerOrient, labelAt, label, 2.4, Anchor: anchor));
         }
     }
 

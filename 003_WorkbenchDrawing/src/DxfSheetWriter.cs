@@ -115,10 +115,10 @@ public static class DxfSheetWriter
                     {
                         var t = i / (double)bezierSegments;
                         var s = 1 - t;
-                        var cubic = (double a, double c, double d) => s * s * a + 2 * s * t * c + t * t * d;
+                        var quadratic = (double a, double c, double d) => s * s * a + 2 * s * t * c + t * t * d;
                         bez.Vertices.Add(new LwPolyline.Vertex(P2(new Pt(
-                            cubic(b.A.X, b.Control.X, b.B.X),
-                            cubic(b.A.Y, b.Control.Y, b.B.Y)))));
+                            quadratic(b.A.X, b.Control.X, b.B.X),
+                            quadratic(b.A.Y, b.Control.Y, b.B.Y)))));
                     }
                     doc.Entities.Add(bez);
                     break;

@@ -53,7 +53,7 @@ public static class Dimensions
             : new Pt(segs.Average(s => (s.A.X + s.B.X) / 2), segs.Average(s => (s.A.Y + s.B.Y) / 2));
 
         var chosen = new List<Balloons.Seg>();
-        var named = new List<(Pt Centre, double Radius)>();
+        var texts = new List<(Pt Centre, double Radius)>();
         int n = 0;
         foreach (var (item, a, b) in measured)
         {
@@ -120,8 +120,8 @@ public static class Dimensions
                         - (normal.X * (a.X - centre.X) + normal.Y * (a.Y - centre.Y)) / Math.Max(area.Width, 1) * 2;
 
                     // The line ends and the text must stay on the sheet.
-                    foreach (var quad in new[] { a2, b2, reference })
-                        if (quad.X < area.X0 + 1 || quad.X > area.X1 - 1 || quad.Y < area.Y0 + 1 || quad.Y > area.Y1 - 1)
+                    foreach (var point in new[] { a2, b2, reference })
+                        if (point.X < area.X0 + 1 || point.X > area.X1 - 1 || point.Y < area.Y0 + 1 || point.Y > area.Y1 - 1)
                             s += 2000;
                     // Crossing or crowding the drawing's own lines counts against a placement.
                     foreach (var g in segs)
@@ -140,7 +140,7 @@ public static class Dimensions
                     }
                     // Overlapping a text already placed adds 1000, nearly as bad as leaving the
                     // sheet.
-                    foreach (var (c, rad2) in named)
+                    foreach (var (c, rad2) in texts)
                     {
                         if (reference.DistanceTo(c) < clearance + rad2) s += 1000;
                     }
@@ -174,7 +174,7 @@ public static class Dimensions
             chosen.Add(new Balloons.Seg(pa - u * ext, pb + u * ext));
             chosen.Add(new Balloons.Seg(a + axis * Gap, pa + axis * Over));
             chosen.Add(new Balloons.Seg(b + axis * Gap, pb + axis * Over));
-            named.Add((referenceAt, clearance));
+            texts.Add((referenceAt, clearance));
             placed.Add(new DimensionPlacement(item.Key, pickOffset, referenceAt, pa - u * ext, pb + u * ext));
         }
         return placed;

@@ -124,12 +124,12 @@ public static class SheetComposer
 
             // The sheet positions of the drawing's min and max corners before any offset. They
             // give the range the user offset may move the drawing without leaving the body.
-            var cornersAt = to + (min - from) * scale;
-            var cornersAt0 = to + (max - from) * scale;
+            var minAt = to + (min - from) * scale;
+            var maxAt = to + (max - from) * scale;
             // The offset is measured against body, the area clear of the gizmo, not the one with
             // the picture carved out, so a nudge may move the drawing next to the picture. Where
             // the drawing is wider or taller than body, that axis gets no offset at all.
-            offset = new Pt(Limit(content.DrawingOffset.X, body.X0 - cornersAt.X, body.X1 - cornersAt0.X), Limit(content.DrawingOffset.Y, body.Y0 - cornersAt.Y, body.Y1 - cornersAt0.Y));
+            offset = new Pt(Limit(content.DrawingOffset.X, body.X0 - minAt.X, body.X1 - maxAt.X), Limit(content.DrawingOffset.Y, body.Y0 - minAt.Y, body.Y1 - maxAt.Y));
             to += offset;
 
             foreach (var e in content.Drawing.Entities)

@@ -79,9 +79,9 @@ public static class WeldNumbers
             var best = anchor + new Pt(0, -3); // start below the ball
             double bc = double.MaxValue;
             // try 16 directions at increasing distances: prefer closest
-            for (int ring = 0; ring < 16; ring++)
+            for (int spoke = 0; spoke < 16; spoke++)
             {
-                double a = ring * Math.PI / 8;
+                double a = spoke * Math.PI / 8;
                 var dir = new Pt(Math.Cos(a), -Math.Sin(a));
                 foreach (double rr in new[] { 2.6, 3.4, 4.4, 5.6 })
                 {

@@ -64,9 +64,9 @@ public static class Balloons
             // score wins, and ties keep the earlier candidate.
             for (int a = 0; a < 16 && !manual; a++)
             {
-                double b = a * Math.PI / 8;
+                double angle = a * Math.PI / 8;
                 // Y is negated, so the angle turns the opposite way to the usual y-up convention.
-                Pt unit = new(Math.Cos(b), -Math.Sin(b));
+                Pt unit = new(Math.Cos(angle), -Math.Sin(angle));
                 foreach (double length in new[] { 2.4, 3.3, 4.4, 5.8, 7.6 })
                 {
                     Pt candidate = anchor + unit * (length * r);

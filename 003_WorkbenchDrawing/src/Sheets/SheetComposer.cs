@@ -151,9 +151,9 @@ public static class SheetComposer
                 labels.AddRange(EndLabels.Place(sheet, content.EndLabels, scale, from, to, bodyArea, offsets: content.LabelOffsets));
             placedLabels = labels;
 
-            // Clamps wanted to the range pl to pm. When that range is empty, meaning the drawing
+            // Clamps wanted to the range low to high. When that range is empty, meaning the drawing
             // overflows on that axis, it returns 0.
-            double Limit(double wanted, double pl, double pm) => pl > pm ? 0 : Math.Clamp(wanted, pl, pm);
+            double Limit(double wanted, double low, double high) => low > high ? 0 : Math.Clamp(wanted, low, high);
         }
 
         // 3. Fields: defaults, then values. A field that has no value in content draws nothing.
@@ -465,16 +465,16 @@ public static class SheetComposer
 
     private static IsoEntity Transform(IsoEntity e, double k, Pt from, Pt to)
     {
-        Pt lr(Pt p) => to + (p - from) * k;
+        Pt Map(Pt p) => to + (p - from) * k;
         return e switch
         {
-            IsoLine l => l with { A = lr(l.A), B = lr(l.B) },
-            IsoPolyline p => p with { Points = [.. p.Points.Select(lr)] },
-            IsoBezier b => b with { A = lr(b.A), Control = lr(b.Control), B = lr(b.B) },
-            IsoCircle c => c with { Center = lr(c.Center), Radius = c.Radius * k },
-            IsoArc a => a with { Center = lr(a.Center), Radius = a.Radius * k },
-            IsoImage i => i with { Min = lr(i.Min), Max = lr(i.Max) },
-            IsoText t => t with { At = lr(t.At), Height = t.Height * k },
+            IsoLine l => l with { A = Map(l.A), B = Map(l.B) },
+            IsoPolyline p => p with { Points = [.. p.Points.Select(Map)] },
+            IsoBezier b => b with { A = Map(b.A), Control = Map(b.Control), B = Map(b.B) },
+            IsoCircle c => c with { Center = Map(c.Center), Radius = c.Radius * k },
+            IsoArc a => a with { Center = Map(a.Center), Radius = a.Radius * k },
+            IsoImage i => i with { Min = Map(i.Min), Max = Map(i.Max) },
+            IsoText t => t with { At = Map(t.At), Height = t.Height * k },
             _ => e
         };
     }

@@ -42,13 +42,13 @@ public static class WeldNumbers
             int best = -1;
             // A sequence point must lie within 0.05 of a weld centre. Each weld is taken at most
             // once, and points that match nothing are skipped.
-            double db = 0.05;
+            double nearest = 0.05;
             for (int k = 0; k < remaining.Count; k++)
             {
                 var dist = remaining[k].d.Center.DistanceTo(p);
-                if (dist < db)
+                if (dist < nearest)
                 {
-                    db = dist;
+                    nearest = dist;
                     best = k;
                 }
             }
@@ -77,7 +77,7 @@ public static class WeldNumbers
             double radius = Math.Max(tw / 2, th / 2) + 0.3;
             var anchor = d.Center;
             var best = anchor + new Pt(0, -3); // start below the ball
-            double bc = double.MaxValue;
+            double bestCost = double.MaxValue;
             // try 16 directions at increasing distances: prefer closest
             for (int spoke = 0; spoke < 16; spoke++)
             {
@@ -99,7 +99,7 @@ public static class WeldNumbers
                         if (Balloons.DistanceToSegment(c, s) < radius) cost += 100;
                     foreach (var p in placed)
                         if (c.DistanceTo(p.centre) < radius + p.radius) cost += 1000;
-                    if (cost < bc) { bc = cost; best = c; }
+                    if (cost < bestCost) { bestCost = cost; best = c; }
                 }
             }
             // The text is inserted 0.35 text heights above the chosen point.

@@ -91,8 +91,7 @@ public static class EndLabels
                     Group = "end:" + (n + 1),
                 });
             // The short leader from the sketch to the text, kept clear of it.
-            var d2 = centre - at;
-            var dir = d2.Normalized();
+            var dir = (centre - at).Normalized();
             // No leader is drawn when the text sits within r + 3 of its point.
             if (centre.DistanceTo(at) > r + 3)
                 sheet.Add(new IsoLine(layer, at, centre - dir * Math.Min(r, centre.DistanceTo(at) - 0.5), LineStyle.Continuous) { Group = "end:" + (n + 1) });

@@ -67,10 +67,8 @@ public static class SheetComposer
         IReadOnlyList<LabelPlacement> placedLabels = [];
         var scaleText = "NTS";
         var offset = default(Pt);
-        if (content.Drawing is { } drawing && drawing.Bounds() is var (raw0, raw1))
+        if (content.Drawing is { } drawing && drawing.Bounds() is var (min, max))
         {
-            var min = raw0;
-            var max = raw1;
             foreach (var l in content.Drawing.Layers)
                 if (sheet.FindLayer(l.Name) == null)
                     sheet.AddLayer(l.Name, l.Color, l.Weight);
@@ -269,10 +267,9 @@ public static class SheetComposer
 
     private static void DrawValue(IsoSheet sheet, FieldDef f, string value)
     {
-        var text = value;
         // A measured value origin wins; otherwise the value sits left-aligned in the cell.
         var room = f.ValueAt is { } at ? Math.Max(f.Cell.X1 - at.X - 1.2, 4) : f.Cell.Width - 2.4;
-        var (txt, h) = Fit(text, room, f.ValueHeight);
+        var (txt, h) = Fit(value, room, f.ValueHeight);
         var pos = f.ValueAt is { } o
             ? o
             : new Pt(f.Cell.X0 + 1.2, f.Cell.Y1 - 1.6 - (f.Label.Length == 0 ? (f.Cell.Height - h) / 2 - 0.4 : 0));

@@ -50,8 +50,8 @@ public sealed record IsoArc(string Layer, Pt Center, double Radius, double Start
     /// sign here once and nowhere else.
     /// </summary>
     public Pt At(double degrees) => new(
-        Center.X + Radius * System.Math.Cos(degrees * System.Math.PI / 180.0),
-        Center.Y - Radius * System.Math.Sin(degrees * System.Math.PI / 180.0));
+        Center.X + Radius * Math.Cos(degrees * Math.PI / 180.0),
+        Center.Y - Radius * Math.Sin(degrees * Math.PI / 180.0));
 
     /// <summary>
     /// The angular extent of the arc, swept in the direction of increasing

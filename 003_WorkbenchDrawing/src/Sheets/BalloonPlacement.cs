@@ -1,6 +1,3 @@
-using ACadSharp;
-using ACadSharp.Entities;
-
 namespace Workbench.Drawing.Sheets;
 
 /// <summary>Where one balloon is placed: its centre, the anchor it points at, and its radius.</summary>

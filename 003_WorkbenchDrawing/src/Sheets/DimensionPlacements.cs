@@ -12,7 +12,7 @@ public sealed record DimensionItem(Pt A, Pt B, string Text, Pt Across, bool Shor
     /// becomes "12.3" and 5.0 becomes "5". Dimensions with the same label whose ends round alike
     /// share a key.
     /// </summary>
-    public string Key => Id ?? (Text + "@" + A.X.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + "," +
+    public string Key => Id ?? (Text + "@" + A.X.ToString("0.#", CultureInfo.InvariantCulture) + "," +
                                  A.Y.ToString("0.#", CultureInfo.InvariantCulture) + "," + B.X.ToString("0.#", CultureInfo.InvariantCulture) + "," + B.Y.ToString("0.#", CultureInfo.InvariantCulture));
 }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace Workbench.Drawing.Sheets;
@@ -11,8 +12,8 @@ public sealed record EndLabelItem(Pt At, IReadOnlyList<string> Lines,
 {
     /// <summary>The identity a hand-set position is kept under: the caller's handle, or
     /// the lines and the point they label.</summary>
-    public string Key => Id ?? string.Join("/", Lines) + "@" + At.X.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)
-        + "," + At.Y.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
+    public string Key => Id ?? string.Join("/", Lines) + "@" + At.X.ToString("0.#", CultureInfo.InvariantCulture)
+        + "," + At.Y.ToString("0.#", CultureInfo.InvariantCulture);
 }
 
 public sealed record LabelPlacement(string Key, Pt Offset, Pt Centre, double Height);

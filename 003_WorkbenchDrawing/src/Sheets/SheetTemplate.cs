@@ -9,7 +9,7 @@ public sealed record GizmoSpot(Pt Origin, double Length);
 public sealed class SheetTemplate
 {
     public SheetTemplate(string name, string description, double width, double height,
-        IsoSheet graphics, Box drawingArea, System.Collections.Generic.IReadOnlyList<FieldDef> fields,
+        IsoSheet graphics, Box drawingArea, IReadOnlyList<FieldDef> fields,
         BomTable bom, GizmoSpot gizmo, string[] axisLabels)
     {
         // Arguments are stored exactly as passed, with no null or range checks, so a zero or
@@ -32,7 +32,7 @@ public sealed class SheetTemplate
     /// <summary>
     /// This is the same list instance that was passed in.
     /// </summary>
-    public System.Collections.Generic.IReadOnlyList<FieldDef> Fields { get; }
+    public IReadOnlyList<FieldDef> Fields { get; }
     public BomTable Bom { get; }
     public GizmoSpot Gizmo { get; }
 
@@ -41,4 +41,4 @@ public sealed class SheetTemplate
 }
 
 /// <summary>An imported template holding the mapping notes.</summary>
-public sealed record ImportedTemplate(SheetTemplate Template, System.Collections.Generic.IReadOnlyList<string> Notes);
+public sealed record ImportedTemplate(SheetTemplate Template, IReadOnlyList<string> Notes);

@@ -69,7 +69,7 @@ public static class CadToIfc
             using var reader = new StreamReader(path);
             char[] head = new char[2048];
             int read = reader.Read(head, 0, head.Length);
-            return new string(head, 0, read).Contains("Workbench CAD import", StringComparison.Ordinal);
+            return new string(head, 0, read).Contains(InteropIfcWriter.ApplicationName, StringComparison.Ordinal);
         }
         catch (IOException) { return false; }
     }

@@ -241,7 +241,7 @@ public static class InteropIfcWriter
                 if (polyline.Closed && points.Count > 1) points.Add(points[0]);
                 // Every polyline becomes a tube of fixed size 0.25 in model units, which are
                 // metres here, made into the same faceted brep form as the meshes.
-                sr.Items.Add(Brep(ifc, GeometryUtil.TubeMesh(points, 0.25)));
+                sr.Items.Add(Brep(ifc, GeometryUtil.TubeMesh(points, GeometryUtil.DefaultWireHalfWidth)));
             }
         });
 

@@ -304,7 +304,7 @@ public static class CadDwgDxfReader
                 }
                 break;
             }
-            case global::ACadSharp.Entities.Mesh subdMesh:
+            case Mesh subdMesh:
             {
                 var mesh = new ImportedMesh();
                 foreach (XYZ v in subdMesh.Vertices) mesh.Vertices.Add(FromXYZ(v));

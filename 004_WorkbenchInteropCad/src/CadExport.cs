@@ -4,7 +4,6 @@ using ACadSharp.Entities;
 using ACadSharp.IO;
 using ACadSharp.Tables;
 using CSMath;
-using ImportedPoint = Workbench.Interop.Cad.ImportedPoint;
 
 namespace Workbench.Interop.Cad;
 

@@ -126,7 +126,7 @@ public static class InteropIfcWriter
                 });
 
                 var memberProxies = block.Members
-                    .Select(m => (IfcObjectDefinition)Proxy(ifc, context, site, m, block.BlockName)).ToList();
+                    .Select(m => Proxy(ifc, context, site, m, block.BlockName)).ToList();
                 // An assembly whose block has no members gets no aggregation relation, as the
                 // relation needs at least one related object.
                 if (memberProxies.Count > 0)

@@ -40,15 +40,15 @@ public static class GeometryUtil
                 mesh.Vertices.Add(Add(point, Scale(up, -halfWidth)));
             }
 
-            // Four quads, two triangles each, join the start ring to the end ring; (side_index +
+            // Four quads, two triangles each, join the start ring to the end ring; (sideIndex +
             // 1) % 4 wraps side 3 back to vertex 0. Each segment is an open square tube with no
             // end caps.
-            for (int side_index = 0; side_index < 4; side_index++)
+            for (int sideIndex = 0; sideIndex < 4; sideIndex++)
             {
-                int a = baseIndex + side_index;
-                int b = baseIndex + (side_index + 1) % 4;
-                int c = baseIndex + 4 + side_index;
-                int d = baseIndex + 4 + (side_index + 1) % 4;
+                int a = baseIndex + sideIndex;
+                int b = baseIndex + (sideIndex + 1) % 4;
+                int c = baseIndex + 4 + sideIndex;
+                int d = baseIndex + 4 + (sideIndex + 1) % 4;
                 mesh.Triangles.Add((a, b, d));
                 mesh.Triangles.Add((a, d, c));
             }

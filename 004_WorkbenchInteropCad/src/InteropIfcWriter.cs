@@ -61,7 +61,7 @@ public static class InteropIfcWriter
                 r.RelatingObject = project;
                 r.RelatedObjects.Add(site);
             });
-            var layerSpatial = ifc.Instances.New<IfcRelContainedInSpatialStructure>(r => r.RelatingStructure = site);
+            var siteContainment = ifc.Instances.New<IfcRelContainedInSpatialStructure>(r => r.RelatingStructure = site);
 
             // layer groups collect their members
             var groupMembers = new Dictionary<string, List<IfcObjectDefinition>>(StringComparer.Ordinal);
@@ -81,7 +81,7 @@ public static class InteropIfcWriter
                 // Loose entities pass no block name, so their property set never holds a Block
                 // property.
                 var proxy = Proxy(ifc, context, site, entity, null);
-                layerSpatial.RelatedElements.Add(proxy);
+                siteContainment.RelatedElements.Add(proxy);
                 GroupAdd(entity.Layer, proxy);
             }
 
@@ -99,7 +99,7 @@ public static class InteropIfcWriter
                         lp.RelativePlacement = Origin(ifc);
                     });
                 });
-                layerSpatial.RelatedElements.Add(assembly);
+                siteContainment.RelatedElements.Add(assembly);
                 GroupAdd(block.Layer, assembly);
 
                 ifc.Instances.New<IfcPropertySet>(ps =>

@@ -73,7 +73,7 @@ public sealed class ProjectPackageReader : IDisposable
         try
         {
             using var zip = ZipFile.OpenRead(path);
-            var entry = zip.GetEntry("Version.json");
+            var entry = zip.GetEntry(PackageFormat.VersionEntry);
             if (entry is null) return null;
             using var reader = new StreamReader(entry.Open(), Encoding.UTF8, true);
             return ParseManifest(reader.ReadToEnd());
@@ -136,7 +136,7 @@ public sealed class ProjectPackageReader : IDisposable
     /// </summary>
     private void Load()
     {
-        var versionEntry = _zip.GetEntry("Version.json")
+        var versionEntry = _zip.GetEntry(PackageFormat.VersionEntry)
             ?? throw new PackageFormatException("Version.json is missing — this is not a Workbench or IFC Viewer package.");
         Manifest = ParseManifest(ReadText(versionEntry));
 
@@ -158,7 +158,7 @@ public sealed class ProjectPackageReader : IDisposable
             if (lower == "weights.json") { WeightsJson = ReadText(entry); continue; }
 
             // Sheet drawings under Sheets/ are held raw as bytes.
-            if (entry.FullName.StartsWith("Sheets/", StringComparison.Ordinal) && lower.EndsWith(".dxf", StringComparison.Ordinal))
+            if (entry.FullName.StartsWith(PackageFormat.SheetsFolder, StringComparison.Ordinal) && lower.EndsWith(".dxf", StringComparison.Ordinal))
             {
                 using var stream = entry.Open();
                 using var ms = new MemoryStream();

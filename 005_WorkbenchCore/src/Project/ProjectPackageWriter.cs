@@ -34,10 +34,10 @@ public sealed class ProjectPackageWriter : IDisposable
 
         // The manifest always records format "Workbench.Project" version 2; the reader rejects it
         // if its maximum for that format is lower.
-        var manifest = new PackageManifest("Workbench.Project", 2,
+        var manifest = new PackageManifest(PackageFormat.ProjectName, PackageFormat.ProjectVersion,
             appVersion, DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"));
-        AddEntry("Version.json", Serialize(manifest));
-        AddEntry("Project.json", Serialize(info ?? new ProjectInfo(
+        AddEntry(PackageFormat.VersionEntry, Serialize(manifest));
+        AddEntry(PackageFormat.ProjectEntry, Serialize(info ?? new ProjectInfo(
             Path.GetFileNameWithoutExtension(finalPath), manifest.Created, manifest.Created)));
     }
 

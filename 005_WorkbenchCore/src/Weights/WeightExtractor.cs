@@ -2,25 +2,25 @@ using Workbench.Core.Review;
 
 namespace Workbench.Core.Weights;
 
-/// <summary>Unit the weighing report is written in, per basis (spec §10.1, §14). <see cref="Millimetre"/> is the IFC/Tekla
+/// <summary>Unit the weighing report is written in, per basis. <see cref="Millimetre"/> is the IFC/Tekla
 /// report's unit; <see cref="Inch"/> is the imperial sheets'.</summary>
 public enum LengthUnit { Auto, Millimetre, Metre, Inch = 3, Foot }
 
 /// <summary>
 /// A weighing report's per-element <b>dry</b> weight (IFC) or <b>wet</b> weight (AutoCAD),
-/// its CG, and the element's full property set (spec §10.1). Record-style equality so a removed
-/// item (its prior <i>values</i>) can be restored on a filter reset (spec §13.4).
+/// its CG, and the element's full property set. Record-style equality so a removed
+/// item (its prior <i>values</i>) can be restored on a filter reset.
 /// </summary>
 public sealed record WeightItem(
     string Model, int Label, string GlobalId, string Name, string StockName,
     double? Kg, CgPoint? Cg, bool UnitAssumed,
     IReadOnlyDictionary<string, string> Values)
 {
-    /// <summary>The weighing report's key, <c>"{Model}:{Label}"</c> (spec §10.1).</summary>
+    /// <summary>The weighing report's key, <c>"{Model}:{Label}"</c>.</summary>
     public string Id => $"{Model}:{Label.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
 
     /// <summary>The 1-based ordinal of this occurrence among the model's duplicate-<see cref="GlobalId"/>
-    /// occurrences in <see cref="WeightExtractor.Extract"/>'s result (spec §3.8); <c>0</c> otherwise.</summary>
+    /// occurrences in <see cref="WeightExtractor.Extract"/>'s result; <c>0</c> otherwise.</summary>
     public int Ordinal { get; init; }
 
     /// <summary>
@@ -30,12 +30,12 @@ public sealed record WeightItem(
     public string Key => Model + "|" + (string.IsNullOrEmpty(GlobalId) ? "#" + Label.ToString(System.Globalization.CultureInfo.InvariantCulture) : Ordinal > 0 ? GlobalId + "~" + Ordinal.ToString(System.Globalization.CultureInfo.InvariantCulture) : GlobalId);
 }
 
-/// <summary>Reads each element's weight and CG from the loaded reports (spec §10.1).</summary>
+/// <summary>Reads each element's weight and CG from the loaded reports.</summary>
 public static class WeightExtractor
 {
     /// <summary>
     /// Each element's weight and CG. A report with no recognised weight/CG columns yields nothing.
-    /// <paramref name="cgUnit"/> is <b>the CG axes only</b> (spec §11.3's split) — the weight unit is
+    /// <paramref name="cgUnit"/> is <b>the CG axes only</b> — the weight unit is
     /// detected per element; when the CG unit is <see cref="LengthUnit.Auto"/>, the CG axes take
     /// <see cref="LengthUnit.Inch"/> when the element's weight is in pounds, else
     /// <see cref="LengthUnit.Millimetre"/>. Detection is per element, so a model mixing metric and
@@ -115,7 +115,7 @@ public static class WeightExtractor
     /// </summary>
     private static readonly string[] DataKeys = ["Dry Weight", "Wet Weight", "Weight", "CG Point", "LCG"];
 
-    /// <summary>The weight properties read for <paramref name="basis"/>, in order (spec §10.1, §14):
+    /// <summary>The weight properties read for <paramref name="basis"/>, in order:
     /// <b>Dry</b> — "Dry Weight", then "Weight"; <b>Wet</b> — "Wet Weight", then "Dry Weight",
     /// then "Weight".</summary>
     public static IReadOnlyList<string> WeightProperties(WeightBasis basis)

@@ -4,7 +4,7 @@ namespace Workbench.Core.Weights;
 public enum RuleOp { Exists, Equals, Contains, StartsWith }
 
 /// <summary>One rule: an element belongs to <see cref="Group"/> when its <see cref="Property"/>
-/// passes <see cref="Op"/> against <see cref="Value"/> (spec §10.4).</summary>
+/// passes <see cref="Op"/> against <see cref="Value"/>.</summary>
 public sealed record GroupRule(string Group, string Property, RuleOp Op = RuleOp.Exists, string Value = "")
 {
     public bool Matches(IReadOnlyDictionary<string, string> values)
@@ -38,5 +38,5 @@ public sealed record GroupRule(string Group, string Property, RuleOp Op = RuleOp
 /// <summary>One weighing-report group: its name (e.g. "STR_INT") and its <see cref="MarginPercent"/>.</summary>
 public sealed record WeightGroupDef(string Name, double MarginPercent = 0);
 
-/// <summary>One deadweight item: a weight and its own centre of gravity in metres (spec §11.4).</summary>
+/// <summary>One deadweight item: a weight and its own centre of gravity in metres.</summary>
 public sealed record DeadweightItem(string Name, string Category, double Kg, double Lcg, double Tcg, double Vcg);

@@ -215,7 +215,7 @@ public static class WeightCalculator
             cgKg += g.TotalKg;
         }
 
-        var cg2 = cgKg > 0 ? new CgPoint(l / cgKg, t / cgKg, v / cgKg) : (CgPoint?)null;
+        var lightshipCg = cgKg > 0 ? new CgPoint(l / cgKg, t / cgKg, v / cgKg) : (CgPoint?)null;
         // Coverage is weighted by mass, e.g. 80 t at 1.0 and 20 t at 0.5 gives 0.9 rather than the
         // plain average of 0.75.
         var coverage = total > 0 ? groups.Sum(g => g.TotalKg * g.CgCoverage) / total : 0;
@@ -227,7 +227,7 @@ public static class WeightCalculator
             groups.Sum(g => g.WithoutCg),
             kg,
             kg > 0 ? margin / kg * 100 : 0,
-            margin, total, cg2,
+            margin, total, lightshipCg,
             // A Lightship figure built from items that mostly lack a CG is a mass with a
             // CG attached, not a ship's Lightship - and the coverage says so, instead of
             // the trim check comparing a complete-looking number against a target.
@@ -297,15 +297,15 @@ public static class WeightCalculator
         // The divisor is only the mass that contributed moments, e.g. 500 t of Lightship without a
         // CG plus 50 t of fuel gives a CG taken over the 50 t alone.
         var totalCgKg = total - withoutCg;
-        var cg3 = totalCgKg > 0
+        var conditionCg = totalCgKg > 0
             ? new CgPoint(mL / totalCgKg, mT / totalCgKg, mV / totalCgKg)
             : (CgPoint?)null;
         var checks = condition.Target is null
             ? []
-            : Check(condition.Target, total, cg3);
+            : Check(condition.Target, total, conditionCg);
 
         return new ConditionResult(
-            condition.Name, addedKg, weightOnly, total, cg3, rows, checks);
+            condition.Name, addedKg, weightOnly, total, conditionCg, rows, checks);
     }
 
     // ------------------------------------------------------------------

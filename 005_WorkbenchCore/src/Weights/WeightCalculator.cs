@@ -31,7 +31,7 @@ public static class WeightCalculator
         foreach (var r in rules)
             if (r.Matches(item.Values)) return r.Group;
         // An empty rule list sends every item here.
-        return "Unassigned";
+        return WeightsDocument.Unassigned;
     }
 
     /// <summary>
@@ -146,7 +146,7 @@ public static class WeightCalculator
         }
         // "Unassigned" is only a row when something actually landed in it.
         groups.RemoveAll(g => g.Items == 0
-            && string.Equals(g.Name, "Unassigned", StringComparison.OrdinalIgnoreCase));
+            && string.Equals(g.Name, WeightsDocument.Unassigned, StringComparison.OrdinalIgnoreCase));
 
         // Lightship is the sum of every group, margins included - and it is a sum,
         // which means the CG that falls out of it is the balance of the ship, not a

@@ -93,11 +93,10 @@ public static class WeightEdits
             // An override with nothing left in it is removed rather than kept empty, so
             // undoing an exclude genuinely restores "no override" instead of leaving a
             // husk that is invisible in the table but stays in the document.
-            var result = next;
             // Every target is counted, including ones whose operation changed nothing, such as
             // None or including an item that was never excluded.
             changed++;
-            if (result is null || result.IsEmpty)
+            if (next is null || next.IsEmpty)
             {
                 // BulkOp.None also lands here and removes any override the item already had.
                 byKey.Remove(key);
@@ -106,7 +105,7 @@ public static class WeightEdits
             {
                 // New keys go to the end, so existing overrides keep their place in the document.
                 if (existing is null) order.Add(key);
-                byKey[key] = result;
+                byKey[key] = next;
             }
         }
         // Distinct removes repeated keys left over from the old list, and the ContainsKey check

@@ -26,13 +26,13 @@ public static class BcfExchange
     {
         // The expression computes up minus (up·d)d with up = (0,0,1), so up·d is simply
         // direction[2]; this only yields a unit result when direction is already normalised.
-        double f0 = direction[2];
-        double[] kx = [-f0 * direction[0], -f0 * direction[1], 1 - f0 * direction[2]];
-        double l = Math.Sqrt(kx[0] * kx[0] + kx[1] * kx[1] + kx[2] * kx[2]);
-        // A direction of (0,0,±1) leaves kx at zero length, so this check guards the division
+        double along = direction[2];
+        double[] up = [-along * direction[0], -along * direction[1], 1 - along * direction[2]];
+        double l = Math.Sqrt(up[0] * up[0] + up[1] * up[1] + up[2] * up[2]);
+        // A direction of (0,0,±1) leaves up at zero length, so this check guards the division
         // below.
         if (l < 1e-6) return [0, 1, 0];
-        return [kx[0] / l, kx[1] / l, kx[2] / l];
+        return [up[0] / l, up[1] / l, up[2] / l];
     }
 
     static double[]? ViewerPoint(double[]? ifc) => ifc == null ? null : IfcToViewer(ifc);

@@ -20,7 +20,7 @@ public static class CommentsReport
     private static readonly string[] Order = { "Open", "InProgress", "Resolved", "Rejected" };
 
     /// <summary>
-    /// Every key in Order must be here, because rows look up their heading by the state that St
+    /// Every key in Order must be here, because rows look up their heading by the state that Status
     /// returns.
     /// </summary>
     private static readonly Dictionary<string, string> StateNames = new Dictionary<string, string>
@@ -43,11 +43,11 @@ public static class CommentsReport
         // The picture column is added to the whole table only if at least one comment has a usable
         // picture.
         bool anyImage = comments.Any(c => Pic(c).Length > 0);
-        // St always returns a value that is in Order, so IndexOf is never -1. Priority "High"
+        // Status always returns a value that is in Order, so IndexOf is never -1. Priority "High"
         // sorts as 0, "Low" as 2, and anything else (missing included) as 1. For example, #1
         // Open/Low, #2 Open/High and #3 Resolved/High come out as 2, 1, 3.
-        var rows = numbered.OrderBy(x => Array.IndexOf(Order, St(x.C)))
-                           .ThenBy(x => Gs(x.C, "priority") == "High" ? 0 : Gs(x.C, "priority") == "Low" ? 2 : 1)
+        var rows = numbered.OrderBy(x => Array.IndexOf(Order, Status(x.C)))
+                           .ThenBy(x => Str(x.C, "priority") == "High" ? 0 : Str(x.C, "priority") == "Low" ? 2 : 1)
                            .ThenBy(x => x.Idx)
                            .ToList();
 
@@ -66,7 +66,7 @@ public static class CommentsReport
         sb.Append("<div class=\"sum\">");
         // One box per state in Order, shown even when its count is 0, so the boxes add up to the
         // comment count.
-        foreach (var state in Order) sb.Append("<div><b>").Append(rows.Count(x => St(x.C) == state)).Append("</b>").Append(StateNames[state]).Append("</div>");
+        foreach (var state in Order) sb.Append("<div><b>").Append(rows.Count(x => Status(x.C) == state)).Append("</b>").Append(StateNames[state]).Append("</div>");
         sb.Append("</div>");
 
         if (rows.Count == 0) sb.Append("<p>There are no comments.</p>");
@@ -77,12 +77,12 @@ public static class CommentsReport
               .Append("<th>Piece</th><th>Where</th><th>By</th></tr>");
             foreach (var (Idx, C) in rows)
             {
-                string s = St(C), pri = Gs(C, "priority");
+                string s = Status(C), pri = Str(C, "priority");
                 // A position is used only if it is an array of exactly three entries. An entry
                 // that is not a number becomes NaN, which then hides the location.
                 double[] pos = C["position"] is JsonArray pa && pa.Count == 3
                     ? pa.Select(v => v is JsonValue val && val.TryGetValue<double>(out var d) ? d : double.NaN).ToArray() : null;
-                string piece = Gs(C, "piece"), model = Gs(C, "model");
+                string piece = Str(C, "piece"), model = Str(C, "model");
                 // Without a locate callback, or when it returns null, the raw coordinates are
                 // shown. For example, 1.23456 is shown as "1.235".
                 string where = pos != null && !pos.Any(double.IsNaN)
@@ -90,19 +90,19 @@ public static class CommentsReport
                     : "";
                 // A timestamp that cannot be parsed is left out. A timestamp with no zone is read
                 // as UTC, and only the UTC date is shown.
-                string created = DateTime.TryParse(Gs(C, "created"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var cw)
+                string created = DateTime.TryParse(Str(C, "created"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var cw)
                     ? cw.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : "";
-                // The state needs no escaping: St only yields values from Order, and that also
+                // The state needs no escaping: Status only yields values from Order, and that also
                 // keeps the StateNames lookup valid. The picture goes into src unescaped, because
                 // the PictureUrl pattern allows no quotes or angle brackets.
                 sb.Append("<tr><td>").Append(Idx).Append("</td><td><span class=\"st st-").Append(s).Append("\">").Append(StateNames[s]).Append("</span></td>")
                   .Append("<td>").Append(pri == "High" ? "<span class=\"high\">High</span>" : Esc(pri.Length > 0 ? pri : "Normal")).Append("</td>")
-                  .Append("<td>").Append(Esc(Gs(C, "assignee"))).Append("</td>")
-                  .Append("<td class=\"text\">").Append(Esc(Gs(C, "text"))).Append("</td>")
+                  .Append("<td>").Append(Esc(Str(C, "assignee"))).Append("</td>")
+                  .Append("<td class=\"text\">").Append(Esc(Str(C, "text"))).Append("</td>")
                   .Append(anyImage ? (Pic(C).Length > 0 ? "<td><img class=\"pic\" src=\"" + Pic(C) + "\" alt=\"View of comment " + Idx + "\"></td>" : "<td></td>") : "")
                   .Append("<td>").Append(Esc(piece)).Append(model.Length > 0 ? "<br><small>" + Esc(model) + "</small>" : "").Append("</td>")
                   .Append("<td>").Append(Esc(where)).Append("</td>")
-                  .Append("<td>").Append(Esc(Gs(C, "author"))).Append(created.Length > 0 ? "<br><small>" + created + "</small>" : "").Append("</td></tr>");
+                  .Append("<td>").Append(Esc(Str(C, "author"))).Append(created.Length > 0 ? "<br><small>" + created + "</small>" : "").Append("</td></tr>");
             }
             sb.Append("</table>");
         }
@@ -161,16 +161,16 @@ public static class CommentsReport
     /// Returns an empty string for a missing key, a null value or a value that is not a string, so
     /// callers can test Length without null checks.
     /// </summary>
-    internal static string Gs(JsonObject o, string n) => o[n] is JsonValue v && v.TryGetValue<string>(out var s) ? s : "";
+    internal static string Str(JsonObject o, string n) => o[n] is JsonValue v && v.TryGetValue<string>(out var s) ? s : "";
 
     /// <summary>Status, using "Open" for a missing or unknown value.</summary>
-    internal static string St(JsonObject o)
-        => Order.Contains(Gs(o, "status")) ? Gs(o, "status") : "Open";
+    internal static string Status(JsonObject o)
+        => Order.Contains(Str(o, "status")) ? Str(o, "status") : "Open";
 
     /// <summary>Picture if it is a JPEG or PNG data URL, otherwise nothing.</summary>
     internal static string Pic(JsonObject o)
     {
-        string s = Gs(o, "snapshot");
+        string s = Str(o, "snapshot");
         // The pattern has to match the whole string, so a data URL with anything after the base64
         // is rejected.
         return s is { Length: > 0 } && PictureUrl.IsMatch(s) ? s : "";

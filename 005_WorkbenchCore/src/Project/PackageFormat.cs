@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Workbench.Core.Project;
 
@@ -97,7 +98,7 @@ public sealed record PackageManifest(
     string Created)
 {
     /// <summary>True when this is a project the 1.0 product wrote.</summary>
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public bool IsLegacy => Format == PackageFormat.LegacyName;
 }
 
@@ -113,7 +114,7 @@ public sealed record ProjectInfo(string Name, string Created, string Modified);
 /// code that already catches "cannot open this file" catches this too, and
 /// the message is the whole story.
 /// </summary>
-public sealed class PackageFormatException : System.IO.IOException
+public sealed class PackageFormatException : IOException
 {
     /// <summary>
     /// The message is the only detail the exception carries, so it should name the file and what is

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace Workbench.Core.Weights;
@@ -39,7 +40,7 @@ public static class WeightEdits
                 var hay = string.Join('\n',
                     e.Item.Name, e.Item.StockName, e.Item.GlobalId ?? "",
                     e.Group, e.Item.Model, e.Item.Label.ToString(
-                        System.Globalization.CultureInfo.InvariantCulture));
+                        CultureInfo.InvariantCulture));
                 if (!words.All(w => hay.Contains(w, StringComparison.OrdinalIgnoreCase)))
                     continue;
             }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Workbench.Core.Review;
 
 namespace Workbench.Core.Weights;
@@ -17,7 +18,7 @@ public sealed record WeightItem(
     IReadOnlyDictionary<string, string> Values)
 {
     /// <summary>The weighing report's key, <c>"{Model}:{Label}"</c>.</summary>
-    public string Id => $"{Model}:{Label.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
+    public string Id => $"{Model}:{Label.ToString(CultureInfo.InvariantCulture)}";
 
     /// <summary>The 1-based ordinal of this occurrence among the model's duplicate-<see cref="GlobalId"/>
     /// occurrences in <see cref="WeightExtractor.Extract"/>'s result; <c>0</c> otherwise.</summary>
@@ -27,7 +28,7 @@ public sealed record WeightItem(
     /// <c>"{Model}|"</c> + (<see cref="GlobalId"/> · <c>#</c> + <see cref="Label"/> when
     /// empty) + (<c>~</c> + <see cref="Ordinal"/> when <see cref="Ordinal"/> &gt; 0).
     /// </summary>
-    public string Key => Model + "|" + (string.IsNullOrEmpty(GlobalId) ? "#" + Label.ToString(System.Globalization.CultureInfo.InvariantCulture) : Ordinal > 0 ? GlobalId + "~" + Ordinal.ToString(System.Globalization.CultureInfo.InvariantCulture) : GlobalId);
+    public string Key => Model + "|" + (string.IsNullOrEmpty(GlobalId) ? "#" + Label.ToString(CultureInfo.InvariantCulture) : Ordinal > 0 ? GlobalId + "~" + Ordinal.ToString(CultureInfo.InvariantCulture) : GlobalId);
 }
 
 /// <summary>Reads each element's weight and CG from the loaded reports.</summary>

@@ -39,7 +39,7 @@ namespace Workbench.Core.Encoding.SmartCards
         {
             // The move runs on a background task, so Dock returns before the card reaches the
             // contactless station.
-            System.Threading.Tasks.Task.Factory.StartNew(() =>
+            Task.Factory.StartNew(() =>
             {
                 var move = new Movement(CurrentPrinter.InstalledName);
 

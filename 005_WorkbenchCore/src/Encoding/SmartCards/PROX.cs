@@ -36,7 +36,7 @@ namespace Workbench.Core.Encoding.SmartCards
         {
             // Moves to the proximity station on a background task. Errors are logged and reported,
             // not thrown.
-            System.Threading.Tasks.Task.Factory.StartNew(() =>
+            Task.Factory.StartNew(() =>
             {
                 var move = new Movement(CurrentPrinter.InstalledName);
 

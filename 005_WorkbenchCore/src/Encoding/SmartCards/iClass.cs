@@ -37,7 +37,7 @@ namespace Workbench.Core.Encoding.SmartCards
         {
             // The move runs on a background task. Failures are logged and reported as "Error
             // ejecting." rather than thrown.
-            System.Threading.Tasks.Task.Factory.StartNew(() =>
+            Task.Factory.StartNew(() =>
             {
                 var move = new Movement(CurrentPrinter.InstalledName);
 

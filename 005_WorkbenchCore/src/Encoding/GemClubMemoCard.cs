@@ -29,7 +29,7 @@ namespace Workbench.Core.Encoding
             // {2} - card secret code
             byte[] bytSendBuffer = new byte[] { 0x00, 0x20, 0x00, 0x00, 0x04, 0x00, 0x00, 0x00, 0x00 };
             // The enum value is sent as P2. For example, CardSecretCode1 puts 0x39 in byte 3.
-            bytSendBuffer[3] = (byte)eCSC;
+            bytSendBuffer[ncP2] = (byte)eCSC;
             // The code is copied after Lc (4) at byte 5. A code longer than 4 bytes makes CopyTo
             // throw, and a shorter one leaves trailing zero bytes.
             bytCardSecretCode.CopyTo(bytSendBuffer, ncDataStart);
@@ -45,7 +45,7 @@ namespace Workbench.Core.Encoding
             // {1} -address
             byte[] bytSendBuffer = new byte[] { 0x80, 0xBE, 0x00, 0x00, 0x04 };
             // Only the low byte of the address is sent, so 0x105 reads address 0x05.
-            bytSendBuffer[3] = (byte)nAddress;
+            bytSendBuffer[ncP2] = (byte)nAddress;
             mobjContactEncoder.Transmit(bytSendBuffer, out bytOutputBuffer);
             bool bReturn = mobjContactEncoder.UpdateCommandStatus(bytOutputBuffer);
             return bReturn;
@@ -57,7 +57,7 @@ namespace Workbench.Core.Encoding
             // {1} -address
             // {2} - 4 byte data for update
             byte[] bytSendBuffer = new byte[] { 0x80, 0xDE, 0x00, 0x00, 0x04, 0x00, 0x00, 0x00, 0x00 };
-            bytSendBuffer[3] = (byte)nAddress;
+            bytSendBuffer[ncP2] = (byte)nAddress;
             // Same 4-byte rule as Verify. Longer data throws, and shorter data is zero-padded.
             bytUpdateData.CopyTo(bytSendBuffer, ncDataStart);
             byte[] bytReceiveBuffer;

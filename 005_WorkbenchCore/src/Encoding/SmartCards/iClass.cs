@@ -71,8 +71,7 @@ namespace Workbench.Core.Encoding.SmartCards
             // Exceptions from selecting or writing are not caught here and reach the caller.
             iclass.SelectCard(applicationKey, readerKey);
 
-            // "Testing1".Length is 8, the same value as blockNumber, which the read below uses.
-            iclass.WriteBlock("Testing1".Length, "Testing1".ToByteArray());
+            iclass.WriteBlock(blockNumber, "Testing1".ToByteArray());
 
             iclass.Close();
 

@@ -88,64 +88,64 @@ namespace Workbench.Core.Encoding
         /// </summary>
         public static string GetReaderVendorName(string strReader)
         {
-            PCSCContactEncoder peC_Card = new PCSCContactEncoder();
-            peC_Card.Initialize(strReader);
-            string readerCapabilitiesString = peC_Card.GetReaderCapabilitiesString(SCardReaderCapability.VendorName);
-            peC_Card.Close();
+            PCSCContactEncoder encoder = new PCSCContactEncoder();
+            encoder.Initialize(strReader);
+            string readerCapabilitiesString = encoder.GetReaderCapabilitiesString(SCardReaderCapability.VendorName);
+            encoder.Close();
             return readerCapabilitiesString;
         }
 
         public static string GetReaderIFDSerialNo(string strReader)
         {
-            PCSCContactEncoder peC_Card = new PCSCContactEncoder();
-            peC_Card.Initialize(strReader);
-            string readerCapabilitiesByteToString = peC_Card.GetReaderCapabilitiesByteToString(SCardReaderCapability.VendorIFDSerialNo);
-            peC_Card.Close();
+            PCSCContactEncoder encoder = new PCSCContactEncoder();
+            encoder.Initialize(strReader);
+            string readerCapabilitiesByteToString = encoder.GetReaderCapabilitiesByteToString(SCardReaderCapability.VendorIFDSerialNo);
+            encoder.Close();
             return readerCapabilitiesByteToString;
         }
 
         public static string GetReaderIFDVersion(string strReader)
         {
-            PCSCContactEncoder peC_Card = new PCSCContactEncoder();
-            peC_Card.Initialize(strReader);
-            string vendorIFDVersion = peC_Card.getVendorIFDVersion();
-            peC_Card.Close();
+            PCSCContactEncoder encoder = new PCSCContactEncoder();
+            encoder.Initialize(strReader);
+            string vendorIFDVersion = encoder.getVendorIFDVersion();
+            encoder.Close();
             return vendorIFDVersion;
         }
 
         public static string GetReaderIFDType(string strReader)
         {
-            PCSCContactEncoder peC_Card = new PCSCContactEncoder();
-            peC_Card.Initialize(strReader);
-            string readerCapabilitiesString = peC_Card.GetReaderCapabilitiesString(SCardReaderCapability.VendorIFDType);
-            peC_Card.Close();
+            PCSCContactEncoder encoder = new PCSCContactEncoder();
+            encoder.Initialize(strReader);
+            string readerCapabilitiesString = encoder.GetReaderCapabilitiesString(SCardReaderCapability.VendorIFDType);
+            encoder.Close();
             return readerCapabilitiesString;
         }
 
         public static string GetReaderSystemName(string strReader)
         {
-            PCSCContactEncoder peC_Card = new PCSCContactEncoder();
-            peC_Card.Initialize(strReader);
-            string readerCapabilitiesString = peC_Card.GetReaderCapabilitiesString(SCardReaderCapability.DeviceSystemName);
-            peC_Card.Close();
+            PCSCContactEncoder encoder = new PCSCContactEncoder();
+            encoder.Initialize(strReader);
+            string readerCapabilitiesString = encoder.GetReaderCapabilitiesString(SCardReaderCapability.DeviceSystemName);
+            encoder.Close();
             return readerCapabilitiesString;
         }
 
         public static string GetReaderFriendlyName(string strReader)
         {
-            PCSCContactEncoder peC_Card = new PCSCContactEncoder();
-            peC_Card.Initialize(strReader);
-            string readerCapabilitiesString = peC_Card.GetReaderCapabilitiesString(SCardReaderCapability.DeviceFriendlyName);
-            peC_Card.Close();
+            PCSCContactEncoder encoder = new PCSCContactEncoder();
+            encoder.Initialize(strReader);
+            string readerCapabilitiesString = encoder.GetReaderCapabilitiesString(SCardReaderCapability.DeviceFriendlyName);
+            encoder.Close();
             return readerCapabilitiesString;
         }
 
         public static string GetReaderMaxDataRate(string strReader)
         {
-            PCSCContactEncoder peC_Card = new PCSCContactEncoder();
-            peC_Card.Initialize(strReader);
-            string readerCapabilitiesIntToString = peC_Card.GetReaderCapabilitiesIntToString(SCardReaderCapability.ProtocolMaxDataRate);
-            peC_Card.Close();
+            PCSCContactEncoder encoder = new PCSCContactEncoder();
+            encoder.Initialize(strReader);
+            string readerCapabilitiesIntToString = encoder.GetReaderCapabilitiesIntToString(SCardReaderCapability.ProtocolMaxDataRate);
+            encoder.Close();
             return readerCapabilitiesIntToString;
         }
 
@@ -156,7 +156,7 @@ namespace Workbench.Core.Encoding
         /// </summary>
         private bool ParseProxATR(byte[] atr, out string formatName)
         {
-            bool flag = false;
+            bool matched = false;
             // The CardMan ProxFormat value is set to 0xfe while parsing, and the previous value is
             // kept. It is written back after the loop, so the registry ends as it started whether
             // or not a format matched.
@@ -166,24 +166,24 @@ namespace Workbench.Core.Encoding
             string cn = string.Empty;
             // Each format pairs a name with an ATR prefix and two integer arguments. The formats
             // are tried in array order.
-            ProxFormat proxFormat = new ProxFormat("H10301", new byte[] { 0x3b, 6, 1 }, 2, 3);
-            ProxFormat format2 = new ProxFormat("H10302", new byte[] { 0x3b, 7, 2 }, 0, 6);
-            ProxFormat format3 = new ProxFormat("H10320", new byte[] { 0x3b, 5, 20 }, 0, 4);
-            ProxFormat format4 = new ProxFormat("Corp1K", new byte[] { 0x3b, 7, 100 }, 2, 4);
-            foreach (ProxFormat format5 in new ProxFormat[] { proxFormat, format2, format3, format4 })
+            ProxFormat h10301 = new ProxFormat("H10301", new byte[] { 0x3b, 6, 1 }, 2, 3);
+            ProxFormat h10302 = new ProxFormat("H10302", new byte[] { 0x3b, 7, 2 }, 0, 6);
+            ProxFormat h10320 = new ProxFormat("H10320", new byte[] { 0x3b, 5, 20 }, 0, 4);
+            ProxFormat corp1K = new ProxFormat("Corp1K", new byte[] { 0x3b, 7, 100 }, 2, 4);
+            foreach (ProxFormat format in new ProxFormat[] { h10301, h10302, h10320, corp1K })
             {
-                if (format5.TryParse(atr, out fc, out cn))
+                if (format.TryParse(atr, out fc, out cn))
                 {
-                    formatName = format5.Name;
+                    formatName = format.Name;
                     this.UpdateStatusText(string.Format(Properties.Resources.FacilityCode, fc));
                     this.UpdateStatusText(string.Format(Properties.Resources.CardNumber, cn));
-                    flag = true;
+                    matched = true;
                     break;
                 }
             }
             // Restores the value that setRegKey read before the first write.
             this.setRegKey(iKeySetting);
-            return flag;
+            return matched;
         }
 
         /// <summary>
@@ -201,9 +201,9 @@ namespace Workbench.Core.Encoding
                 {
                     // A missing ProxFormat value, or CardMan key, falls back to 0; without the key
                     // nothing is written.
-                    int i = (int)(rootKey?.GetValue("ProxFormat", 0) ?? 0);
+                    int previous = (int)(rootKey?.GetValue("ProxFormat", 0) ?? 0);
                     rootKey?.SetValue("ProxFormat", iValue);  // This value controls the wiegand output on the scard
-                    returnValue = i; //  Return the current value
+                    returnValue = previous; //  Return the current value
                 }
             }
             catch (System.Security.SecurityException) //must not have administrative rights

@@ -449,8 +449,8 @@ namespace Workbench.Core.Printers {
                     int hundredsRemainder;
                     int hundreds = Math.DivRem(cardsToErase, 100, out hundredsRemainder);
                     cmd[5] = (byte)(hundreds + 0x30);
-                    int div2 = Math.DivRem(hundredsRemainder, 10, out hundredsRemainder);
-                    cmd[6] = (byte)(div2 + 0x30);
+                    int tens = Math.DivRem(hundredsRemainder, 10, out hundredsRemainder);
+                    cmd[6] = (byte)(tens + 0x30);
                     cmd[7] = (byte)(hundredsRemainder + 0x30);
                     cmd[8] = 0x54;
                 }

@@ -42,11 +42,11 @@ namespace Workbench.Core.Printers
             // 15000 ms. A zero or unparseable value keeps the default of 10000 ms.
             if (ConfigurationManager.AppSettings["AllPrintersConnectionRefreshIntervalSeconds"] != null)
             {
-                int t = 0;
-                if (int.TryParse(ConfigurationManager.AppSettings["AllPrintersConnectionRefreshIntervalSeconds"], out t))
+                int seconds = 0;
+                if (int.TryParse(ConfigurationManager.AppSettings["AllPrintersConnectionRefreshIntervalSeconds"], out seconds))
                 {
-                    if (t != 0)
-                        printerUpdateInterval = t * 1000;
+                    if (seconds != 0)
+                        printerUpdateInterval = seconds * 1000;
                 }
             }
             printers = new ConcurrentBag<IWorkbenchPrinter>();

@@ -108,11 +108,11 @@ namespace Workbench.Core.Encoding
             // True selects key type 0x60 and false selects 0x61.
             if (bUseKeyAorKeyB)
             {
-                bytCommandAPDU[ncDataStart - 1] = (byte)0x60;
+                bytCommandAPDU[ncDataStart - 1] = 0x60;
             }
             else
             {
-                bytCommandAPDU[ncDataStart - 1] = (byte)0x61;
+                bytCommandAPDU[ncDataStart - 1] = 0x61;
             }
 
             // Only the low byte of the key number is sent.

@@ -214,8 +214,7 @@ namespace Workbench.Core.Encoding
         
         public override SCardReaderState Status(out byte[] byteATR, out SCardReaderState eState, out SCardProtocolIdentifiers eProtocol)
         {
-            SCardReaderState eReturn = mSmartCardReader.Status(out byteATR, out eState, out eProtocol);
-            return eReturn;
+            return mSmartCardReader.Status(out byteATR, out eState, out eProtocol);
         }
 
         /// <summary>

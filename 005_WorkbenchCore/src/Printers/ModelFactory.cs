@@ -9,8 +9,7 @@ namespace Workbench.Core.Printers
         /// </summary>
         internal static Model CreateModel(String modelName)
         {
-            var shell = new Model(modelName);
-            return shell;
+            return new Model(modelName);
         }
         
              

@@ -436,14 +436,14 @@ namespace Workbench.Core.Printers {
                 // For example, 7 gives bytes 5 and 6 = 0x37, 0x54.
                 if (cardsToErase < 10) {
                     cmd[5] = (byte)(cardsToErase + 0x30);
-                    cmd[6] = (byte)0x54;
+                    cmd[6] = 0x54;
                 }
                 else if (cardsToErase < 100) {
                     int tensRemainder;
                     int tens = Math.DivRem(cardsToErase, 10, out tensRemainder);
                     cmd[5] = (byte)(tens + 0x30);
                     cmd[6] = (byte)(tensRemainder + 0x30);
-                    cmd[7] = (byte)0x54;
+                    cmd[7] = 0x54;
                 }
                 else {
                     int hundredsRemainder;
@@ -564,8 +564,6 @@ namespace Workbench.Core.Printers {
             // While a firmware update is running, updates are skipped until
             // CheckFirmwareUpdateCompleteTime has been set and has passed.
             if (Firmware.UpdateInProgress) {
-                var endTime = Firmware.CheckFirmwareUpdateCompleteTime;
-
                 if (Firmware.CheckFirmwareUpdateCompleteTime == DateTime.MinValue) {
                     logger.Trace("{0} - Update canceled, currently updating firmware.", InstalledName);
                     Updating = false;

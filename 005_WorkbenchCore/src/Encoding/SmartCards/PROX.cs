@@ -64,8 +64,6 @@ namespace Workbench.Core.Encoding.SmartCards
             // A null or empty read sends no message at all.
             if (!String.IsNullOrEmpty(response))
             {
-                var singleTest = SmartCardTests.FirstOrDefault(t => t.TestName == "Read Card Serial");
-
                 // Reports LastSNRead, not the ReadCard response, which only decides whether this
                 // branch runs.
                 OnResponseReceived(hid.LastSNRead);

@@ -238,14 +238,14 @@ public static class ModelDiff
         var m = Coordinates.Match(s);
         // The regex accepts any run of digits, signs, dots and e, so a text such as "1.2.3"
         // matches; a coordinate that then does not parse makes the point absent.
-        return m.Success && D(m.Groups["x"].Value) is { } x && D(m.Groups["y"].Value) is { } y && D(m.Groups["z"].Value) is { } z
+        return m.Success && ParseNumber(m.Groups["x"].Value) is { } x && ParseNumber(m.Groups["y"].Value) is { } y && ParseNumber(m.Groups["z"].Value) is { } z
             ? new[] { x, y, z } : null;
     }
 
     static double[]? Named(IReadOnlyDictionary<string, string> v, string name)
     {
         static double? Get(IReadOnlyDictionary<string, string> v, string key) =>
-            v.TryGetValue(key, out var s) ? D(s) : null;
+            v.TryGetValue(key, out var s) ? ParseNumber(s) : null;
 
         var x = Get(v, name + " X");
         var y = Get(v, name + " Y");
@@ -254,5 +254,5 @@ public static class ModelDiff
         return x is null || y is null || z is null ? null : new[] { x.Value, y.Value, z.Value };
     }
 
-    static double? D(string s) => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : null;
+    static double? ParseNumber(string s) => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : null;
 }

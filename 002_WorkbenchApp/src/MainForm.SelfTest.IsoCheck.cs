@@ -8,50 +8,50 @@ public partial class MainForm : Form
     private sealed partial class IsoCheck
     {
         /// <summary>Tests whether the native mode config (modeOf) is Schematic.</summary>
-        internal async Task<bool> RollbackModeConfigSchematicAsync() => await ary.alu.JsBool(modeOf + " === 'Schematic'");
+        internal async Task<bool> RollbackModeConfigSchematicAsync() => await probes.form.JsBool(modeOf + " === 'Schematic'");
 
         /// <summary>Tests whether the native mode config (modeOf) is Proportional.</summary>
-        internal async Task<bool> RollbackModeConfigProportionalAsync() => await ary.alu.JsBool(modeOf + " === 'Proportional'");
+        internal async Task<bool> RollbackModeConfigProportionalAsync() => await probes.form.JsBool(modeOf + " === 'Proportional'");
 
         /// <summary>Tests whether the native mode config (modeOf) is Schematic and the input field says Schematic.</summary>
-        internal async Task<bool> RollbackModeOfSchematicInputSchematicAsync() => await ary.alu.JsBool(modeOf + " === 'Schematic' && document.getElementById('iso-mode').value === 'Schematic'");
+        internal async Task<bool> RollbackModeOfSchematicInputSchematicAsync() => await probes.form.JsBool(modeOf + " === 'Schematic' && document.getElementById('iso-mode').value === 'Schematic'");
 
         /// <summary>Tests whether the native mode config (modeOf) is Proportional and the input field is marked custom.</summary>
-        internal async Task<bool> RollbackModeOfProportionalInputCustomAsync() => await ary.alu.JsBool(modeOf + " === 'Proportional' && document.getElementById('iso-mode').classList.contains('custom')");
+        internal async Task<bool> RollbackModeOfProportionalInputCustomAsync() => await probes.form.JsBool(modeOf + " === 'Proportional' && document.getElementById('iso-mode').classList.contains('custom')");
 
         /// <summary>Tests whether the native mode config (modeOf) is Proportional.</summary>
-        internal async Task<bool> RollbackModeOfProportionalCageProportionalAsync() => await ary.alu.JsBool(modeOf + " === 'Proportional'");
+        internal async Task<bool> RollbackModeOfProportionalCageProportionalAsync() => await probes.form.JsBool(modeOf + " === 'Proportional'");
 
         /// <summary>Tests whether the native mode config (modeOf) is Schematic.</summary>
-        internal async Task<bool> RollbackModeOfSchematicCageSchematicAsync() => await ary.alu.JsBool(modeOf + " === 'Schematic'");
+        internal async Task<bool> RollbackModeOfSchematicCageSchematicAsync() => await probes.form.JsBool(modeOf + " === 'Schematic'");
 
         /// <summary>Tests whether the native mode config (modeOf) is Proportional and the Reset button is enabled.</summary>
-        internal async Task<bool> RollbackModeConfigProportionalResetEnabledAsync() => await ary.alu.JsBool(modeOf + " === 'Proportional' && !document.getElementById('iso-reset-btn').disabled");
+        internal async Task<bool> RollbackModeConfigProportionalResetEnabledAsync() => await probes.form.JsBool(modeOf + " === 'Proportional' && !document.getElementById('iso-reset-btn').disabled");
 
         /// <summary>Tests whether the native view config (viewOf) is North.</summary>
-        internal async Task<bool> RollbackViewConfigNorthAsync() => await ary.alu.JsBool(viewOf + " === 'North'");
+        internal async Task<bool> RollbackViewConfigNorthAsync() => await probes.form.JsBool(viewOf + " === 'North'");
 
         /// <summary>Tests whether the native view config (viewOf) is West.</summary>
-        internal async Task<bool> RollbackViewConfigWestAsync() => await ary.alu.JsBool(viewOf + " === 'West'");
+        internal async Task<bool> RollbackViewConfigWestAsync() => await probes.form.JsBool(viewOf + " === 'West'");
 
         /// <summary>Tests whether the native view config (viewOf) is North and the input field says North.</summary>
-        internal async Task<bool> RollbackViewOfNorthInputNorthAsync() => await ary.alu.JsBool(viewOf + " === 'North' && document.getElementById('iso-view').value === 'North'");
+        internal async Task<bool> RollbackViewOfNorthInputNorthAsync() => await probes.form.JsBool(viewOf + " === 'North' && document.getElementById('iso-view').value === 'North'");
 
         /// <summary>Tests whether the native view config (viewOf) is West and the input field is marked custom.</summary>
-        internal async Task<bool> RollbackViewOfWestInputCustomAsync() => await ary.alu.JsBool(viewOf + " === 'West' && document.getElementById('iso-view').classList.contains('custom')");
+        internal async Task<bool> RollbackViewOfWestInputCustomAsync() => await probes.form.JsBool(viewOf + " === 'West' && document.getElementById('iso-view').classList.contains('custom')");
 
         /// <summary>Tests whether the native view config (viewOf) is South.</summary>
-        internal async Task<bool> RollbackViewConfigSouthAsync() => await ary.alu.JsBool(viewOf + " === 'South'");
+        internal async Task<bool> RollbackViewConfigSouthAsync() => await probes.form.JsBool(viewOf + " === 'South'");
 
         /// <summary>Tests whether the isometric image is still the one recorded before the change.</summary>
-        internal async Task<bool> ImageUnchangedAsync() => await ary.alu.JsValue("document.querySelector('#iso-canvas image').getAttribute('href')") == picBefore;
+        internal async Task<bool> ImageUnchangedAsync() => await probes.form.JsValue("document.querySelector('#iso-canvas image').getAttribute('href')") == picBefore;
 
         /// <summary>Tests whether the isometric image now carries a different, non-trivial image than the one recorded before the change.</summary>
         internal async Task<bool> RefreshedAsync()
         {
             // When no image element exists, the fallback object's getAttribute returns an empty
             // string, so the script yields '' instead of throwing on null.
-            var href = await ary.alu.JsValue("(document.querySelector('#iso-canvas image') || {getAttribute: () => ''}).getAttribute('href')");
+            var href = await probes.form.JsValue("(document.querySelector('#iso-canvas image') || {getAttribute: () => ''}).getAttribute('href')");
             // All three conditions must hold: a null result is never treated as refreshed, the
             // href must differ from the one recorded in picBefore, and it must be longer than 100
             // characters, so an empty or very short href counts as not refreshed.

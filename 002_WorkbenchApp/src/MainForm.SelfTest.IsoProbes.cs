@@ -8,55 +8,55 @@ namespace Workbench.App;
 
 public partial class MainForm : Form
 {
-    private sealed partial class dg
+    private sealed partial class SelfTestProbes
     {
         private async Task<bool> DimensionsLayerEmpty()
         {
-            return await alu.JsBool("document.querySelectorAll('#iso-canvas #layer-DIMENSIONS text').length === 0");
+            return await form.JsBool("document.querySelectorAll('#iso-canvas #layer-DIMENSIONS text').length === 0");
         }
 
         private async Task<bool> RefsInfoShowsCounts()
         {
             // A null textContent becomes an empty string, so a missing element gives false and
             // does not throw.
-            return (await alu.JsValue("document.getElementById('refs-info').textContent") ?? "").Contains(
+            return (await form.JsValue("document.getElementById('refs-info').textContent") ?? "").Contains(
                 "3 frames, 3 longitudinals, 2 decks");
         }
 
         private async Task<bool> EndLabelsLayerEmpty()
         {
-            return await alu.JsBool("document.querySelectorAll('#iso-canvas #layer-ENDLABELS text').length === 0");
+            return await form.JsBool("document.querySelectorAll('#iso-canvas #layer-ENDLABELS text').length === 0");
         }
 
         private async Task<bool> EndLabelsShowXAndZ()
         {
-            return await alu.JsBool(
+            return await form.JsBool(
                 "Array.from(document.querySelectorAll('#iso-canvas #layer-ENDLABELS text')).some((t) => /^X -?[0-9]+$/.test(t.textContent)) && Array.from(document.querySelectorAll('#iso-canvas #layer-ENDLABELS text')).some((t) => /^Z -?[0-9]+$/.test(t.textContent))");
         }
 
         private async Task<bool> EndLabelsShowX()
         {
-            return await alu.JsBool("Array.from(document.querySelectorAll('#iso-canvas #layer-ENDLABELS text')).some((x) => /^X -?[0-9]+$/.test(x.textContent))");
+            return await form.JsBool("Array.from(document.querySelectorAll('#iso-canvas #layer-ENDLABELS text')).some((x) => /^X -?[0-9]+$/.test(x.textContent))");
         }
 
         private async Task<bool> EndLabelsShowShipRefs()
         {
             // Every kind of ship reference must appear: a frame with a signed offset, a
             // longitudinal with a side, and a deck with a side.
-            return await alu.JsBool(
+            return await form.JsBool(
                 "(() => { const t = Array.from(document.querySelectorAll('#iso-canvas #layer-ENDLABELS text')).map((x) => x.textContent); return t.some((x) => /^FR[0-9]+ [+-][0-9]+$/.test(x)) && t.some((x) => /^(L10|CL) [0-9]+ (PS|SB)$/.test(x)) && t.some((x) => /^(MAIN|UPPER) DECK [0-9]+ (AB|BB)$/.test(x)); })()");
         }
 
         private async Task<bool> PlotTableFilled()
         {
             // The table needs at least six body rows and must mention the PIPING-PIPE layer.
-            return await alu.JsBool(
+            return await form.JsBool(
                 "document.querySelectorAll('#plot-body tbody tr').length >= 6 && document.getElementById('plot-body').textContent.includes('PIPING-PIPE')");
         }
 
         private async Task<bool> BalloonCentreAt(double x, double y)
         {
-            var info = await alu.JsObject("window.workbenchIso.balloonCentre()");
+            var info = await form.JsObject("window.workbenchIso.balloonCentre()");
             bool matches;
             // A non-object result, such as a null when there is no balloon, counts as no match,
             // and GetProperty is never reached.
@@ -75,7 +75,7 @@ public partial class MainForm : Form
 
         private async Task<bool> DrawingOffsetYIs(double dy)
         {
-            var info = await alu.JsObject("window.workbenchIso.drawingOffset()");
+            var info = await form.JsObject("window.workbenchIso.drawingOffset()");
             bool matches;
             if (info.ValueKind != JsonValueKind.Object)
                 matches = false;
@@ -91,7 +91,7 @@ public partial class MainForm : Form
 
         private async Task<bool> LabelCentreAt(double x, double y)
         {
-            var info = await alu.JsObject("window.workbenchIso.labelInfo()");
+            var info = await form.JsObject("window.workbenchIso.labelInfo()");
             bool matches;
             if (info.ValueKind != JsonValueKind.Object)
                 matches = false;
@@ -105,7 +105,7 @@ public partial class MainForm : Form
 
         private async Task<bool> DimensionLengthIs(double expected)
         {
-            var info = await alu.JsObject("window.workbenchIso.dimensionInfo()");
+            var info = await form.JsObject("window.workbenchIso.dimensionInfo()");
             // The length tolerance of 1.2 is tighter than the 1.5 used for positions. An expected
             // length of 250 accepts anything between 248.8 and 251.2.
             bool matches = info.ValueKind == JsonValueKind.Object && Math.Abs(info.GetProperty("len").GetDouble() - expected) < 1.2;
@@ -115,24 +115,24 @@ public partial class MainForm : Form
         private async Task<bool> FramesTableEmpty()
         {
             // The row count comes back as text, so the test is against the string "0".
-            return await alu.JsValue("workbenchRefs.rows('frames')") == "0";
+            return await form.JsValue("workbenchRefs.rows('frames')") == "0";
         }
 
         private async Task<bool> SheetEditUnlocked()
         {
             // Both halves must hold: the sheet-edit request reports no lock, and the iso state
             // reports that a drawing is loaded. Each result is parsed from a JSON string.
-            return await alu.JsBool("!JSON.parse(window.workbenchIso.sheetEdit.request()).lock && JSON.parse(window.workbenchIso.state()).has");
+            return await form.JsBool("!JSON.parse(window.workbenchIso.sheetEdit.request()).lock && JSON.parse(window.workbenchIso.state()).has");
         }
 
         private async Task<bool> OverstockMarked()
         {
-            return await alu.JsBool("document.querySelectorAll('#spools-list .overstock').length > 0 && document.getElementById('stock-count').textContent.includes('marked')");
+            return await form.JsBool("document.querySelectorAll('#spools-list .overstock').length > 0 && document.getElementById('stock-count').textContent.includes('marked')");
         }
 
         private async Task<bool> OverstockCleared()
         {
-            return await alu.JsBool("document.querySelectorAll('#spools-list .overstock').length === 0");
+            return await form.JsBool("document.querySelectorAll('#spools-list .overstock').length === 0");
         }
 
         private async Task<bool> SpoolAssignedFor(double kg, int? items)
@@ -146,7 +146,7 @@ public partial class MainForm : Form
                     // The spool ref is matched against the C# text of kg, so the formatting of the
                     // double must equal the ref stored in the page. When items is null the spool
                     // must have no items; otherwise its assigned count must equal items.
-                    var pending = alu.JsBool("JSON.parse(window.workbenchIso.state()).spools.some((s) => s.ref === '" + kg + "' && " + (items == null ? "s.n === 0" : "s.assigned === " + items) + ")");
+                    var pending = form.JsBool("JSON.parse(window.workbenchIso.state()).spools.some((s) => s.ref === '" + kg + "' && " + (items == null ? "s.n === 0" : "s.assigned === " + items) + ")");
                     return pending;
                 }
 

@@ -11,44 +11,44 @@ public partial class MainForm : Form
     /// match only W1 or FW1 exactly, and dimension labels must be digits only, so decimals, units
     /// or signs fail. The coloured-pixel probe passes only on a count of exactly zero.
     /// </summary>
-    static Func<Task<bool>>[] IsoViewChecks(Local local)
+    static Func<Task<bool>>[] IsoViewChecks(PageProbe probe)
         => new Func<Task<bool>>[] {
-            async () => await local.JsBool(
+            async () => await probe.JsBool(
                 "JSON.parse(window.workbenchIso.state()).mode === 'Proportional' && " +
                 "JSON.parse(window.workbenchIso.state()).handles === 0"),
-            async () => await local.JsBool(
+            async () => await probe.JsBool(
                 "JSON.parse(window.workbenchIso.state()).mode === 'Schematic' && " +
                 "JSON.parse(window.workbenchIso.state()).handles > 0"),
-            async () => await local.JsBool(
+            async () => await probe.JsBool(
                 "JSON.parse(window.workbenchIso.data()).runs.some(r => r.factor === 2)"),
-            async () => await local.JsBool(
+            async () => await probe.JsBool(
                 "JSON.parse(window.workbenchIso.state()).selected !== null && " +
                 "document.querySelectorAll('#iso-canvas .iso-sel').length > 0"),
-            async () => await local.JsBool(
+            async () => await probe.JsBool(
                 "!!document.querySelector('#iso-canvas image[href^=\"data:image/jpeg\"]')"),
-            async () => await local.ColouredPixelsOfPicture() == 0,
-            async () => await local.JsBool(
+            async () => await probe.ColouredPixelsOfPicture() == 0,
+            async () => await probe.JsBool(
                 "window.__caps !== null && window.__caps !== undefined"),
-            async () => await local.JsBool(
+            async () => await probe.JsBool(
                 "!document.querySelector('#iso-canvas image')"),
-            async () => ((await local.JsValue("window.workbenchIso.sheetNames()")) ?? "").Contains("My sheet"),
-            async () => await local.JsBool(
+            async () => ((await probe.JsValue("window.workbenchIso.sheetNames()")) ?? "").Contains("My sheet"),
+            async () => await probe.JsBool(
                 "JSON.parse(window.workbenchIso.state()).elements > 0 && " +
                 "JSON.parse(window.workbenchIso.sheetNames()).includes('My sheet')"),
-            async () => ((await local.JsValue("window.workbenchIso.sheetNames()")) ?? "").Contains("My sheet"),
-            async () => !((await local.JsValue("window.workbenchIso.sheetNames()")) ?? "").Contains("My sheet"),
-            async () => await local.JsBool(
+            async () => ((await probe.JsValue("window.workbenchIso.sheetNames()")) ?? "").Contains("My sheet"),
+            async () => !((await probe.JsValue("window.workbenchIso.sheetNames()")) ?? "").Contains("My sheet"),
+            async () => await probe.JsBool(
                 "document.querySelectorAll('#iso-canvas #layer-BALLOONS circle').length > 0 && " +
                 "document.querySelectorAll('#iso-canvas #layer-BALLOONS circle').length === " +
                 "document.querySelectorAll('#iso-canvas #layer-BALLOONS text').length"),
-            async () => await local.JsBool(
+            async () => await probe.JsBool(
                 "document.querySelectorAll('#iso-canvas #layer-BALLOONS circle').length === 0"),
-            async () => await local.JsBool(
+            async () => await probe.JsBool(
                 "Array.from(document.querySelectorAll('#iso-canvas #layer-WELDNUMBERS text'))" +
                 ".some((t) => /^(W|FW)1$/.test(t.textContent))"),
-            async () => await local.JsBool(
+            async () => await probe.JsBool(
                 "document.querySelectorAll('#iso-canvas #layer-WELDNUMBERS text').length === 0"),
-            async () => await local.JsBool(
+            async () => await probe.JsBool(
                 "document.querySelectorAll('#iso-canvas #layer-DIMENSIONS text').length > 0 && " +
                 "Array.from(document.querySelectorAll('#iso-canvas #layer-DIMENSIONS text'))" +
                 ".every((t) => /^[0-9]+$/.test(t.textContent))"),

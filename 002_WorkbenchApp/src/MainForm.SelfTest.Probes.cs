@@ -11,23 +11,23 @@ namespace Workbench.App;
 
 public partial class MainForm : Form
 {
-    private sealed partial class dg
+    private sealed partial class SelfTestProbes
     {
         internal async Task<bool> IsoSlopesAtTopRight()
         {
-            return await alu.JsBool("document.getElementById('iso-slopes').checked && document.getElementById('iso-3d-corner').value === 'TopRight'");
+            return await form.JsBool("document.getElementById('iso-slopes').checked && document.getElementById('iso-3d-corner').value === 'TopRight'");
         }
 
         internal async Task<bool> IsoSlopesCustomAtBottomLeft()
         {
             // Passes only when slopes are off, the corner is BottomLeft and the label carries the
             // custom class.
-            return await alu.JsBool("!document.getElementById('iso-slopes').checked && document.getElementById('iso-3d-corner').value === 'BottomLeft' && document.getElementById('iso-slopes-label').classList.contains('custom')");
+            return await form.JsBool("!document.getElementById('iso-slopes').checked && document.getElementById('iso-3d-corner').value === 'BottomLeft' && document.getElementById('iso-slopes-label').classList.contains('custom')");
         }
 
         internal async Task<bool> SheetEditHasNoOptions()
         {
-            var request = await alu.JsObject("window.workbenchIso.sheetEdit.request()");
+            var request = await form.JsObject("window.workbenchIso.sheetEdit.request()");
             // Passes only when the sheet edit request carries no options at all.
             return !IsoRequest.From(request).Options.Any();
         }
@@ -49,50 +49,50 @@ public partial class MainForm : Form
 
         internal Task<bool> DocumentIsDirty1()
         {
-            return Task.FromResult(alu._doc.IsDirty);
+            return Task.FromResult(form._doc.IsDirty);
         }
 
         internal Task<bool> DocumentIsDirty2()
         {
-            return Task.FromResult(alu._doc.IsDirty);
+            return Task.FromResult(form._doc.IsDirty);
         }
 
         internal Task<bool> ViewsWindowOpen()
         {
-            return alu.WindowOpen("views");
+            return form.WindowOpen("views");
         }
 
         internal Task<bool> ViewsWindowClosed()
         {
             // The indexer throws if no window item is registered under "views".
-            return Task.FromResult(!alu._windowItems["views"].Checked);
+            return Task.FromResult(!form._windowItems["views"].Checked);
         }
 
         internal Task<bool> WeightWindowOpen()
         {
-            return alu.WindowOpen("weight");
+            return form.WindowOpen("weight");
         }
 
         internal Task<bool> WeightWindowClosed()
         {
-            return Task.FromResult(!alu._windowItems["weight"].Checked);
+            return Task.FromResult(!form._windowItems["weight"].Checked);
         }
 
         internal Task<bool> WeightWindowReopened()
         {
-            return alu.WindowOpen("weight");
+            return form.WindowOpen("weight");
         }
 
         internal Task<bool> NoModelsLoaded()
         {
-            return Task.FromResult(alu._doc.Models.Count == 0);
+            return Task.FromResult(form._doc.Models.Count == 0);
         }
 
         internal Task<bool> AllWindowsAtDefault()
         {
-            // The predicate delegate is created on first use and cached in alv, so repeated checks
-            // reuse one instance.
-            return Task.FromResult(ids.All(alv ?? (alv = IsAtDefault)));
+            // The predicate delegate is created on first use and cached in atDefaultCheck, so
+            // repeated checks reuse one instance.
+            return Task.FromResult(ids.All(atDefaultCheck ?? (atDefaultCheck = IsAtDefault)));
         }
 
         /// <summary>
@@ -101,17 +101,17 @@ public partial class MainForm : Form
         /// </summary>
         internal bool IsAtDefault(string id)
         {
-            return alu._windowItems[id].Checked == DefaultOpen.Contains(id);
+            return form._windowItems[id].Checked == DefaultOpen.Contains(id);
         }
 
         internal Task<bool> AllWindowsClosed()
         {
-            return Task.FromResult(ids.All(alw ?? (alw = IsClosed)));
+            return Task.FromResult(ids.All(closedCheck ?? (closedCheck = IsClosed)));
         }
 
         internal bool IsClosed(string id)
         {
-            return !alu._windowItems[id].Checked;
+            return !form._windowItems[id].Checked;
         }
 
         /// <summary>
@@ -120,8 +120,8 @@ public partial class MainForm : Form
         /// </summary>
         internal bool SpoolBaseMatches(PcfToIfcResult r)
         {
-            return alu._spoolBase[Path.GetFileName(r.IfcPath)].Item1.Components.Count == r.Parts
-                && alu._spoolBase[Path.GetFileName(r.IfcPath)].Item2.Spools.Count == 1;
+            return form._spoolBase[Path.GetFileName(r.IfcPath)].Item1.Components.Count == r.Parts
+                && form._spoolBase[Path.GetFileName(r.IfcPath)].Item2.Spools.Count == 1;
         }
 
         /// <summary>
@@ -129,29 +129,29 @@ public partial class MainForm : Form
         /// </summary>
         internal string DescribeSpoolBase(string k)
         {
-            return k + " " + (alu._spoolBase.TryGetValue(k, out var entry)
+            return k + " " + (form._spoolBase.TryGetValue(k, out var entry)
                 ? entry.Item1.Components.Count + " parts, " + entry.Item2.Spools.Count + " spools"
                 : "not analysed");
         }
 
         internal IReadOnlyList<PropertyBag> ReadSelfTestSample()
         {
-            return IfcPipeReader.Read(alu._selfTestSample);
+            return IfcPipeReader.Read(form._selfTestSample);
         }
 
         internal Task<bool> ModelsLoaded()
         {
-            return Task.FromResult(alu._doc.Models.Count > 0);
+            return Task.FromResult(form._doc.Models.Count > 0);
         }
 
         internal Task<bool> DocumentIsDirty3()
         {
-            return Task.FromResult(alu._doc.IsDirty);
+            return Task.FromResult(form._doc.IsDirty);
         }
 
         internal Task<bool> DocumentIsDirty4()
         {
-            return Task.FromResult(alu._doc.IsDirty);
+            return Task.FromResult(form._doc.IsDirty);
         }
 
         /// <summary>

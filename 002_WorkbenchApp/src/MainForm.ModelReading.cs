@@ -30,7 +30,7 @@ public partial class MainForm : Form
                     if (_spoolResults.ContainsKey(model.Key))
                         continue;
                     await Js("window.workbenchSpools && window.workbenchSpools.busy("
-                        + JsString("Reading " + model.Key + "...") + ")");
+                        + JsLiteral("Reading " + model.Key + "...") + ")");
 
                     object result;
                     PipeNetwork network = null;

@@ -250,8 +250,6 @@ public partial class MainForm : Form
     /// <summary>The text as a script string literal.</summary>
     private static string JsLiteral(string? text) => JsonSerializer.Serialize(text);
 
-    private static string JsString(string? text) => JsLiteral(text);
-
     /// <summary>A line in the notice bar of a page window: <c>window.workbench{window}.notice(text)</c>.</summary>
     private Task<string> Notice(string window, string text) => Js("window.workbench" + window + " && window.workbench" + window + ".notice(" + JsLiteral(text) + ")");
 

@@ -65,7 +65,7 @@ public partial class MainForm : Form
                 // a time, with a progress notice each.
                 foreach (var m in models) if (!_weightElements.ContainsKey(m.Key))
                     {
-                        await Js($"window.workbenchWeights && window.workbenchWeights.notice({JsString("Reading " + m.Key + "...")})"); try
+                        await Js($"window.workbenchWeights && window.workbenchWeights.notice({JsLiteral("Reading " + m.Key + "...")})"); try
                         {
                             var els = await ReadDiffElementsAsync(m, WeightExtractor.HasWeightData);
                             // The model may have been unloaded while it was being read; storing it
@@ -87,7 +87,7 @@ public partial class MainForm : Form
                 reveal = false;
             } while (_weightsAgain);
         }
-        catch (Exception e) { await Js($"window.workbenchWeights && window.workbenchWeights.notice({JsString("Could not work out the weights: " + e.Message)})"); }
+        catch (Exception e) { await Js($"window.workbenchWeights && window.workbenchWeights.notice({JsLiteral("Could not work out the weights: " + e.Message)})"); }
         finally { _weightsBusy = false; }
     }
     /// <summary>The calculation on its own, run on the worker pool. The models arrive as
@@ -203,8 +203,8 @@ public partial class MainForm : Form
             }
             // The byte-order mark is written for CSV only; the HTML file is plain UTF-8.
             File.WriteAllText(path, text, new System.Text.UTF8Encoding(ext == "csv"));  // BOM opens Excel cleanly
-            await Js($"window.workbenchWeights && window.workbenchWeights.notice({JsString("Written to " + Path.GetFileName(path) + (ext == "html" ? " (open it in a browser to print it to PDF)." : "."))})");
-        } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { await Js($"window.workbenchWeights && window.workbenchWeights.notice({JsString("Could not write the file: " + e.Message)})"); }
+            await Js($"window.workbenchWeights && window.workbenchWeights.notice({JsLiteral("Written to " + Path.GetFileName(path) + (ext == "html" ? " (open it in a browser to print it to PDF)." : "."))})");
+        } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { await Js($"window.workbenchWeights && window.workbenchWeights.notice({JsLiteral("Could not write the file: " + e.Message)})"); }
     }
 
     /// <summary>Isometric options of one request. Overrides and pictures are keyed "model\nspool";

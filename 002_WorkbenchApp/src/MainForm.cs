@@ -104,7 +104,7 @@ public partial class MainForm : Form
                 : _batchIsoTemplates.Split(',').Select(t => t.Trim()).Where(t => t.Length > 0).ToArray();
             foreach (string template in templates)
             {
-                await Js("window.workbenchIso.batch(" + JsString(template) + "," + JsString(_batchIsoCorner ?? "TopRight")
+                await Js("window.workbenchIso.batch(" + JsLiteral(template) + "," + JsLiteral(_batchIsoCorner ?? "TopRight")
                     + "," + (_batchIsoEnds ? "true" : "false") + ")");
                 if (!await WaitFor(async () => await JsBool("window.__isoBatch !== null"), 600000))
                     throw new TimeoutException("the 3D views were not taken");

@@ -61,7 +61,7 @@ public partial class MainForm : Form
                             // Recorded only if a span was found and the model still exists after
                             // the await.
                             if (extent is { } span && _doc.Find(model.Key) != null)
-                                _frameExtents[model.Key] = new FrameExtent(frame, span.Item1, span.Item2);
+                                _frameExtents[model.Key] = new FrameExtent(frame, span.Min, span.Max);
                         }
                     }
                     catch (Exception ex)

@@ -260,7 +260,7 @@ namespace Workbench.App
                         // separator, which keeps a view name from running into the spool part of
                         // the key.
                         r.Pictures[OverrideKey(Str(v, "model", ""), Str(v, "spool", ""))
-                            + "\x01" + Str(v, "view", "")] =
+                            + ViewSeparator + Str(v, "view", "")] =
                             new Sheets.View3D(bytes, format, w, h, c3, 0);
                     }
                 // Sheet edits for all spools and for single spools.

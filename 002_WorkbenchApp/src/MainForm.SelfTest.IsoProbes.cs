@@ -108,8 +108,7 @@ public partial class MainForm : Form
             var info = await form.JsObject("window.workbenchIso.dimensionInfo()");
             // The length tolerance of 1.2 is tighter than the 1.5 used for positions. An expected
             // length of 250 accepts anything between 248.8 and 251.2.
-            bool matches = info.ValueKind == JsonValueKind.Object && Math.Abs(info.GetProperty("len").GetDouble() - expected) < 1.2;
-            return matches;
+            return info.ValueKind == JsonValueKind.Object && Math.Abs(info.GetProperty("len").GetDouble() - expected) < 1.2;
         }
 
         private async Task<bool> FramesTableEmpty()
@@ -137,24 +136,20 @@ public partial class MainForm : Form
 
         private async Task<bool> SpoolAssignedFor(double kg, int? items)
         {
-            // The query repeats through WaitFor with the MaxDiffItems argument, so a spool that is
-            // assigned late can still pass.
-            bool result = await WaitFor(async () =>
+            // The query repeats through WaitFor for up to 20 seconds, so a spool that is assigned
+            // late can still pass.
+            return await WaitFor(async () =>
             {
                 Task<bool> Query()
                 {
                     // The spool ref is matched against the C# text of kg, so the formatting of the
                     // double must equal the ref stored in the page. When items is null the spool
                     // must have no items; otherwise its assigned count must equal items.
-                    var pending = form.JsBool("JSON.parse(window.workbenchIso.state()).spools.some((s) => s.ref === '" + kg + "' && " + (items == null ? "s.n === 0" : "s.assigned === " + items) + ")");
-                    return pending;
+                    return form.JsBool("JSON.parse(window.workbenchIso.state()).spools.some((s) => s.ref === '" + kg + "' && " + (items == null ? "s.n === 0" : "s.assigned === " + items) + ")");
                 }
 
-                var matched = await Query();
-                bool found = matched;
-                return found;
-            }, MaxDiffItems);
-            return result;
+                return await Query();
+            }, 20000);
         }
     }
 }

@@ -120,8 +120,8 @@ public partial class MainForm : Form
         /// </summary>
         internal bool SpoolBaseMatches(PcfToIfcResult r)
         {
-            return form._spoolBase[Path.GetFileName(r.IfcPath)].Item1.Components.Count == r.Parts
-                && form._spoolBase[Path.GetFileName(r.IfcPath)].Item2.Spools.Count == 1;
+            return form._spoolBase[Path.GetFileName(r.IfcPath)].Network.Components.Count == r.Parts
+                && form._spoolBase[Path.GetFileName(r.IfcPath)].Spools.Spools.Count == 1;
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ public partial class MainForm : Form
         internal string DescribeSpoolBase(string k)
         {
             return k + " " + (form._spoolBase.TryGetValue(k, out var entry)
-                ? entry.Item1.Components.Count + " parts, " + entry.Item2.Spools.Count + " spools"
+                ? entry.Network.Components.Count + " parts, " + entry.Spools.Spools.Count + " spools"
                 : "not analysed");
         }
 

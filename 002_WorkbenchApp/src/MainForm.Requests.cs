@@ -31,20 +31,20 @@ namespace Workbench.App
             /// Keys use ordinal comparison, so spool names differing only in case are separate
             /// entries.
             /// </summary>
-            public System.Collections.Generic.Dictionary<string, Isometric.IsoOverrides> Overrides = new System.Collections.Generic.Dictionary<string, Isometric.IsoOverrides>(System.StringComparer.Ordinal);
-            public System.Collections.Generic.Dictionary<string, SpoolOptions> Options =
-                new System.Collections.Generic.Dictionary<string, SpoolOptions>(
-                    System.StringComparer.Ordinal);
+            public Dictionary<string, Isometric.IsoOverrides> Overrides = new Dictionary<string, Isometric.IsoOverrides>(StringComparer.Ordinal);
+            public Dictionary<string, SpoolOptions> Options =
+                new Dictionary<string, SpoolOptions>(
+                    StringComparer.Ordinal);
             public SheetProject Project = new SheetProject();
-            public System.Collections.Generic.Dictionary<string, Sheets.View3D> Pictures =
-                new System.Collections.Generic.Dictionary<string, Sheets.View3D>(
-                    System.StringComparer.Ordinal);
+            public Dictionary<string, Sheets.View3D> Pictures =
+                new Dictionary<string, Sheets.View3D>(
+                    StringComparer.Ordinal);
             public bool Slopes = true;
             /// <summary>Ship reference lines (frames, longitudinals,
             /// decks, zones) read from the payload's <c>refs</c> section.</summary>
             public ShipReferences References = ShipReferences.Empty;
             public Sheets.SheetEdits Edits = new Sheets.SheetEdits();
-            public System.Collections.Generic.Dictionary<string, string> ViewChoices = new System.Collections.Generic.Dictionary<string, string>(System.StringComparer.Ordinal);
+            public Dictionary<string, string> ViewChoices = new Dictionary<string, string>(StringComparer.Ordinal);
             public bool Balloons = true;
             public bool WeldNumbers = true;
             public bool Dimensions = true;
@@ -190,7 +190,7 @@ namespace Workbench.App
                 // Each reference kind arrives as one CSV string; a missing one passes an empty
                 // string.
                 if (e.TryGetProperty("refs", out rf) && rf.ValueKind == JsonValueKind.Object)
-                    r.References = Workbench.Piping.Model.ShipReferences.FromCsv(Str(rf, "frames", ""), Str(rf, "longitudinals", ""), Str(rf, "decks", ""), Str(rf, "zones", ""));
+                    r.References = ShipReferences.FromCsv(Str(rf, "frames", ""), Str(rf, "longitudinals", ""), Str(rf, "decks", ""), Str(rf, "zones", ""));
                 // Top-level flags change only for a JSON boolean; other types keep the defaults.
                 if (e.TryGetProperty("slopes", out var sl)
                     && (sl.ValueKind is JsonValueKind.True or JsonValueKind.False))
@@ -377,11 +377,11 @@ namespace Workbench.App
         /// any problems found.</summary>
         internal sealed class PcfExportResult
         {
-            public System.Collections.Generic.List<string> Written
-                = new System.Collections.Generic.List<string>();
+            public List<string> Written
+                = new List<string>();
             public int Files, Errors, Warnings;
-            public System.Collections.Generic.List<string> Problems
-                = new System.Collections.Generic.List<string>();
+            public List<string> Problems
+                = new List<string>();
             /// <summary>
             /// Null until set by the export.
             /// </summary>
@@ -394,21 +394,21 @@ namespace Workbench.App
             /// <summary>
             /// One entry per model in the weight calculation.
             /// </summary>
-            public System.Collections.Generic.List<
+            public List<
                 (string Key, int Elements, int WithWeight,
                  double Kg, LengthUnit Unit, LengthUnit Authored)> Models
-                = new System.Collections.Generic.List<(string, int, int,
+                = new List<(string, int, int,
                     double, LengthUnit, LengthUnit)>();
-            public System.Collections.Generic.List<WeightItem> Items
-                = new System.Collections.Generic.List<WeightItem>();
-            public System.Collections.Generic.List<EffectiveItem> Effective
-                = new System.Collections.Generic.List<EffectiveItem>();
-            public System.Collections.Generic.List<GroupResult> ByFile
-                = new System.Collections.Generic.List<GroupResult>();
-            public System.Collections.Generic.List<GroupResult> BySpool
-                = new System.Collections.Generic.List<GroupResult>();
-            public System.Collections.Generic.List<ConditionResult> Conditions
-                = new System.Collections.Generic.List<ConditionResult>();
+            public List<WeightItem> Items
+                = new List<WeightItem>();
+            public List<EffectiveItem> Effective
+                = new List<EffectiveItem>();
+            public List<GroupResult> ByFile
+                = new List<GroupResult>();
+            public List<GroupResult> BySpool
+                = new List<GroupResult>();
+            public List<ConditionResult> Conditions
+                = new List<ConditionResult>();
             /// <summary>
             /// Empty when there is nothing to report.
             /// </summary>

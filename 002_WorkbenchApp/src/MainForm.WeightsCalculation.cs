@@ -211,11 +211,11 @@ public partial class MainForm : Form
     /// pictures may also carry a view after a separator.</summary>
     internal sealed partial class IsoRequest
     {
-        static System.Nullable<Pt> ReadPair(JsonElement o, string name)
+        static Pt? ReadPair(JsonElement o, string name)
         {
             // A pair counts only when it is an array of exactly two numbers; anything else gives
             // null.
-            return o.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Array && v.GetArrayLength() == 2 && v[0].ValueKind == JsonValueKind.Number && v[1].ValueKind == JsonValueKind.Number ? new System.Nullable<Pt>(new Pt(v[0].GetDouble(), v[1].GetDouble())) : null;
+            return o.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Array && v.GetArrayLength() == 2 && v[0].ValueKind == JsonValueKind.Number && v[1].ValueKind == JsonValueKind.Number ? new Pt(v[0].GetDouble(), v[1].GetDouble()) : null;
         }
         public FitLock Lock;
         public DxfPictureMode PictureMode;

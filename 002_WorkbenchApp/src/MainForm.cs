@@ -57,7 +57,7 @@ public partial class MainForm : Form
     private Workbench.Piping.Spools.AutoSpoolRules _autoRules;
     private Workbench.Core.Weights.WeightsDocument _weights;
     private bool _weightsBusy, _weightsAgain;
-    private MainForm.WeightsComputation _weightsLast;
+    private WeightsComputation _weightsLast;
     private bool _weightsOpen;
     private string? _weightsSelected;
     private const int MaxWeightRows = 200;

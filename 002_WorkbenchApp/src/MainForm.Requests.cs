@@ -375,7 +375,7 @@ namespace Workbench.App
 
         /// <summary>What an export produced: the files written and
         /// any problems found.</summary>
-        internal sealed class PcfExportResult
+        internal sealed class ExportResult
         {
             public List<string> Written
                 = new List<string>();

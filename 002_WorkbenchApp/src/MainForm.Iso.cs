@@ -83,7 +83,7 @@ public partial class MainForm : Form
     };
 
     /// <summary>The chosen spools' sheets; a spool that cannot be drawn is counted and told in the result.</summary>
-    private IEnumerable<(string Model, string Spool, ComposedSheet Sheet, SheetTemplate Template)> IsoSheets(IsoRequest req, ExportResult result)
+    private IEnumerable<(string Model, string Spool, ComposedSheet Sheet, SheetTemplate Template)> IsoSheets(IsoRequest req, PcfExportResult result)
     {
         foreach (var (model, spool) in ChosenSpools(req))
         {
@@ -94,7 +94,7 @@ public partial class MainForm : Form
         }
     }
 
-    private static string SheetsWritten(ExportResult r, string where) =>
+    private static string SheetsWritten(PcfExportResult r, string where) =>
         r.Files + " sheet(s) written to " + where + (r.Errors > 0 ? ", " + r.Errors + " not drawn (" + r.Problems[0] + ")" : "") + ".";
 
     /// <summary>The sheet on its paper in millimetres, in grey or black lines as the request asks.</summary>
@@ -111,9 +111,9 @@ public partial class MainForm : Form
     }
 
     /// <summary>The chosen spools' sheets in one HTML file, a sheet a page.</summary>
-    internal async Task<ExportResult> ExportIsoHtmlAsync(string? file, IsoRequest req)
+    internal async Task<PcfExportResult> ExportIsoHtmlAsync(string? file, IsoRequest req)
     {
-        var result = new ExportResult();
+        var result = new PcfExportResult();
         file ??= Ask(new SaveFileDialog
         {
             Title = "Export the isometrics as HTML", Filter = "HTML (*.html)|*.html", DefaultExt = "html", FileName = "isometrics.html",
@@ -136,9 +136,9 @@ public partial class MainForm : Form
     }
 
     /// <summary>A DXF per chosen spool in the folder, named after the spool, its pictures kept as the request says.</summary>
-    internal async Task<ExportResult> ExportIsoDxfAsync(string? folder, IsoRequest req)
+    internal async Task<PcfExportResult> ExportIsoDxfAsync(string? folder, IsoRequest req)
     {
-        var result = new ExportResult();
+        var result = new PcfExportResult();
         if (folder is null)
         {
             using var dlg = new FolderBrowserDialog { Description = "Folder for the DXF sheets", SelectedPath = _lastIsoFolder ?? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) };

@@ -375,7 +375,7 @@ namespace Workbench.App
 
         /// <summary>What an export produced: the files written and
         /// any problems found.</summary>
-        internal sealed class ExportResult
+        internal sealed class PcfExportResult
         {
             public List<string> Written
                 = new List<string>();

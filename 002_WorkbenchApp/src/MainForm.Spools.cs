@@ -148,9 +148,9 @@ public partial class MainForm : Form
     }
 
     /// <summary>One PCF per chosen spool of the model, written into <paramref name="folder"/> (asked for when null) and checked as ISOGEN would read it.</summary>
-    internal async Task<ExportResult> ExportPcfAsync(string? folder, string model, IReadOnlyCollection<string> names, PcfSettings settings)
+    internal async Task<PcfExportResult> ExportPcfAsync(string? folder, string model, IReadOnlyCollection<string> names, PcfSettings settings)
     {
-        var result = new ExportResult();
+        var result = new PcfExportResult();
         var chosen = _spoolSources.TryGetValue(model, out var source) ? source.Spools.Spools.Where(s => names.Contains(s.Name!)).ToList() : new List<SpoolSummary>();
         if (chosen.Count == 0) { await Notice("Spools", result.Message = "There are no spools to export."); return result; }
         try

@@ -54,21 +54,21 @@ public static class PcfBuilder
     {
         private readonly PipeNetwork _net;
         private readonly SpoolSummary _spool;
-        private readonly PcfOptions _o;
+        private readonly PcfOptions _options;
         private readonly bool _iso;
         private readonly HashSet<string> _inSpool;
         private readonly PcfDocument _doc = new();
 
         public Builder(PipeNetwork net, SpoolSummary spool, PcfOptions options)
         {
-            _net = net; _spool = spool; _o = options; _iso = options.Isogen;
+            _net = net; _spool = spool; _options = options; _iso = options.Isogen;
             _inSpool = spool.Parts.Select(p => p.Id).ToHashSet(StringComparer.Ordinal);
         }
 
         public PcfDocument Build()
         {
             WriteHeader();
-            if (_o.WriteSpoolConnections) WriteSpoolConnections();
+            if (_options.WriteSpoolConnections) WriteSpoolConnections();
             WriteBody();
             return _doc;
         }
@@ -179,13 +179,13 @@ public static class PcfBuilder
 
         /// <summary>The SKEY the catalogue gives a part by its first end, or its own PIPE_STOCK_SKEY outside ISOGEN.</summary>
         private string SkeyOf(PipeComponent p, PipePort end1)
-            => _iso ? _o.Skeys.For(p, EndCode(end1)) : Prop(p, "PIPE_STOCK_SKEY");
+            => _iso ? _options.Skeys.For(p, EndCode(end1)) : Prop(p, "PIPE_STOCK_SKEY");
 
         // ------------------------------------------------------------- the head
 
         private void WriteHeader()
         {
-            var h = _o.Header;
+            var h = _options.Header;
             Rec("ISOGEN-FILES", h.IsogenFiles);
             Rec("UNITS-BORE", "MM");
             Rec("UNITS-CO-ORDS", "MM");
@@ -274,11 +274,11 @@ public static class PcfBuilder
         private void WriteWeld(PipePort a, PipePort b, string type, bool continuation = false)
         {
             // Under ISOGEN only a type the SKEY table calls a weld gets a WELD record.
-            if (_iso && !_o.Skeys.IsWeld(type)) return; // an end that needs no weld in the isometric
+            if (_iso && !_options.Skeys.IsWeld(type)) return; // an end that needs no weld in the isometric
             var r = Rec("WELD");
             Line(r, "END-POINT", EndPoint(a, a.Point), keepWhenEmpty: false);
             Line(r, "END-POINT", EndPoint(b, b.Point), keepWhenEmpty: false);
-            Line(r, "SKEY", _iso ? _o.Skeys.WorkshopWeld : type);
+            Line(r, "SKEY", _iso ? _options.Skeys.WorkshopWeld : type);
             Flag(r, "FABRICATION-ITEM");
             LegacyEmpty(r, "PIPING-SPEC");
             if (continuation) Flag(r, "CONTINUATION");
@@ -338,7 +338,7 @@ public static class PcfBuilder
                         string other = c.A == part.Id ? c.B : c.A;
                         // A weld between two parts is written once, however many times either side
                         // meets it.
-                        if (_o.WriteWelds && welded.Add(c))
+                        if (_options.WriteWelds && welded.Add(c))
                         {
                             PipePort p = Port(c.A, c.PortA), q = Port(c.B, c.PortB);
                             WriteWeld(p, q, WeldType(p, q));
@@ -495,7 +495,7 @@ public static class PcfBuilder
                 var r = Rec("TEE-STUB");
                 Line(r, "END-POINT", Point(t.Point) + bore + pt);
                 Line(r, "END-POINT", Point(port?.Point ?? t.Point) + bore + pt);
-                Line(r, "SKEY", _iso ? _o.Skeys.TeeStub : "TSBW");
+                Line(r, "SKEY", _iso ? _options.Skeys.TeeStub : "TSBW");
                 Flag(r, "FABRICATION-ITEM");
                 LegacyEmpty(r, "PIPING-SPEC");
             }
@@ -676,7 +676,7 @@ public static class PcfBuilder
             Line(r, "END-POINT", EndPoint(bore, tanStart));
             Line(r, "END-POINT", EndPoint(bore, tanEnd));
             Line(r, "CENTRE-POINT", Point(centre));
-            Line(r, "SKEY", _iso ? _o.Skeys.For(p, EndCode(bore)) : "PBPL");
+            Line(r, "SKEY", _iso ? _options.Skeys.For(p, EndCode(bore)) : "PBPL");
             Line(r, "ITEM-CODE", p.StockName);
             Line(r, "ITEM-DESCRIPTION", p.StockName);
             Flag(r, "FABRICATION-ITEM");
